@@ -1,9 +1,6 @@
 using Dapper;
 using Microsoft.Data.SqlClient;
 using Serilog;
-using Bribefen.Application.Interfaces;
-using Bribefen.Domain.DTOs;
-using Bribefen.Domain.Entities;
 
 namespace Bribefen.Infrastructure.Repositories;
 

@@ -1,5 +1,3 @@
-using Bribefen.Application.Security;
-
 namespace Bribefen.Infrastructure.Services;
 
 public sealed record ApiLoginResponse(

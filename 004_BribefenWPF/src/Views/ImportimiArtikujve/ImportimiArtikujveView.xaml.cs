@@ -1,4 +1,3 @@
-using Bribefen.Application.Services;
 using Bribefen.Domain.Models;
 using Bribefen.Infrastructure.Repositories;
 using System.Collections.ObjectModel;
