@@ -169,7 +169,7 @@ public partial class App : System.Windows.Application
                 // Blocks the UI thread until login completes; GetResult rethrows the original
                 // exception, which the catch below handles.
                 var result = coordinator
-                    .LoginAsync(devSection["Username"] ?? "", devSection["Password"] ?? "", storeId)
+                    .LoginAsync(devSection["Username"] ?? "", devSection["Password"] ?? "", storeId, false)
                     .GetAwaiter().GetResult();
                 if (result.Succeeded)
                 {

@@ -362,7 +362,7 @@ public sealed class PriceListRepository
     /// Ruan çmimoren: nëse dokumenti s'është validuar, fshin rreshtat e tij të vjetër
     /// dhe shton rreshtat e rinj te Cmimorja_tbl.
     /// </summary>
-    public async Task<(bool Ok, string Error, int Number)> SaveAsync(PriceListDocument document, int storeId)
+    public async Task<(bool Success, string Message, int Number)> SaveAsync(PriceListDocument document, int storeId)
     {
         // A document without lines is rejected before any database work.
         if (document.Lines.Count == 0) return (false, "Dokumenti nuk ka artikuj.", 0);
@@ -408,7 +408,7 @@ public sealed class PriceListRepository
         catch (Exception ex) { Log.Error(ex, "PriceListRepository.SaveAsync"); return (false, ex.Message, document.Number); }
     }
 
-    public async Task<(bool Ok, string Error)> ValidateAsync(int number, int year)
+    public async Task<(bool Success, string Message)> ValidateAsync(int number, int year)
     {
         try
         {

@@ -43,7 +43,7 @@ public sealed class ExpenseGateway
     public Task<int> AddPartnerAsync(string name) =>
         Online ? _remote.AddPartnerAsync(name) : _local.AddPartnerAsync(name);
 
-    public async Task<(bool ok, string message, int nextDocNo)> SaveAsync(
+    public async Task<(bool success, string message, int nextDocumentNumber)> SaveAsync(
         IReadOnlyCollection<Bribefen.Domain.Models.ExpenseRow> rows,
         IReadOnlyCollection<int> deletedIds,
         int shopId)
@@ -56,7 +56,7 @@ public sealed class ExpenseGateway
         // On a failed local save the returned next number is 1, not a fresh count, so callers
         // should check ok before using it; on success the number is read after the save so it
         // reflects rows just written.
-        var next = local.ok ? await _local.GetNextDocumentNumberAsync() : 1;
-        return (local.ok, local.message, next);
+        var next = local.Ok ? await _local.GetNextDocumentNumberAsync() : 1;
+        return (local.Ok, local.Message, next);
     }
 }

@@ -37,6 +37,8 @@ public partial class LoginWindow : Window
         else
         {
             var repo = App.Services.GetRequiredService<AuthRepository>();
+            CmbDyqani.DisplayMemberPath = "DYQANI";
+            CmbDyqani.SelectedValuePath = "ID";
             CmbDyqani.ItemsSource = (await repo.GetAllDyqanetAsync()).ToList();
         }
         // Selects the first shop by default; on an empty list index 0 does not exist and nothing

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Documents;
 using System.Windows.Media;
@@ -68,6 +69,7 @@ public partial class DaljaMallitView : UserControl
 
             CmbMenyra.ItemsSource = await _sales.GetMenyratPageses();
             CmbMenyra.SelectedIndex = CmbMenyra.Items.Count > 0 ? 0 : -1;
+            CmbAgjenti.ItemsSource = await App.Services.GetRequiredService<MetadataRepository>().GetAgjentetAsync();
 
             CmbLlojiShitjes.SelectedIndex = 2;
 
@@ -889,6 +891,7 @@ public partial class DaljaMallitView : UserControl
             DpData.SelectedDate = doc.Data;
             CmbDyqani.SelectedValue = doc.Dyqani > 0 ? doc.Dyqani : SelectedDyqani;
             CmbMenyra.SelectedValue = doc.MenyraPageses;
+            CmbAgjenti.SelectedValue = doc.AgjentiID;
             TxtPaguar.Text = doc.Paguar.ToString("N2");
             TxtKomenti.Text = doc.Komenti;
             _rows.Clear();

@@ -20,7 +20,7 @@ public partial class BleresitPickerDialog : Window
         // search returns and typing before then may be overwritten by this result.
         Loaded += async (_, _) =>
         {
-            var lista = await _repo.SearchAsync("", includeStatic: true);
+            var lista = await _repo.SearchAsync("", activeOnly: true);
             GridBleresit.ItemsSource = lista;
             TxtKerko.Focus();
         };
@@ -31,7 +31,7 @@ public partial class BleresitPickerDialog : Window
         var q = TxtKerko.Text.Trim();
         // Each keystroke starts its own search; results are assigned in completion order, so a
         // slower earlier query can replace a newer one.
-        var lista = await _repo.SearchAsync(q, includeStatic: true);
+        var lista = await _repo.SearchAsync(q, activeOnly: true);
         GridBleresit.ItemsSource = lista;
     }
 

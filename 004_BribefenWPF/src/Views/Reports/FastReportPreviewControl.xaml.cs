@@ -1,3 +1,9 @@
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Media;
+
 namespace Bribefen.WPF.Views.Reports;
 
 using FastReport;
