@@ -1,0 +1,36 @@
+using Bribefen.Application.Session;
+
+namespace Bribefen.Tests.Application;
+
+public class UserSessionTests
+{
+    [Fact]
+    public void Login_swaps_in_a_new_session_and_an_old_reference_keeps_its_operator()
+    {
+        UserSession.Login(7, "Arta", 2, "Dyqani 2", 1, "999");
+        var before = UserSession.Current;
+
+        UserSession.Login(9, "Besa", 3, "Dyqani 3", 2);
+
+        Assert.Equal("Arta", before.Emri);
+        Assert.Equal(7, before.OperatoriID);
+        Assert.Equal(9, UserSession.Current.OperatoriID);
+        Assert.Equal(3, UserSession.Current.DyqaniID);
+        Assert.Equal("", UserSession.Current.PasiQvalido);
+
+        UserSession.Logout();
+        Assert.False(UserSession.Current.IsLoggedIn);
+        Assert.True(before.IsLoggedIn);
+    }
+
+    [Theory]
+    [InlineData(1, false, false)]
+    [InlineData(2, true, false)]
+    [InlineData(3, true, true)]
+    public void Roles_are_ranked(int role, bool manager, bool admin)
+    {
+        UserSession.Login(1, "Op", 1, "D", role);
+        Assert.Equal(manager, UserSession.Current.IsManager);
+        Assert.Equal(admin, UserSession.Current.IsAdmin);
+    }
+}
