@@ -1,0 +1,390 @@
+using System.Collections.ObjectModel;
+using System.Globalization;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Threading;
+using Bribefen.Application.Session;
+using Bribefen.Domain.Models;
+using Bribefen.Infrastructure.Repositories;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Bribefen.WPF.Views.KorrigjimiStokut;
+
+public partial class KorrigjimiStokutView : UserControl
+{
+    private const string ScreenTitle = "Korrigjimi i Stokut";
+    private readonly StockCorrectionRepository _repo;
+    private readonly ProductRepository _products;
+    private readonly WarehouseRepository _warehouses;
+    private readonly SupplierRepository _suppliers;
+    private readonly MetadataRepository _metadata;
+    private readonly ObservableCollection<StockCorrectionRow> _rows = new();
+    private Artikulli? _selected;
+    private decimal _selectedStock;
+    private Task _saving = Task.CompletedTask;
+    private bool _loaded;
+    private int _nr;
+    private int _viti = DateTime.Today.Year;
+    private bool _validated;
+
+    public KorrigjimiStokutView()
+    {
+        InitializeComponent();
+        _repo = App.Services.GetRequiredService<StockCorrectionRepository>();
+        _products = App.Services.GetRequiredService<ProductRepository>();
+        _warehouses = App.Services.GetRequiredService<WarehouseRepository>();
+        _suppliers = App.Services.GetRequiredService<SupplierRepository>();
+        _metadata = App.Services.GetRequiredService<MetadataRepository>();
+        GridRows.ItemsSource = _rows;
+        Loaded += View_Loaded;
+    }
+
+    private async void View_Loaded(object sender, RoutedEventArgs e)
+    {
+        if (_loaded) return;
+        _loaded = true;
+        try
+        {
+            CmbDyqani.ItemsSource = await _warehouses.GetAllAsync();
+            CmbDyqani.SelectedValue = UserSession.Current.DyqaniID;
+            // The blank entry (ID 0) means no supplier or group filter when seeding by date.
+            var furnitoret = await _suppliers.GetLookupAsync();
+            furnitoret.Insert(0, new LookupItem { ID = 0, Emri = "" });
+            CmbFurnitori.ItemsSource = furnitoret;
+            CmbFurnitori.SelectedIndex = 0;
+            var grupet = await _metadata.GetGrupetAsync();
+            grupet.Insert(0, new LookupItem { ID = 0, Emri = "" });
+            CmbGrupi.ItemsSource = grupet;
+            CmbGrupi.SelectedIndex = 0;
+            TxtViti.Text = DateTime.Today.Year.ToString();
+            await NewDocumentAsync();
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(ex.Message, ScreenTitle, MessageBoxButton.OK, MessageBoxImage.Error);
+        }
+    }
+
+    private int Store => CmbDyqani.SelectedValue is int v ? v : 0;
+    private int ReadViti() => int.TryParse(TxtViti.Text.Trim(), out var y) && y > 0 ? y : DateTime.Today.Year;
+
+    private async Task NewDocumentAsync()
+    {
+        _rows.Clear();
+        _validated = false;
+        _viti = ReadViti();
+        _nr = await _repo.GetNextNrAsync(_viti);
+        TxtNr.Text = _nr.ToString();
+        TxtViti.Text = _viti.ToString();
+        DpData.SelectedDate = DateTime.Today;
+        ClearEntry();
+        UpdateState();
+        TxtStatus.Text = "Dokument i ri.";
+    }
+
+    private async Task<bool> LoadDocumentAsync(int nr, int viti, string? notFound = null)
+    {
+        var rows = await _repo.GetRowsAsync(nr, viti);
+        if (rows.Count == 0)
+        {
+            MessageBox.Show(notFound ?? $"Dokumenti {nr}/{viti} nuk u gjet.", ScreenTitle, MessageBoxButton.OK, MessageBoxImage.Information);
+            TxtNr.Text = _nr.ToString();
+            TxtViti.Text = _viti.ToString();
+            return false;
+        }
+        _nr = nr;
+        _viti = viti;
+        _rows.Clear();
+        foreach (var row in rows) _rows.Add(row);
+        _validated = rows.Any(r => r.VALIDIMI);
+        CmbDyqani.SelectedValue = rows[0].Dyqani;
+        TxtNr.Text = nr.ToString();
+        TxtViti.Text = viti.ToString();
+        ClearEntry();
+        UpdateState();
+        TxtStatus.Text = _validated ? $"Dokumenti {nr}/{viti} i validuar." : $"Dokumenti {nr}/{viti} i hapur: {rows.Count} rreshta.";
+        return true;
+    }
+
+    // The store and the date belong to the whole document, so they can change only while it has no rows.
+    private void UpdateState()
+    {
+        var empty = _rows.Count == 0;
+        CmbDyqani.IsEnabled = empty;
+        DpData.IsEnabled = empty;
+        PanelEntry.IsEnabled = !_validated;
+        BtnStokuZero.IsEnabled = !_validated;
+        GridRows.IsReadOnly = _validated;
+        BtnValido.IsEnabled = !_validated && !empty;
+        BtnQValido.IsEnabled = _validated;
+    }
+
+    private async void DocumentReference_PreviewKeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key != Key.Enter) return;
+        e.Handled = true;
+        await OpenTypedDocumentAsync();
+    }
+
+    private async void BtnHap_Click(object sender, RoutedEventArgs e) => await OpenTypedDocumentAsync();
+
+    private async Task OpenTypedDocumentAsync()
+    {
+        if (int.TryParse(TxtNr.Text.Trim(), out var nr) && nr > 0)
+            await LoadDocumentAsync(nr, ReadViti());
+    }
+
+    private async void BtnIRi_Click(object sender, RoutedEventArgs e)
+    {
+        await NewDocumentAsync();
+        TxtKerko.Focus();
+    }
+
+    // The repository does not reserve numbers, so a document with no rows yet takes the next one
+    // again right before its first rows claim it.
+    private async Task TakeNumberIfNewAsync()
+    {
+        if (_rows.Count > 0) return;
+        _viti = ReadViti();
+        _nr = await _repo.GetNextNrAsync(_viti);
+        TxtNr.Text = _nr.ToString();
+    }
+
+    // A barcode or code is tried first; otherwise the text searches the names.
+    private async void TxtKerko_PreviewKeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key == Key.Escape) { BrdArtikuj.Visibility = Visibility.Collapsed; return; }
+        if (e.Key != Key.Enter) return;
+        e.Handled = true;
+        var q = TxtKerko.Text.Trim();
+        if (q.Length == 0) return;
+        var art = await _products.FindByBarcodeOrCodeAsync(q);
+        if (art is not null) { await SelectProductAsync(art); return; }
+        var list = await _products.SearchAsync(q);
+        if (list.Count == 1) { await SelectProductAsync(list[0]); return; }
+        if (list.Count == 0)
+        {
+            MessageBox.Show("Artikulli nuk u gjet: " + q, ScreenTitle, MessageBoxButton.OK, MessageBoxImage.Information);
+            return;
+        }
+        GridArtikuj.ItemsSource = list;
+        BrdArtikuj.Visibility = Visibility.Visible;
+        GridArtikuj.SelectedIndex = 0;
+        GridArtikuj.Focus();
+    }
+
+    private async void GridArtikuj_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+    {
+        if (GridArtikuj.SelectedItem is Artikulli a) await SelectProductAsync(a);
+    }
+
+    private async void GridArtikuj_PreviewKeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key == Key.Enter && GridArtikuj.SelectedItem is Artikulli a)
+        {
+            e.Handled = true;
+            await SelectProductAsync(a);
+        }
+        else if (e.Key == Key.Escape)
+        {
+            BrdArtikuj.Visibility = Visibility.Collapsed;
+            TxtKerko.Focus();
+        }
+    }
+
+    private async Task SelectProductAsync(Artikulli art)
+    {
+        _selected = art;
+        _selectedStock = await _repo.GetStockAsync(art.IDN, Store);
+        BrdArtikuj.Visibility = Visibility.Collapsed;
+        TxtKerko.Text = "";
+        TxtArtikulli.Text = art.PERSHKRIMI_I_ARTIKULLIT;
+        TxtStoku.Text = _selectedStock.ToString("N2");
+        TxtSasia.Text = "";
+        TxtSasia.Focus();
+    }
+
+    private void ClearEntry()
+    {
+        _selected = null;
+        TxtArtikulli.Text = "";
+        TxtStoku.Text = "";
+        TxtSasia.Text = "";
+        BrdArtikuj.Visibility = Visibility.Collapsed;
+    }
+
+    private void TxtSasia_PreviewKeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key != Key.Enter) return;
+        e.Handled = true;
+        BtnShto_Click(sender, e);
+    }
+
+    // The counted quantity is what the user types; the difference to stock follows from it.
+    private async void BtnShto_Click(object sender, RoutedEventArgs e)
+    {
+        if (_validated) return;
+        if (_selected is not { } art) { TxtKerko.Focus(); return; }
+        if (string.IsNullOrWhiteSpace(TxtSasia.Text) || D(TxtSasia.Text) < 0)
+        {
+            MessageBox.Show("Shkruani sasinë e numëruar.", ScreenTitle, MessageBoxButton.OK, MessageBoxImage.Warning);
+            TxtSasia.Focus();
+            return;
+        }
+        if (Store <= 0)
+        {
+            MessageBox.Show("Zgjidhni dyqanin.", ScreenTitle, MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+        await TakeNumberIfNewAsync();
+        var row = new StockCorrectionRow
+        {
+            IDN = art.IDN,
+            Bar = art.BARKODI_KRYESOR,
+            Emertimi = art.PERSHKRIMI_I_ARTIKULLIT,
+            Njesia = art.NJESIA,
+            NjesiaEmri = art.NjesiaEmri ?? "",
+            Dyqani = Store,
+            Kostoja = art.BAZA > 0 ? art.BAZA : art.CmimiiBlerjes,
+            CmimiShitjes = art.CmimiShitjes,
+            StokuAktual = _selectedStock,
+            SASIAREGJISTRIM = D(TxtSasia.Text)
+        };
+        var id = await _repo.InsertRowAsync(row, _nr, _viti, Store, DpData.SelectedDate ?? DateTime.Today);
+        if (id <= 0)
+        {
+            MessageBox.Show("Rreshti nuk u ruajt.", ScreenTitle, MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
+        row.ID = id;
+        _rows.Add(row);
+        ClearEntry();
+        UpdateState();
+        TxtStatus.Text = $"Dokumenti {_nr}/{_viti}: {_rows.Count} rreshta.";
+        TxtKerko.Focus();
+    }
+
+    // CellEditEnding fires before the value reaches the row, so the save waits for the binding;
+    // the refresh shows the new difference.
+    private void GridRows_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
+    {
+        if (e.EditAction != DataGridEditAction.Commit || e.Row.Item is not StockCorrectionRow row) return;
+        Dispatcher.BeginInvoke(() =>
+        {
+            GridRows.Items.Refresh();
+            _saving = _repo.UpdateRowAsync(row);
+        }, DispatcherPriority.Background);
+    }
+
+    private async void BtnFshi_Click(object sender, RoutedEventArgs e)
+    {
+        if (_validated) return;
+        if (GridRows.SelectedItem is not StockCorrectionRow row)
+        {
+            MessageBox.Show("Zgjidhni rreshtin që dëshironi të fshini.", ScreenTitle, MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+        if (MessageBox.Show("A jeni të sigurt që dëshironi ta fshini rreshtin e selektuar?", ScreenTitle,
+                MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+            return;
+        await _repo.DeleteRowAsync(row.ID);
+        _rows.Remove(row);
+        UpdateState();
+    }
+
+    private async void BtnStokuZero_Click(object sender, RoutedEventArgs e)
+    {
+        if (_validated) return;
+        if (Store <= 0)
+        {
+            MessageBox.Show("Zgjidhni dyqanin.", ScreenTitle, MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+        if (MessageBox.Show("Të shtohen në dokument të gjithë artikujt aktivë me stok zero në këtë dyqan?", ScreenTitle,
+                MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+            return;
+        await TakeNumberIfNewAsync();
+        var (ok, error) = await _repo.SeedZeroStockAsync(Store, _nr, _viti, DpData.SelectedDate ?? DateTime.Today);
+        if (!ok)
+        {
+            MessageBox.Show(error, ScreenTitle, MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
+        await LoadDocumentAsync(_nr, _viti, "Nuk u gjet asnjë artikull me stok zero.");
+    }
+
+    // Builds a new document from the items of the validated entries of the store on the date in
+    // the header; each row starts with the counted quantity equal to stock.
+    private async void BtnSipasDates_Click(object sender, RoutedEventArgs e)
+    {
+        if (Store <= 0)
+        {
+            MessageBox.Show("Zgjidhni dyqanin.", ScreenTitle, MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+        var viti = ReadViti();
+        var furnitori = CmbFurnitori.SelectedValue is int f ? f : 0;
+        var grupi = CmbGrupi.SelectedValue is int g ? g : 0;
+        var (ok, error, nr) = await _repo.SeedByDateAsync(Store, viti, DpData.SelectedDate ?? DateTime.Today, furnitori, grupi);
+        if (!ok)
+        {
+            MessageBox.Show(error, ScreenTitle, MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
+        if (nr == 0)
+        {
+            MessageBox.Show("Nuk u gjet asnjë hyrje e validuar në këtë datë.", ScreenTitle, MessageBoxButton.OK, MessageBoxImage.Information);
+            return;
+        }
+        await LoadDocumentAsync(nr, viti);
+    }
+
+    private async void BtnValido_Click(object sender, RoutedEventArgs e)
+    {
+        if (_validated || _rows.Count == 0) return;
+        GridRows.CommitEdit(DataGridEditingUnit.Cell, true);
+        GridRows.CommitEdit(DataGridEditingUnit.Row, true);
+        if (MessageBox.Show("A jeni i sigurt që dëshironi ta validoni dokumentin?", ScreenTitle,
+                MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+            return;
+        await _saving;
+        var (ok, error) = await _repo.ValidateAsync(_nr, _viti);
+        if (!ok)
+        {
+            MessageBox.Show(error, ScreenTitle, MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
+        if (await LoadDocumentAsync(_nr, _viti))
+            TxtStatus.Text = $"Dokumenti {_nr}/{_viti} u validua.";
+    }
+
+    private async void BtnQValido_Click(object sender, RoutedEventArgs e)
+    {
+        if (!_validated) return;
+        if (MessageBox.Show("A jeni i sigurt që dëshironi ta Q'Validoni dokumentin?", ScreenTitle,
+                MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+            return;
+        var pasi = string.IsNullOrWhiteSpace(UserSession.Current.PasiQvalido) ? "123" : UserSession.Current.PasiQvalido;
+        var input = Helpers.DlgHelper.ShowInput("Jepni numrin identifikues?", "Kujdes!", "", Window.GetWindow(this));
+        if (!string.Equals(input, pasi, StringComparison.Ordinal))
+        {
+            MessageBox.Show("Numri është i gabuar!", ScreenTitle, MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+        var (ok, error) = await _repo.UnvalidateAsync(_nr, _viti);
+        if (!ok)
+        {
+            MessageBox.Show(error, ScreenTitle, MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
+        if (await LoadDocumentAsync(_nr, _viti))
+            TxtStatus.Text = $"Dokumenti {_nr}/{_viti} u Q'Validua.";
+    }
+
+    private static decimal D(string text)
+    {
+        text = (text ?? "").Trim().Replace(",", ".");
+        return decimal.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out var v) ? v : 0;
+    }
+}
