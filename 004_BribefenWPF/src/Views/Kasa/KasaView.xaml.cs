@@ -187,7 +187,8 @@ public partial class KasaView : UserControl
         CommitGrid();
         try
         {
-            var sales = await _sales.GetParkedSalesAsync(Dyqani);
+            // Sales the cart already came from are left out, so they cannot be merged in twice.
+            var sales = (await _sales.GetParkedSalesAsync(Dyqani)).Where(s => !_sourceParkedIds.Contains(s.ID)).ToList();
             var dlg = new ParkedSalesDialog(sales, _sales, Dyqani, [.. _lines]) { Owner = Window.GetWindow(this) };
             if (dlg.ShowDialog() != true) return;
             if (dlg.Action == ParkedSalesAction.Open)
