@@ -1099,7 +1099,7 @@ public partial class DaljaMallitView : UserControl
         return new TableCell(table) { BorderBrush = Brushes.Transparent, BorderThickness = new Thickness(0), Padding = new Thickness(0) };
     }
 
-    private static Table CreateTable(params double[] widths)
+    internal static Table CreateTable(params double[] widths)
     {
         var table = new Table { CellSpacing = 0 };
         foreach (var width in widths)
@@ -1108,7 +1108,7 @@ public partial class DaljaMallitView : UserControl
         return table;
     }
 
-    private static void AddCells(Table table, bool header, params TableCell[] cells)
+    internal static void AddCells(Table table, bool header, params TableCell[] cells)
     {
         var row = new TableRow();
         foreach (var cell in cells)
@@ -1117,7 +1117,7 @@ public partial class DaljaMallitView : UserControl
         table.RowGroups[0].Rows.Add(row);
     }
 
-    private static TableCell Cell(string text, bool header = false, TextAlignment align = TextAlignment.Left, bool border = true)
+    internal static TableCell Cell(string text, bool header = false, TextAlignment align = TextAlignment.Left, bool border = true)
     {
         return new TableCell(new Paragraph(new Run(text ?? ""))
         {
@@ -1154,7 +1154,7 @@ public partial class DaljaMallitView : UserControl
         };
     }
 
-    private static Paragraph ParagraphText(string text, double size, FontWeight weight, TextAlignment align) => new(new Run(text ?? ""))
+    internal static Paragraph ParagraphText(string text, double size, FontWeight weight, TextAlignment align) => new(new Run(text ?? ""))
     {
         FontSize = size,
         FontWeight = weight,

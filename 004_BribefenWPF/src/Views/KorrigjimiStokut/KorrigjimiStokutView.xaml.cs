@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -8,6 +7,7 @@ using Bribefen.Application.Session;
 using Bribefen.Domain.Models;
 using Bribefen.Infrastructure.Repositories;
 using Microsoft.Extensions.DependencyInjection;
+using static Bribefen.WPF.Views.StockDocumentHelpers;
 
 namespace Bribefen.WPF.Views.KorrigjimiStokut;
 
@@ -15,7 +15,6 @@ public partial class KorrigjimiStokutView : UserControl
 {
     private const string ScreenTitle = "Korrigjimi i Stokut";
     private readonly StockCorrectionRepository _repo;
-    private readonly ProductRepository _products;
     private readonly WarehouseRepository _warehouses;
     private readonly SupplierRepository _suppliers;
     private readonly MetadataRepository _metadata;
@@ -32,10 +31,10 @@ public partial class KorrigjimiStokutView : UserControl
     {
         InitializeComponent();
         _repo = App.Services.GetRequiredService<StockCorrectionRepository>();
-        _products = App.Services.GetRequiredService<ProductRepository>();
         _warehouses = App.Services.GetRequiredService<WarehouseRepository>();
         _suppliers = App.Services.GetRequiredService<SupplierRepository>();
         _metadata = App.Services.GetRequiredService<MetadataRepository>();
+        Kerkimi.ScreenTitle = ScreenTitle;
         GridRows.ItemsSource = _rows;
         Loaded += View_Loaded;
     }
@@ -138,7 +137,7 @@ public partial class KorrigjimiStokutView : UserControl
     private async void BtnIRi_Click(object sender, RoutedEventArgs e)
     {
         await NewDocumentAsync();
-        TxtKerko.Focus();
+        Kerkimi.FocusSearch();
     }
 
     // The repository does not reserve numbers, so a document with no rows yet takes the next one
@@ -151,54 +150,10 @@ public partial class KorrigjimiStokutView : UserControl
         TxtNr.Text = _nr.ToString();
     }
 
-    // A barcode or code is tried first; otherwise the text searches the names.
-    private async void TxtKerko_PreviewKeyDown(object sender, KeyEventArgs e)
-    {
-        if (e.Key == Key.Escape) { BrdArtikuj.Visibility = Visibility.Collapsed; return; }
-        if (e.Key != Key.Enter) return;
-        e.Handled = true;
-        var q = TxtKerko.Text.Trim();
-        if (q.Length == 0) return;
-        var art = await _products.FindByBarcodeOrCodeAsync(q);
-        if (art is not null) { await SelectProductAsync(art); return; }
-        var list = await _products.SearchAsync(q);
-        if (list.Count == 1) { await SelectProductAsync(list[0]); return; }
-        if (list.Count == 0)
-        {
-            MessageBox.Show("Artikulli nuk u gjet: " + q, ScreenTitle, MessageBoxButton.OK, MessageBoxImage.Information);
-            return;
-        }
-        GridArtikuj.ItemsSource = list;
-        BrdArtikuj.Visibility = Visibility.Visible;
-        GridArtikuj.SelectedIndex = 0;
-        GridArtikuj.Focus();
-    }
-
-    private async void GridArtikuj_MouseDoubleClick(object sender, MouseButtonEventArgs e)
-    {
-        if (GridArtikuj.SelectedItem is Artikulli a) await SelectProductAsync(a);
-    }
-
-    private async void GridArtikuj_PreviewKeyDown(object sender, KeyEventArgs e)
-    {
-        if (e.Key == Key.Enter && GridArtikuj.SelectedItem is Artikulli a)
-        {
-            e.Handled = true;
-            await SelectProductAsync(a);
-        }
-        else if (e.Key == Key.Escape)
-        {
-            BrdArtikuj.Visibility = Visibility.Collapsed;
-            TxtKerko.Focus();
-        }
-    }
-
-    private async Task SelectProductAsync(Artikulli art)
+    private async void Kerkimi_ProductChosen(object? sender, Artikulli art)
     {
         _selected = art;
         _selectedStock = await _repo.GetStockAsync(art.IDN, Store);
-        BrdArtikuj.Visibility = Visibility.Collapsed;
-        TxtKerko.Text = "";
         TxtArtikulli.Text = art.PERSHKRIMI_I_ARTIKULLIT;
         TxtStoku.Text = _selectedStock.ToString("N2");
         TxtSasia.Text = "";
@@ -211,7 +166,7 @@ public partial class KorrigjimiStokutView : UserControl
         TxtArtikulli.Text = "";
         TxtStoku.Text = "";
         TxtSasia.Text = "";
-        BrdArtikuj.Visibility = Visibility.Collapsed;
+        Kerkimi.HideResults();
     }
 
     private void TxtSasia_PreviewKeyDown(object sender, KeyEventArgs e)
@@ -225,8 +180,8 @@ public partial class KorrigjimiStokutView : UserControl
     private async void BtnShto_Click(object sender, RoutedEventArgs e)
     {
         if (_validated) return;
-        if (_selected is not { } art) { TxtKerko.Focus(); return; }
-        if (string.IsNullOrWhiteSpace(TxtSasia.Text) || D(TxtSasia.Text) < 0)
+        if (_selected is not { } art) { Kerkimi.FocusSearch(); return; }
+        if (string.IsNullOrWhiteSpace(TxtSasia.Text) || ParseDecimal(TxtSasia.Text) < 0)
         {
             MessageBox.Show("Shkruani sasinë e numëruar.", ScreenTitle, MessageBoxButton.OK, MessageBoxImage.Warning);
             TxtSasia.Focus();
@@ -249,7 +204,7 @@ public partial class KorrigjimiStokutView : UserControl
             Kostoja = art.BAZA > 0 ? art.BAZA : art.CmimiiBlerjes,
             CmimiShitjes = art.CmimiShitjes,
             StokuAktual = _selectedStock,
-            SASIAREGJISTRIM = D(TxtSasia.Text)
+            SASIAREGJISTRIM = ParseDecimal(TxtSasia.Text)
         };
         var id = await _repo.InsertRowAsync(row, _nr, _viti, Store, DpData.SelectedDate ?? DateTime.Today);
         if (id <= 0)
@@ -262,7 +217,7 @@ public partial class KorrigjimiStokutView : UserControl
         ClearEntry();
         UpdateState();
         TxtStatus.Text = $"Dokumenti {_nr}/{_viti}: {_rows.Count} rreshta.";
-        TxtKerko.Focus();
+        Kerkimi.FocusSearch();
     }
 
     // CellEditEnding fires before the value reaches the row, so the save waits for the binding;
@@ -362,16 +317,7 @@ public partial class KorrigjimiStokutView : UserControl
     private async void BtnQValido_Click(object sender, RoutedEventArgs e)
     {
         if (!_validated) return;
-        if (MessageBox.Show("A jeni i sigurt që dëshironi ta Q'Validoni dokumentin?", ScreenTitle,
-                MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
-            return;
-        var pasi = string.IsNullOrWhiteSpace(UserSession.Current.PasiQvalido) ? "123" : UserSession.Current.PasiQvalido;
-        var input = Helpers.DlgHelper.ShowInput("Jepni numrin identifikues?", "Kujdes!", "", Window.GetWindow(this));
-        if (!string.Equals(input, pasi, StringComparison.Ordinal))
-        {
-            MessageBox.Show("Numri është i gabuar!", ScreenTitle, MessageBoxButton.OK, MessageBoxImage.Warning);
-            return;
-        }
+        if (!ConfirmUnvalidate(this, ScreenTitle)) return;
         var (ok, error) = await _repo.UnvalidateAsync(_nr, _viti);
         if (!ok)
         {
@@ -380,11 +326,5 @@ public partial class KorrigjimiStokutView : UserControl
         }
         if (await LoadDocumentAsync(_nr, _viti))
             TxtStatus.Text = $"Dokumenti {_nr}/{_viti} u Q'Validua.";
-    }
-
-    private static decimal D(string text)
-    {
-        text = (text ?? "").Trim().Replace(",", ".");
-        return decimal.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out var v) ? v : 0;
     }
 }

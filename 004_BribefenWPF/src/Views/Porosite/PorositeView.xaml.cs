@@ -6,6 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Bribefen.Application.Session;
 using Bribefen.Domain.Models;
 using Bribefen.Infrastructure.Repositories;
+using static Bribefen.WPF.Views.DaljaMallit.DaljaMallitView;
 
 namespace Bribefen.WPF.Views.Porosite;
 
@@ -138,6 +139,7 @@ public partial class PorositeView : UserControl
             9, FontWeights.Normal, TextAlignment.Left));
 
         var table = CreateTable(30, 60, 95, 294, 45, 55, 60, 70);
+        table.Margin = new Thickness(0, 8, 0, 0);
         AddCells(table, true,
             Cell("Nr", true, TextAlignment.Center), Cell("Shifra", true), Cell("Barkodi", true), Cell("Emërtimi", true),
             Cell("Njësia", true, TextAlignment.Center), Cell("Sasia", true, TextAlignment.Right),
@@ -155,40 +157,4 @@ public partial class PorositeView : UserControl
         doc.Blocks.Add(table);
         return doc;
     }
-
-    private static Table CreateTable(params double[] widths)
-    {
-        var table = new Table { CellSpacing = 0, Margin = new Thickness(0, 8, 0, 0) };
-        foreach (var width in widths)
-            table.Columns.Add(new TableColumn { Width = new GridLength(width) });
-        table.RowGroups.Add(new TableRowGroup());
-        return table;
-    }
-
-    private static void AddCells(Table table, bool header, params TableCell[] cells)
-    {
-        var row = new TableRow();
-        foreach (var cell in cells)
-            row.Cells.Add(cell);
-        if (header) row.Background = Brushes.Gainsboro;
-        table.RowGroups[0].Rows.Add(row);
-    }
-
-    private static TableCell Cell(string text, bool header = false, TextAlignment align = TextAlignment.Left) =>
-        new(new Paragraph(new Run(text ?? "")) { Margin = new Thickness(0), TextAlignment = align, LineHeight = 12 })
-        {
-            BorderBrush = Brushes.Gray,
-            BorderThickness = new Thickness(0.5),
-            FontWeight = header ? FontWeights.Bold : FontWeights.Normal,
-            FontSize = header ? 8.5 : 8,
-            Padding = new Thickness(3, 2, 3, 2)
-        };
-
-    private static Paragraph ParagraphText(string text, double size, FontWeight weight, TextAlignment align) => new(new Run(text ?? ""))
-    {
-        FontSize = size,
-        FontWeight = weight,
-        TextAlignment = align,
-        Margin = new Thickness(0, 1, 0, 1)
-    };
 }

@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -8,6 +7,7 @@ using Bribefen.Application.Session;
 using Bribefen.Domain.Models;
 using Bribefen.Infrastructure.Repositories;
 using Microsoft.Extensions.DependencyInjection;
+using static Bribefen.WPF.Views.StockDocumentHelpers;
 
 namespace Bribefen.WPF.Views.Transferet;
 
@@ -15,7 +15,6 @@ public partial class TransferetView : UserControl
 {
     private const string ScreenTitle = "Transferet";
     private readonly TransferRepository _repo;
-    private readonly ProductRepository _products;
     private readonly WarehouseRepository _warehouses;
     private readonly ObservableCollection<TransferRow> _rows = new();
     private Artikulli? _selected;
@@ -31,8 +30,8 @@ public partial class TransferetView : UserControl
     {
         InitializeComponent();
         _repo = App.Services.GetRequiredService<TransferRepository>();
-        _products = App.Services.GetRequiredService<ProductRepository>();
         _warehouses = App.Services.GetRequiredService<WarehouseRepository>();
+        Kerkimi.ScreenTitle = ScreenTitle;
         GridRows.ItemsSource = _rows;
         Loaded += View_Loaded;
     }
@@ -155,57 +154,13 @@ public partial class TransferetView : UserControl
     {
         await NewDocumentAsync();
         await RefreshDocumentsAsync();
-        TxtKerko.Focus();
+        Kerkimi.FocusSearch();
     }
 
-    // A barcode or code is tried first; otherwise the text searches the names.
-    private async void TxtKerko_PreviewKeyDown(object sender, KeyEventArgs e)
-    {
-        if (e.Key == Key.Escape) { BrdArtikuj.Visibility = Visibility.Collapsed; return; }
-        if (e.Key != Key.Enter) return;
-        e.Handled = true;
-        var q = TxtKerko.Text.Trim();
-        if (q.Length == 0) return;
-        var art = await _products.FindByBarcodeOrCodeAsync(q);
-        if (art is not null) { await SelectProductAsync(art); return; }
-        var list = await _products.SearchAsync(q);
-        if (list.Count == 1) { await SelectProductAsync(list[0]); return; }
-        if (list.Count == 0)
-        {
-            MessageBox.Show("Artikulli nuk u gjet: " + q, ScreenTitle, MessageBoxButton.OK, MessageBoxImage.Information);
-            return;
-        }
-        GridArtikuj.ItemsSource = list;
-        BrdArtikuj.Visibility = Visibility.Visible;
-        GridArtikuj.SelectedIndex = 0;
-        GridArtikuj.Focus();
-    }
-
-    private async void GridArtikuj_MouseDoubleClick(object sender, MouseButtonEventArgs e)
-    {
-        if (GridArtikuj.SelectedItem is Artikulli a) await SelectProductAsync(a);
-    }
-
-    private async void GridArtikuj_PreviewKeyDown(object sender, KeyEventArgs e)
-    {
-        if (e.Key == Key.Enter && GridArtikuj.SelectedItem is Artikulli a)
-        {
-            e.Handled = true;
-            await SelectProductAsync(a);
-        }
-        else if (e.Key == Key.Escape)
-        {
-            BrdArtikuj.Visibility = Visibility.Collapsed;
-            TxtKerko.Focus();
-        }
-    }
-
-    private async Task SelectProductAsync(Artikulli art)
+    private async void Kerkimi_ProductChosen(object? sender, Artikulli art)
     {
         _selected = art;
         _selectedStock = await _repo.GetStockAsync(art.IDN, SourceStore);
-        BrdArtikuj.Visibility = Visibility.Collapsed;
-        TxtKerko.Text = "";
         TxtArtikulli.Text = art.PERSHKRIMI_I_ARTIKULLIT;
         TxtStoku.Text = _selectedStock.ToString("N2");
         TxtSasia.Text = "1";
@@ -219,7 +174,7 @@ public partial class TransferetView : UserControl
         TxtArtikulli.Text = "";
         TxtStoku.Text = "";
         TxtSasia.Text = "";
-        BrdArtikuj.Visibility = Visibility.Collapsed;
+        Kerkimi.HideResults();
     }
 
     private void TxtSasia_PreviewKeyDown(object sender, KeyEventArgs e)
@@ -232,8 +187,8 @@ public partial class TransferetView : UserControl
     private async void BtnShto_Click(object sender, RoutedEventArgs e)
     {
         if (_validated) return;
-        if (_selected is not { } art) { TxtKerko.Focus(); return; }
-        var qty = D(TxtSasia.Text);
+        if (_selected is not { } art) { Kerkimi.FocusSearch(); return; }
+        var qty = ParseDecimal(TxtSasia.Text);
         if (qty <= 0)
         {
             MessageBox.Show("Sasia duhet të jetë më e madhe se zero.", ScreenTitle, MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -282,7 +237,7 @@ public partial class TransferetView : UserControl
         UpdateState();
         if (first) await RefreshDocumentsAsync();
         TxtStatus.Text = $"Dokumenti {_nr}/{_viti}: {_rows.Count} rreshta.";
-        TxtKerko.Focus();
+        Kerkimi.FocusSearch();
     }
 
     // CellEditEnding fires before the value reaches the row, so the save waits for the binding.
@@ -331,16 +286,7 @@ public partial class TransferetView : UserControl
     private async void BtnQValido_Click(object sender, RoutedEventArgs e)
     {
         if (!_validated) return;
-        if (MessageBox.Show("A jeni i sigurt që dëshironi ta Q'Validoni dokumentin?", ScreenTitle,
-                MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
-            return;
-        var pasi = string.IsNullOrWhiteSpace(UserSession.Current.PasiQvalido) ? "123" : UserSession.Current.PasiQvalido;
-        var input = Helpers.DlgHelper.ShowInput("Jepni numrin identifikues?", "Kujdes!", "", Window.GetWindow(this));
-        if (!string.Equals(input, pasi, StringComparison.Ordinal))
-        {
-            MessageBox.Show("Numri është i gabuar!", ScreenTitle, MessageBoxButton.OK, MessageBoxImage.Warning);
-            return;
-        }
+        if (!ConfirmUnvalidate(this, ScreenTitle)) return;
         var (ok, message) = await _repo.UnvalidateAsync(_nr, _viti, SourceStore);
         if (!ok)
         {
@@ -349,11 +295,5 @@ public partial class TransferetView : UserControl
         }
         if (await LoadDocumentAsync(_nr, _viti, SourceStore))
             TxtStatus.Text = $"Dokumenti {_nr}/{_viti} u Q'Validua.";
-    }
-
-    private static decimal D(string text)
-    {
-        text = (text ?? "").Trim().Replace(",", ".");
-        return decimal.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out var v) ? v : 0;
     }
 }
