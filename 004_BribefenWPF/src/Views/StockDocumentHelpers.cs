@@ -4,7 +4,7 @@ using Bribefen.Application.Session;
 
 namespace Bribefen.WPF.Views;
 
-/// <summary>Steps shared by the stock document screens (transfers, internal exits, stock correction).</summary>
+/// <summary>Steps shared by the stock document screens (purchases, transfers, internal exits, stock correction).</summary>
 internal static class StockDocumentHelpers
 {
     public static decimal ParseDecimal(string text)

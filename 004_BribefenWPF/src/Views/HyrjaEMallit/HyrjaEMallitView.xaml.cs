@@ -567,17 +567,7 @@ public partial class HyrjaEMallitView : UserControl
 
     private async void BtnQValido_Click(object s, RoutedEventArgs e)
     {
-        if (_currentNr <= 0 || !_isValidated) return;
-        if (MessageBox.Show("A jeni i sigurt që dëshironi ta Q'Validoni dokumentin?", _title,
-                MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
-            return;
-        var pasi = string.IsNullOrWhiteSpace(UserSession.Current.PasiQvalido) ? "123" : UserSession.Current.PasiQvalido;
-        var input = DlgHelper.ShowInput("Jepni numrin identifikues?", "Kujdes!", "", Window.GetWindow(this));
-        if (!string.Equals(input, pasi, StringComparison.Ordinal))
-        {
-            MessageBox.Show("Numri është i gabuar!", _title, MessageBoxButton.OK, MessageBoxImage.Warning);
-            return;
-        }
+        if (_currentNr <= 0 || !_isValidated || !StockDocumentHelpers.ConfirmUnvalidate(this, _title)) return;
         try
         {
             var result = await _gateway.UnvalidateAsync(_currentNr, _currentViti, SelectedDyqani, _documentType);
