@@ -110,13 +110,14 @@ public sealed class LedgerRepository
     }
 
     /// <summary>
-    /// A charge goes to DEBI and a payment to KREDI, never both; the amount is stored as given, so
-    /// its sign is preserved.
+    /// A charge goes to KREDI and a payment to DEBI, never both, as the documents post what is due
+    /// and what is paid, so a payment lowers the balance; the amount is stored as given, so its
+    /// sign is preserved.
     /// </summary>
     public async Task AddPaymentAsync(LedgerKind kind, LedgerPayment p)
     {
-        var debit = p.IsCharge ? p.Amount : 0;
-        var credit = p.IsCharge ? 0 : p.Amount;
+        var debit = p.IsCharge ? 0 : p.Amount;
+        var credit = p.IsCharge ? p.Amount : 0;
         // Time of day is dropped and VITI is taken from the payment date.
         var args = new
         {
