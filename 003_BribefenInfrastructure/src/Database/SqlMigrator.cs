@@ -5,9 +5,9 @@ using Serilog;
 namespace Bribefen.Infrastructure.Database;
 
 /// <summary>
-/// Brings a local database up to the schema the repositories expect by running the embedded
-/// Schema.sql at start. The script only creates missing tables and seeds empty ones, so running it
-/// on every start leaves existing data alone.
+/// Runs the embedded Schema.sql at start, which creates the tables the repositories use that are
+/// missing and seeds empty ones. Existing tables and data are left alone (no column is added to a
+/// table that already exists), so it can run on every start.
 /// </summary>
 public sealed class SqlMigrator
 {

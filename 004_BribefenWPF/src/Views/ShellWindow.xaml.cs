@@ -70,14 +70,14 @@ public partial class ShellWindow : Window
         var item = (MenuItem)sender;
         var host = new ModuleHost
         {
-            // Each new host opens a little below and right of the last one, cascading over the desk.
+            // New hosts cascade over the desk, each a little lower and further right than the one before.
             Width = Math.Max(340, Math.Min(1180, Desk.ActualWidth - 20)),
             Height = Math.Max(200, Math.Min(780, Desk.ActualHeight - 20))
         };
         var offset = 24 * (Desk.Children.Count % 8);
         Canvas.SetLeft(host, offset);
         Canvas.SetTop(host, offset);
-        host.Setup(item.Header.ToString()!, CreateScreen((string)item.Tag));
+        host.Setup(item.Header.ToString()!.Replace("_", ""), CreateScreen((string)item.Tag));
         host.BringToFrontRequested += (_, _) => BringToFront(host);
         host.MinimizeRequested += (_, _) => Minimize(host);
         host.MaximizeRequested += (_, _) => Maximize(host);
@@ -159,13 +159,25 @@ public partial class ShellWindow : Window
     }
 
     /// <summary>
-    /// Signs out and returns to the login window. The till window is closed first; while it still
-    /// holds a sale it refuses, and so does the logout.
+    /// The till window is closed first; while it still holds a sale it refuses, and so do the
+    /// logout and closing the program.
     /// </summary>
-    private void Logout_Click(object sender, RoutedEventArgs e)
+    private bool CloseOwnedWindows()
     {
         foreach (var window in OwnedWindows.Cast<Window>().ToList()) window.Close();
-        if (OwnedWindows.Count > 0) return;
+        return OwnedWindows.Count == 0;
+    }
+
+    protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
+    {
+        e.Cancel = !CloseOwnedWindows();
+        base.OnClosing(e);
+    }
+
+    /// <summary>Signs out and returns to the login window.</summary>
+    private void Logout_Click(object sender, RoutedEventArgs e)
+    {
+        if (!CloseOwnedWindows()) return;
         foreach (var host in Desk.Children.OfType<ModuleHost>().ToList()) CloseHost(host);
         App.Services.GetRequiredService<AuthService>().Logout();
         if (App.Services.GetRequiredService<ApiClientSettings>().Enabled)

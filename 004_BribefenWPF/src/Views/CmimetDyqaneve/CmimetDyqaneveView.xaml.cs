@@ -68,9 +68,11 @@ public partial class CmimetDyqaneveView : UserControl
     private async void GridArtikujt_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         GridHistoria.ItemsSource = null;
-        _lines = GridArtikujt.SelectedItem is StorePriceProduct product
-            ? await _repo.GetStorePriceLinesAsync(product.Shifra)
-            : new();
+        var product = GridArtikujt.SelectedItem as StorePriceProduct;
+        var lines = product is null ? new() : await _repo.GetStorePriceLinesAsync(product.Shifra);
+        // A slower answer for an earlier selection must not replace the lines of the current one.
+        if (GridArtikujt.SelectedItem != product) return;
+        _lines = lines;
         GridDyqanet.ItemsSource = _lines;
     }
 

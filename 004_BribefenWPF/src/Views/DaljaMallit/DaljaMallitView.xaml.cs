@@ -69,7 +69,7 @@ public partial class DaljaMallitView : UserControl
 
             CmbMenyra.ItemsSource = await _sales.GetMenyratPageses();
             CmbMenyra.SelectedIndex = CmbMenyra.Items.Count > 0 ? 0 : -1;
-            CmbAgjenti.ItemsSource = await App.Services.GetRequiredService<MetadataRepository>().GetAgjentetAsync();
+            if (!_repo.Online) CmbAgjenti.ItemsSource = await App.Services.GetRequiredService<MetadataRepository>().GetAgjentetAsync();
 
             CmbLlojiShitjes.SelectedIndex = 2;
 
@@ -126,6 +126,7 @@ public partial class DaljaMallitView : UserControl
         TxtPaguar.Text = "0";
         TxtKomenti.Text = "";
         TxtAfatiPageses.Text = "0";
+        CmbAgjenti.SelectedIndex = -1;
         ClearEntryPanel();
         RefreshTotals();
         SetReadOnly(false);

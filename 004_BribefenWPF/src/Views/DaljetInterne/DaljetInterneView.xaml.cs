@@ -202,6 +202,8 @@ public partial class DaljetInterneView : UserControl
             MessageBox.Show("Zgjidhni dyqanin.", ScreenTitle, MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
+        // Taken now, so a second Enter while this row is being saved adds nothing.
+        _selected = null;
         var first = _rows.Count == 0;
         // The repository does not reserve numbers, so a new document takes the next one again
         // right before its first row claims it.
@@ -232,6 +234,7 @@ public partial class DaljetInterneView : UserControl
         var id = await _repo.InsertRowAsync(row, _nr, _viti, data, Store, DocumentType);
         if (id <= 0)
         {
+            _selected = art;
             MessageBox.Show("Rreshti nuk u ruajt.", ScreenTitle, MessageBoxButton.OK, MessageBoxImage.Error);
             return;
         }

@@ -18,6 +18,8 @@ using Bribefen.WPF.Helpers;
 using Bribefen.WPF.Services;
 using Bribefen.WPF.Views.Artikujt;
 
+using static Bribefen.WPF.Views.StockDocumentHelpers;
+
 namespace Bribefen.WPF.Views.HyrjaEMallit;
 
 /// <summary>Purchase entry: 1 domestic purchase ("Blerje Vendore"), 2 import ("Blerje Import").</summary>
@@ -107,8 +109,8 @@ public partial class HyrjaEMallitView : UserControl
         * (ChkPerjashtuar.IsChecked == true ? 1m : 1 + r.TVSH / 100m)), 2);
 
     private void RecalcRow(HyrjaRow r) => HyrjaRow.Recalc(r, inclTVSH: true, tvshPerjashtuar: ChkPerjashtuar.IsChecked == true,
-        makzim: _documentType == 2, doganaPct: _documentType == 2 ? D(TxtDoganaPct.Text) : 0m,
-        transportPct: _documentType == 2 ? D(TxtTransportPct.Text) : 0m);
+        makzim: _documentType == 2, doganaPct: _documentType == 2 ? ParseDecimal(TxtDoganaPct.Text) : 0m,
+        transportPct: _documentType == 2 ? ParseDecimal(TxtTransportPct.Text) : 0m);
 
     private void ResetToNew()
     {
@@ -286,7 +288,7 @@ public partial class HyrjaEMallitView : UserControl
         else if (e.Key == Key.Escape) { BrdArtikuj.Visibility = Visibility.Collapsed; TxtKerko.Focus(); }
     }
 
-    // The live search has no stock, so the picked article is read again in full.
+    // A picked article is read again in full: the live search results carry no stock.
     private async Task PickArticleAsync()
     {
         if (GridArtikuj.SelectedItem is Artikulli a)
@@ -366,6 +368,7 @@ public partial class HyrjaEMallitView : UserControl
             Filter = "Faturat (*.csv;*.txt;*.tsv;*.json;*.pdf;*.png;*.jpg;*.jpeg;*.webp;*.gif;*.svg)|*.csv;*.txt;*.tsv;*.json;*.pdf;*.png;*.jpg;*.jpeg;*.webp;*.gif;*.svg|Të gjithë fajllat (*.*)|*.*"
         };
         if (dialog.ShowDialog() != true) return;
+        IsEnabled = false;
         try
         {
             SetStatus("Duke lexuar faturën...");
@@ -384,6 +387,7 @@ public partial class HyrjaEMallitView : UserControl
                 + (invoice.TotalWithVat is { } total ? $" Totali në faturë: {total:N2}." : ""));
         }
         catch (Exception ex) { SetStatus(""); ShowError(ex); }
+        finally { IsEnabled = true; }
     }
 
     /// <summary>CSV-like files through the supplier's column template; other files from the cache or the reader service.</summary>
@@ -484,10 +488,14 @@ public partial class HyrjaEMallitView : UserControl
         catch (Exception ex) { ShowError(ex); }
     }
 
+    // Saving, validating and importing keep the view disabled while they run, so a second click
+    // cannot take another number or add the rows twice.
     private async void BtnRuaj_Click(object s, RoutedEventArgs e)
     {
+        IsEnabled = false;
         try { await SaveDocumentAsync(true); }
         catch (Exception ex) { ShowError(ex); }
+        finally { IsEnabled = true; }
     }
 
     private async Task<bool> SaveDocumentAsync(bool showMessage)
@@ -546,11 +554,12 @@ public partial class HyrjaEMallitView : UserControl
         if (MessageBox.Show("A jeni i sigurt që dëshironi ta validoni dokumentin?", _title,
                 MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
             return;
+        IsEnabled = false;
         try
         {
             if (!await SaveDocumentAsync(false)) return;
             var result = await _gateway.ValidateAsync(_currentNr, _currentViti, SelectedDyqani, SelectedFurnitori,
-                DpData.SelectedDate ?? DateTime.Today, InvoiceValue, CmbMenyra.SelectedValue as int?, D(TxtPaguar.Text),
+                DpData.SelectedDate ?? DateTime.Today, InvoiceValue, CmbMenyra.SelectedValue as int?, ParseDecimal(TxtPaguar.Text),
                 ChkNdryshoCmimet.IsChecked == true, _documentType);
             if (!result.Ok)
             {
@@ -563,11 +572,12 @@ public partial class HyrjaEMallitView : UserControl
             SetStatus($"Dokumenti {_currentNr}/{_currentViti} u validua.");
         }
         catch (Exception ex) { ShowError(ex); }
+        finally { IsEnabled = true; }
     }
 
     private async void BtnQValido_Click(object s, RoutedEventArgs e)
     {
-        if (_currentNr <= 0 || !_isValidated || !StockDocumentHelpers.ConfirmUnvalidate(this, _title)) return;
+        if (_currentNr <= 0 || !_isValidated || !ConfirmUnvalidate(this, _title)) return;
         try
         {
             var result = await _gateway.UnvalidateAsync(_currentNr, _currentViti, SelectedDyqani, _documentType);
@@ -693,9 +703,4 @@ public partial class HyrjaEMallitView : UserControl
     private void ShowError(Exception ex) =>
         MessageBox.Show(ex.Message, _title, MessageBoxButton.OK, MessageBoxImage.Error);
 
-    private static decimal D(string text)
-    {
-        text = (text ?? "").Trim().Replace(",", ".");
-        return decimal.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out var v) ? v : 0;
-    }
 }

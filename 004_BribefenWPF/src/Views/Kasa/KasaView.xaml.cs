@@ -168,7 +168,8 @@ public partial class KasaView : UserControl
             MessageBox.Show("Shporta është bosh.", Caption, MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
-        BtnParko.IsEnabled = false;
+        // The view is disabled while parking or saving, so nothing scanned meanwhile is lost when the cart clears.
+        IsEnabled = false;
         try
         {
             Renumber();
@@ -179,7 +180,7 @@ public partial class KasaView : UserControl
             await RefreshNumbersAsync();
         }
         catch (Exception ex) { ShowError(ex); }
-        finally { BtnParko.IsEnabled = true; }
+        finally { IsEnabled = true; TxtKerko.Focus(); }
     }
 
     private async void BtnParkuara_Click(object sender, RoutedEventArgs e)
@@ -226,7 +227,7 @@ public partial class KasaView : UserControl
         // Nothing typed as paid counts as the exact total.
         var kesh = ReadDecimal(TxtKesh.Text) ?? Total;
         var today = DateTime.Today;
-        BtnRuaj.IsEnabled = false;
+        IsEnabled = false;
         try
         {
             var nr = await _sales.SaveSaleAsync(_nextNr, today.Year, today, Dyqani, _bleresiId, Lirimi, menyra,
@@ -236,7 +237,7 @@ public partial class KasaView : UserControl
             await RefreshNumbersAsync();
         }
         catch (Exception ex) { ShowError(ex); }
-        finally { BtnRuaj.IsEnabled = true; }
+        finally { IsEnabled = true; TxtKerko.Focus(); }
     }
 
     private void ClearCart()

@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -181,7 +182,8 @@ public partial class KorrigjimiStokutView : UserControl
     {
         if (_validated) return;
         if (_selected is not { } art) { Kerkimi.FocusSearch(); return; }
-        if (string.IsNullOrWhiteSpace(TxtSasia.Text) || ParseDecimal(TxtSasia.Text) < 0)
+        if (!decimal.TryParse(TxtSasia.Text.Trim().Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out var counted)
+            || counted < 0)
         {
             MessageBox.Show("Shkruani sasinë e numëruar.", ScreenTitle, MessageBoxButton.OK, MessageBoxImage.Warning);
             TxtSasia.Focus();
@@ -192,6 +194,8 @@ public partial class KorrigjimiStokutView : UserControl
             MessageBox.Show("Zgjidhni dyqanin.", ScreenTitle, MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
+        // Taken now, so a second Enter while this row is being saved adds nothing.
+        _selected = null;
         await TakeNumberIfNewAsync();
         var row = new StockCorrectionRow
         {
@@ -204,11 +208,12 @@ public partial class KorrigjimiStokutView : UserControl
             Kostoja = art.BAZA > 0 ? art.BAZA : art.CmimiiBlerjes,
             CmimiShitjes = art.CmimiShitjes,
             StokuAktual = _selectedStock,
-            SASIAREGJISTRIM = ParseDecimal(TxtSasia.Text)
+            SASIAREGJISTRIM = counted
         };
         var id = await _repo.InsertRowAsync(row, _nr, _viti, Store, DpData.SelectedDate ?? DateTime.Today);
         if (id <= 0)
         {
+            _selected = art;
             MessageBox.Show("Rreshti nuk u ruajt.", ScreenTitle, MessageBoxButton.OK, MessageBoxImage.Error);
             return;
         }
@@ -221,14 +226,14 @@ public partial class KorrigjimiStokutView : UserControl
     }
 
     // CellEditEnding fires before the value reaches the row, so the save waits for the binding;
-    // the refresh shows the new difference.
+    // the refresh, once the row's edit is committed, shows the new difference.
     private void GridRows_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
     {
         if (e.EditAction != DataGridEditAction.Commit || e.Row.Item is not StockCorrectionRow row) return;
         Dispatcher.BeginInvoke(() =>
         {
-            GridRows.Items.Refresh();
             _saving = _repo.UpdateRowAsync(row);
+            if (GridRows.CommitEdit(DataGridEditingUnit.Row, true)) GridRows.Items.Refresh();
         }, DispatcherPriority.Background);
     }
 

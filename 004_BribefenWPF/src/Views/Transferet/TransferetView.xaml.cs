@@ -199,6 +199,8 @@ public partial class TransferetView : UserControl
             MessageBox.Show("Zgjidhni dy dyqane të ndryshme.", ScreenTitle, MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
+        // Taken now, so a second Enter while this row is being saved adds nothing.
+        _selected = null;
         var first = _rows.Count == 0;
         // The repository does not reserve numbers, so a new document takes the next one again
         // right before its first row claims it.
@@ -228,6 +230,7 @@ public partial class TransferetView : UserControl
         var id = await _repo.InsertRowAsync(row, _nr, _viti, data, SourceStore, DestinationStore);
         if (id <= 0)
         {
+            _selected = art;
             MessageBox.Show("Rreshti nuk u ruajt.", ScreenTitle, MessageBoxButton.OK, MessageBoxImage.Error);
             return;
         }

@@ -1,5 +1,5 @@
-// Stand-in for the FastReport engine: writes blank PNG pages of the prepared pages' size. The
-// PNG is written by hand (System.Drawing's Bitmap does not work off Windows): an 8-bit
+// Stand-in for the FastReport engine: writes blank PNG pages of the prepared pages' size, since
+// the stand-in renders nothing. The PNG is written by hand, with no drawing library: an 8-bit
 // greyscale, all-white image.
 using System.Buffers.Binary;
 using System.IO.Compression;
