@@ -18,6 +18,7 @@ using Bribefen.WPF.Helpers;
 using Bribefen.WPF.Services;
 using Bribefen.WPF.Views.Artikujt;
 
+using static Bribefen.WPF.Views.DaljaMallit.DaljaMallitView;
 using static Bribefen.WPF.Views.StockDocumentHelpers;
 
 namespace Bribefen.WPF.Views.HyrjaEMallit;
@@ -657,31 +658,21 @@ public partial class HyrjaEMallitView : UserControl
         {
             var company = await _gateway.GetCompanyInfoAsync() ?? new CompanyInfo();
             var doc = new FlowDocument { FontFamily = new FontFamily("Tahoma"), FontSize = 10, PagePadding = new Thickness(40) };
-            doc.Blocks.Add(Text(company.KOMPANIA, 16, true, TextAlignment.Center));
-            doc.Blocks.Add(Text($"{company.Adresa}   Tel: {company.Tel}   NRB: {company.NR_BIZNESIT}   TVSH: {company.NRTVSH}", 9, false, TextAlignment.Center));
-            doc.Blocks.Add(Text($"{_title} {_currentNr}/{_currentViti}", 13, true, TextAlignment.Left));
-            doc.Blocks.Add(Text($"Furnitori: {CmbFurnitori.Text}   Nr. i faturës: {TxtNrFatures.Text}   Data: {DpData.SelectedDate ?? DateTime.Today:dd/MM/yyyy}   Dyqani: {CmbDyqani.Text}", 10, false, TextAlignment.Left));
+            doc.Blocks.Add(ParagraphText(company.KOMPANIA, 16, FontWeights.Bold, TextAlignment.Center));
+            doc.Blocks.Add(ParagraphText($"{company.Adresa}   Tel: {company.Tel}   NRB: {company.NR_BIZNESIT}   TVSH: {company.NRTVSH}", 9, FontWeights.Normal, TextAlignment.Center));
+            doc.Blocks.Add(ParagraphText($"{_title} {_currentNr}/{_currentViti}", 13, FontWeights.Bold, TextAlignment.Left));
+            doc.Blocks.Add(ParagraphText($"Furnitori: {CmbFurnitori.Text}   Nr. i faturës: {TxtNrFatures.Text}   Data: {DpData.SelectedDate ?? DateTime.Today:dd/MM/yyyy}   Dyqani: {CmbDyqani.Text}", 10, FontWeights.Normal, TextAlignment.Left));
 
-            var table = new Table { CellSpacing = 0 };
-            foreach (var w in new double[] { 95, 215, 50, 65, 45, 65, 40, 70 }) table.Columns.Add(new TableColumn { Width = new GridLength(w) });
-            table.RowGroups.Add(new TableRowGroup());
-            void AddRow(bool header, params string[] cells)
-            {
-                var tr = new TableRow { Background = header ? Brushes.Gainsboro : Brushes.White };
-                foreach (var c in cells)
-                    tr.Cells.Add(new TableCell(new Paragraph(new Run(c)) { Margin = new Thickness(0) })
-                    {
-                        BorderBrush = Brushes.Gray, BorderThickness = new Thickness(0.5), Padding = new Thickness(3, 1, 3, 1),
-                        FontWeight = header ? FontWeights.Bold : FontWeights.Normal
-                    });
-                table.RowGroups[0].Rows.Add(tr);
-            }
-            AddRow(true, "Barkodi", "Emërtimi", "Sasia", "Çmimi", "Rab.%", "Kostoja", "TVSH", "Çmimi shitjes");
+            var table = CreateTable(95, 215, 50, 65, 45, 65, 40, 70);
+            AddCells(table, true, new[] { "Barkodi", "Emërtimi", "Sasia", "Çmimi", "Rab.%", "Kostoja", "TVSH", "Çmimi shitjes" }
+                .Select(h => Cell(h, header: true)).ToArray());
             foreach (var r in _rows)
-                AddRow(false, r.Bar, r.Emertimi, r.SASIA.ToString("N2"), r.Qmimi_Baze.ToString("N4"), r.RABATI.ToString("N2"),
-                    r.Kostoja.ToString("N4"), r.TVSH.ToString("N0"), r.CmimiShitjes.ToString("N2"));
+                AddCells(table, false, Cell(r.Bar), Cell(r.Emertimi), Cell(r.SASIA.ToString("N2"), align: TextAlignment.Right),
+                    Cell(r.Qmimi_Baze.ToString("N4"), align: TextAlignment.Right), Cell(r.RABATI.ToString("N2"), align: TextAlignment.Right),
+                    Cell(r.Kostoja.ToString("N4"), align: TextAlignment.Right), Cell(r.TVSH.ToString("N0"), align: TextAlignment.Right),
+                    Cell(r.CmimiShitjes.ToString("N2"), align: TextAlignment.Right));
             doc.Blocks.Add(table);
-            doc.Blocks.Add(Text($"Vlera e faturës: {InvoiceValue:N2}   Komenti: {TxtKomenti.Text}", 11, true, TextAlignment.Right));
+            doc.Blocks.Add(ParagraphText($"Vlera e faturës: {InvoiceValue:N2}   Komenti: {TxtKomenti.Text}", 11, FontWeights.Bold, TextAlignment.Right));
 
             new Window
             {
@@ -692,11 +683,6 @@ public partial class HyrjaEMallitView : UserControl
         }
         catch (Exception ex) { ShowError(ex); }
     }
-
-    private static Paragraph Text(string? text, double size, bool bold, TextAlignment align) => new(new Run(text ?? ""))
-    {
-        FontSize = size, FontWeight = bold ? FontWeights.Bold : FontWeights.Normal, TextAlignment = align, Margin = new Thickness(0, 2, 0, 2)
-    };
 
     private void SetStatus(string text) => TxtStatus.Text = text;
 
