@@ -1,3 +1,5 @@
+using System.ComponentModel;
+
 namespace Bribefen.Domain.Models;
 
 /// <summary>A supplier invoice as read from a file: the header and its lines.</summary>
@@ -26,10 +28,18 @@ public sealed class ScannedInvoiceLine
     public decimal? LineTotal { get; set; }
 }
 
-public sealed class BarkodaRow
+public sealed class BarkodaRow : INotifyPropertyChanged
 {
+    private bool _primar;
+
     public string Barkodi { get; set; } = "";
-    public bool Primar { get; set; }
+    public bool Primar
+    {
+        get => _primar;
+        set { _primar = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Primar))); }
+    }
+
+    public event PropertyChangedEventHandler? PropertyChanged;
 }
 
 /// <summary>

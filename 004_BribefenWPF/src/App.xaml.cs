@@ -166,10 +166,11 @@ public partial class App : System.Windows.Application
                 var coordinator = Services.GetRequiredService<AuthenticationCoordinator>();
                 // If DyqaniId is missing or not an integer, storeId stays 0.
                 int.TryParse(devSection["DyqaniId"], out var storeId);
-                // Blocks the UI thread until login completes; GetResult rethrows the original
+                // Blocks the UI thread until login completes; the login runs on the thread pool so
+                // its awaits do not wait for the blocked UI thread. GetResult rethrows the original
                 // exception, which the catch below handles.
-                var result = coordinator
-                    .LoginAsync(devSection["Username"] ?? "", devSection["Password"] ?? "", storeId, false)
+                var result = Task.Run(() => coordinator
+                    .LoginAsync(devSection["Username"] ?? "", devSection["Password"] ?? "", storeId, false))
                     .GetAwaiter().GetResult();
                 if (result.Succeeded)
                 {

@@ -6,8 +6,8 @@ using Microsoft.Extensions.Configuration;
 namespace Bribefen.Infrastructure.Database;
 
 /// <summary>
-/// Hands out SQL Server connections for the connection string named "Bribefen" (or the first one)
-/// under ConnectionStrings. Each query opens its own connection, so the singleton is safe to share.
+/// Hands out SQL Server connections for the connection string ConnectionStrings:Bribefen. Each
+/// query opens its own connection, so the singleton is safe to share.
 /// </summary>
 public sealed class DbContext
 {
@@ -15,9 +15,7 @@ public sealed class DbContext
 
     public DbContext(IConfiguration configuration)
     {
-        var section = configuration.GetSection("ConnectionStrings");
-        _connectionString = section["Bribefen"]
-            ?? section.GetChildren().Select(c => c.Value).FirstOrDefault(v => !string.IsNullOrWhiteSpace(v))
+        _connectionString = configuration.GetConnectionString("Bribefen")
             ?? throw new InvalidOperationException("ConnectionStrings:Bribefen is not configured.");
     }
 

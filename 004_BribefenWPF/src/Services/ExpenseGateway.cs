@@ -54,7 +54,7 @@ public sealed class ExpenseGateway
         // Unlike the remote path, the local save takes no shopId.
         var local = await _local.SaveAsync(rows, deletedIds);
         // On a failed local save the returned next number is 1, not a fresh count, so callers
-        // should check ok before using it; on success the number is read after the save so it
+        // should check success before using it; on success the number is read after the save so it
         // reflects rows just written.
         var next = local.Ok ? await _local.GetNextDocumentNumberAsync() : 1;
         return (local.Ok, local.Message, next);

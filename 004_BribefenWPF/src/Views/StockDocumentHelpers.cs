@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Windows;
 using Bribefen.Application.Session;
 
@@ -7,12 +6,6 @@ namespace Bribefen.WPF.Views;
 /// <summary>Steps shared by the stock document screens (purchases, transfers, internal exits, stock correction).</summary>
 internal static class StockDocumentHelpers
 {
-    public static decimal ParseDecimal(string text)
-    {
-        text = (text ?? "").Trim().Replace(",", ".");
-        return decimal.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out var v) ? v : 0;
-    }
-
     // Q'Valido asks for confirmation, then for the operator's unvalidate number ("123" when none is set).
     public static bool ConfirmUnvalidate(DependencyObject view, string screenTitle)
     {

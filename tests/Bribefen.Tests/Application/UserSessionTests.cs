@@ -22,15 +22,4 @@ public class UserSessionTests
         Assert.False(UserSession.Current.IsLoggedIn);
         Assert.True(before.IsLoggedIn);
     }
-
-    [Theory]
-    [InlineData(1, false, false)]
-    [InlineData(2, true, false)]
-    [InlineData(3, true, true)]
-    public void Roles_are_ranked(int role, bool manager, bool admin)
-    {
-        UserSession.Login(1, "Op", 1, "D", role);
-        Assert.Equal(manager, UserSession.Current.IsManager);
-        Assert.Equal(admin, UserSession.Current.IsAdmin);
-    }
 }

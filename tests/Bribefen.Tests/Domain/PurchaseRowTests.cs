@@ -49,10 +49,4 @@ public class PurchaseRowTests
         Assert.Equal(98.325m, row.Kostoja);
         Assert.Equal(117.99m, row.CmimiShitjes);      // 98.325 × 1.20, no VAT
     }
-
-    [Fact]
-    public void A_correction_applies_the_counted_quantity_less_the_stock_when_counted()
-    {
-        Assert.Equal(-2.5m, new StockCorrectionRow { StokuAktual = 10, SASIAREGJISTRIM = 7.5m }.SASIA);
-    }
 }

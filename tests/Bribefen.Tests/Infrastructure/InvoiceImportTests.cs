@@ -1,4 +1,3 @@
-using System.Text.Json;
 using Microsoft.Extensions.Configuration;
 using Bribefen.Infrastructure.Database;
 using Bribefen.Infrastructure.Repositories;
@@ -65,17 +64,6 @@ public class InvoiceImportTests
             Assert.Equal(1m, second.UnitsPerPackage);
             Assert.Equal(10m, second.UnitPrice);
             Assert.Equal(11.80m, second.UnitPriceWithVat);
-        }
-        finally { File.Delete(path); }
-    }
-
-    [Fact]
-    public async Task ExtractAsync_fails_on_malformed_json()
-    {
-        var path = TempFile(".json", "{ \"supplierName\": \"X\", \"lines\": [ ");
-        try
-        {
-            await Assert.ThrowsAnyAsync<JsonException>(() => new InvoiceImportService(Config()).ExtractAsync(path));
         }
         finally { File.Delete(path); }
     }

@@ -587,8 +587,7 @@ namespace Bribefen.WPF.Views.Artikujt
         }
 
         private static decimal Dec(string s)
-            => decimal.TryParse(s.Replace(",","."), System.Globalization.NumberStyles.Any,
-                System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : 0;
+            => Cmimorja.CmimorjaView.TryDecimal(s, out var v) ? v : 0;
 
         private static List<LookupItem> Prepend(LookupItem blank, List<LookupItem> list)
         { var r = new List<LookupItem> { blank }; r.AddRange(list); return r; }

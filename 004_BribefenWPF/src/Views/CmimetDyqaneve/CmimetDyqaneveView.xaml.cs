@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Extensions.DependencyInjection;
-using Bribefen.Application.Session;
 using Bribefen.Domain.Models;
 using Bribefen.Infrastructure.Repositories;
 
@@ -24,9 +23,6 @@ public partial class CmimetDyqaneveView : UserControl
         _repo = App.Services.GetRequiredService<PriceListRepository>();
         _suppliers = App.Services.GetRequiredService<SupplierRepository>();
         _metadata = App.Services.GetRequiredService<MetadataRepository>();
-        // Only managers may change store prices.
-        BtnRuaj.IsEnabled = UserSession.Current.IsManager;
-        ColCmimi.IsReadOnly = !UserSession.Current.IsManager;
         Loaded += View_Loaded;
     }
 
@@ -85,7 +81,6 @@ public partial class CmimetDyqaneveView : UserControl
 
     private async void BtnRuaj_Click(object sender, RoutedEventArgs e)
     {
-        if (!UserSession.Current.IsManager) return;
         GridDyqanet.CommitEdit(DataGridEditingUnit.Row, true);
         if (!_lines.Any(x => x.IsChanged))
         {

@@ -463,10 +463,12 @@ public partial class CmimorjaView : UserControl
         else if (e.Column == DiscountColumn) line.Discount = value;
         // Deferred to the dispatcher so the recalculation runs after the grid has finished
         // committing this edit. The values set above are then final before the dependent price,
-        // margin and discount are derived and the grid is refreshed.
+        // margin and discount are derived and the grid is refreshed. A Tab to the next cell keeps
+        // the row in its edit transaction, which Refresh does not allow, so the row is committed.
         Dispatcher.BeginInvoke(() =>
         {
             Recalculate(line);
+            LinesGrid.CommitEdit(DataGridEditingUnit.Row, true);
             LinesGrid.Items.Refresh();
             UpdateTotals();
         });
@@ -791,7 +793,7 @@ public partial class CmimorjaView : UserControl
     /// Tries the current culture first, then reads a comma as a decimal point under the invariant
     /// culture, so both "12,5" and "12.5" parse.
     /// </summary>
-    private static bool TryDecimal(string? text, out decimal value) =>
+    internal static bool TryDecimal(string? text, out decimal value) =>
         decimal.TryParse(text, NumberStyles.Any, CultureInfo.CurrentCulture, out value) ||
         decimal.TryParse(text?.Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out value);
 }

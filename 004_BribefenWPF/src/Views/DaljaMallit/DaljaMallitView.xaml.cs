@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -26,6 +25,7 @@ public partial class DaljaMallitView : UserControl
     private readonly CustomerApiService _customerApi;
     private readonly WarehouseRepository _warehouses;
     private readonly StoreApiService _storeApi;
+    private readonly MetadataRepository _agents;
     private Artikulli? _selectedProduct;
     private Bleresi? _selectedBleresi;
     private bool _loading;
@@ -47,6 +47,7 @@ public partial class DaljaMallitView : UserControl
         _customerApi = App.Services.GetRequiredService<CustomerApiService>();
         _warehouses = App.Services.GetRequiredService<WarehouseRepository>();
         _storeApi = App.Services.GetRequiredService<StoreApiService>();
+        _agents = App.Services.GetRequiredService<MetadataRepository>();
         GridDalja.ItemsSource = _rows;
         Loaded += async (_, _) => await InitializeAsync();
     }
@@ -69,7 +70,7 @@ public partial class DaljaMallitView : UserControl
 
             CmbMenyra.ItemsSource = await _sales.GetMenyratPageses();
             CmbMenyra.SelectedIndex = CmbMenyra.Items.Count > 0 ? 0 : -1;
-            if (!_repo.Online) CmbAgjenti.ItemsSource = await App.Services.GetRequiredService<MetadataRepository>().GetAgjentetAsync();
+            if (!_repo.Online) CmbAgjenti.ItemsSource = await _agents.GetAgjentetAsync();
 
             CmbLlojiShitjes.SelectedIndex = 2;
 
@@ -126,7 +127,7 @@ public partial class DaljaMallitView : UserControl
         TxtPaguar.Text = "0";
         TxtKomenti.Text = "";
         TxtAfatiPageses.Text = "0";
-        CmbAgjenti.SelectedIndex = -1;
+        CmbAgjenti.SelectedValue = null;
         ClearEntryPanel();
         RefreshTotals();
         SetReadOnly(false);
@@ -1171,9 +1172,5 @@ public partial class DaljaMallitView : UserControl
 
     private void SetStatus(string text) => TxtStatus.Text = text;
 
-    private static decimal D(string text)
-    {
-        text = (text ?? "").Trim().Replace(",", ".");
-        return decimal.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out var v) ? v : 0;
-    }
+    internal static decimal D(string text) => Cmimorja.CmimorjaView.TryDecimal(text, out var v) ? v : 0;
 }

@@ -7,6 +7,7 @@ using Bribefen.Application.Session;
 using Bribefen.Domain.Models;
 using Bribefen.Infrastructure.Repositories;
 using Microsoft.Extensions.DependencyInjection;
+using static Bribefen.WPF.Views.DaljaMallit.DaljaMallitView;
 using static Bribefen.WPF.Views.StockDocumentHelpers;
 
 namespace Bribefen.WPF.Views.DaljetInterne;
@@ -119,13 +120,14 @@ public partial class DaljetInterneView : UserControl
         return true;
     }
 
-    // The store, type and date belong to the whole document, so they can change only while it has no rows.
+    // The store, type, date and reason belong to the whole document, so they can change only while it has no rows.
     private void UpdateState()
     {
         var empty = _rows.Count == 0;
         CmbDyqani.IsEnabled = empty;
         CmbLloji.IsEnabled = empty;
         DpData.IsEnabled = empty;
+        TxtArsyeja.IsEnabled = empty;
         PanelEntry.IsEnabled = !_validated;
         GridRows.IsReadOnly = _validated;
         BtnValido.IsEnabled = !_validated && !empty;
@@ -191,7 +193,7 @@ public partial class DaljetInterneView : UserControl
     {
         if (_validated) return;
         if (_selected is not { } art) { Kerkimi.FocusSearch(); return; }
-        var qty = ParseDecimal(TxtSasia.Text);
+        var qty = D(TxtSasia.Text);
         if (qty <= 0)
         {
             MessageBox.Show("Sasia duhet të jetë më e madhe se zero.", ScreenTitle, MessageBoxButton.OK, MessageBoxImage.Warning);

@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using System.Globalization;
 using System.IO;
 using System.Security.Cryptography;
 using System.Windows;
@@ -110,8 +109,8 @@ public partial class HyrjaEMallitView : UserControl
         * (ChkPerjashtuar.IsChecked == true ? 1m : 1 + r.TVSH / 100m)), 2);
 
     private void RecalcRow(HyrjaRow r) => HyrjaRow.Recalc(r, inclTVSH: true, tvshPerjashtuar: ChkPerjashtuar.IsChecked == true,
-        makzim: _documentType == 2, doganaPct: _documentType == 2 ? ParseDecimal(TxtDoganaPct.Text) : 0m,
-        transportPct: _documentType == 2 ? ParseDecimal(TxtTransportPct.Text) : 0m);
+        makzim: _documentType == 2, doganaPct: _documentType == 2 ? D(TxtDoganaPct.Text) : 0m,
+        transportPct: _documentType == 2 ? D(TxtTransportPct.Text) : 0m);
 
     private void ResetToNew()
     {
@@ -182,7 +181,7 @@ public partial class HyrjaEMallitView : UserControl
             TxtDoganaPct.Text = "0";
             TxtTransportPct.Text = "0";
             CmbMenyra.SelectedValue = payment.Menyra;
-            TxtPaguar.Text = payment.Paguar.ToString("0.00", CultureInfo.InvariantCulture);
+            TxtPaguar.Text = payment.Paguar.ToString("N2");
             _rows.Clear();
             _newArticleLines.Clear();
             foreach (var r in rows) _rows.Add(r);
@@ -560,7 +559,7 @@ public partial class HyrjaEMallitView : UserControl
         {
             if (!await SaveDocumentAsync(false)) return;
             var result = await _gateway.ValidateAsync(_currentNr, _currentViti, SelectedDyqani, SelectedFurnitori,
-                DpData.SelectedDate ?? DateTime.Today, InvoiceValue, CmbMenyra.SelectedValue as int?, ParseDecimal(TxtPaguar.Text),
+                DpData.SelectedDate ?? DateTime.Today, InvoiceValue, CmbMenyra.SelectedValue as int?, D(TxtPaguar.Text),
                 ChkNdryshoCmimet.IsChecked == true, _documentType);
             if (!result.Ok)
             {

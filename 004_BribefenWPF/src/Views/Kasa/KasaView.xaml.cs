@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
-using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -157,7 +156,7 @@ public partial class KasaView : UserControl
         _bleresiId = id;
         _bleresiEmri = emri;
         TxtBleresi.Text = emri;
-        TxtLirimi.Text = lirimi.ToString("0.##", CultureInfo.InvariantCulture);
+        TxtLirimi.Text = lirimi.ToString("0.##");
     }
 
     private async void BtnParko_Click(object sender, RoutedEventArgs e)
@@ -282,8 +281,7 @@ public partial class KasaView : UserControl
     }
 
     private static decimal? ReadDecimal(string text)
-        => decimal.TryParse(text.Trim().Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out var value)
-            ? value : null;
+        => Cmimorja.CmimorjaView.TryDecimal(text, out var value) ? value : null;
 
     private static void ShowError(Exception ex)
         => MessageBox.Show(ex.Message, Caption, MessageBoxButton.OK, MessageBoxImage.Error);

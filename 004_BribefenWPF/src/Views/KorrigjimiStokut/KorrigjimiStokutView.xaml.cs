@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -182,7 +181,7 @@ public partial class KorrigjimiStokutView : UserControl
     {
         if (_validated) return;
         if (_selected is not { } art) { Kerkimi.FocusSearch(); return; }
-        if (!decimal.TryParse(TxtSasia.Text.Trim().Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out var counted)
+        if (!Cmimorja.CmimorjaView.TryDecimal(TxtSasia.Text, out var counted)
             || counted < 0)
         {
             MessageBox.Show("Shkruani sasinë e numëruar.", ScreenTitle, MessageBoxButton.OK, MessageBoxImage.Warning);

@@ -90,10 +90,8 @@ public partial class PorositeView : UserControl
     private async void BtnPrint_Click(object sender, RoutedEventArgs e)
     {
         GridPorosia.CommitEdit(DataGridEditingUnit.Row, true);
-        // The typed order quantities are printed; when none is typed, the recommended ones are.
+        // The typed order quantities are printed.
         var ordered = _rows.Where(r => r.Porosia > 0).Select(r => (Row: r, Sasia: r.Porosia!.Value)).ToList();
-        if (ordered.Count == 0)
-            ordered = _rows.Where(r => r.SasiaRekomanduar > 0).Select(r => (Row: r, Sasia: r.SasiaRekomanduar)).ToList();
         if (ordered.Count == 0)
         {
             MessageBox.Show("Nuk ka artikuj për porosi.", "Porositë", MessageBoxButton.OK, MessageBoxImage.Information);

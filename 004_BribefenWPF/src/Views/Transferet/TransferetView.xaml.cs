@@ -7,6 +7,7 @@ using Bribefen.Application.Session;
 using Bribefen.Domain.Models;
 using Bribefen.Infrastructure.Repositories;
 using Microsoft.Extensions.DependencyInjection;
+using static Bribefen.WPF.Views.DaljaMallit.DaljaMallitView;
 using static Bribefen.WPF.Views.StockDocumentHelpers;
 
 namespace Bribefen.WPF.Views.Transferet;
@@ -188,7 +189,7 @@ public partial class TransferetView : UserControl
     {
         if (_validated) return;
         if (_selected is not { } art) { Kerkimi.FocusSearch(); return; }
-        var qty = ParseDecimal(TxtSasia.Text);
+        var qty = D(TxtSasia.Text);
         if (qty <= 0)
         {
             MessageBox.Show("Sasia duhet të jetë më e madhe se zero.", ScreenTitle, MessageBoxButton.OK, MessageBoxImage.Warning);

@@ -1,9 +1,11 @@
-// Stand-in for the FastReport engine: writes blank PNG pages of the prepared pages' size, since
-// the stand-in renders nothing. The PNG is written by hand, with no drawing library: an 8-bit
-// greyscale, all-white image.
-using System.Buffers.Binary;
-using System.IO.Compression;
-using System.Text;
+// Stand-in for the FastReport engine: draws each prepared page's text lines (cells joined by " | ",
+// as the PDF export writes them) top to bottom on a white page with WPF, and encodes it with WPF's
+// PNG encoder. It is not a renderer: lines that do not fit on the page are cut off.
+using System.Globalization;
+using System.Windows;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using FastReport.Utils;
 
 namespace FastReport.Export.Image;
 
@@ -14,6 +16,10 @@ public enum ImageExportFormat
 
 public class ImageExport : ExportBase
 {
+    // 8 points on 11-point lines, as the PDF export, in pixels at 96 per inch.
+    private const double FontSize = 8 * 96 / 72.0;
+    private const double Leading = 11 * 96 / 72.0;
+
     public ImageExportFormat ImageFormat { get; set; }
 
     /// <summary>
@@ -28,9 +34,9 @@ public class ImageExport : ExportBase
 
     internal override void Write(Report report, Stream stream)
     {
-        var sizes = SelectedPages(report).Select(index => PixelSize(report, index)).ToList();
-        if (sizes.Count > 0)
-            WritePng(stream, sizes.Max(size => size.Width), sizes.Sum(size => size.Height));
+        var pages = SelectedPages(report);
+        if (pages.Count > 0)
+            WritePng(stream, pages.Select(index => report.PreparedPages[index]).ToList());
     }
 
     internal override void Write(Report report, string fileName)
@@ -48,67 +54,49 @@ public class ImageExport : ExportBase
                 ? fileName
                 : Path.Combine(Path.GetDirectoryName(fileName) ?? "",
                     $"{Path.GetFileNameWithoutExtension(fileName)}.{pages[i] + 1}{Path.GetExtension(fileName)}");
-            var (width, height) = PixelSize(report, pages[i]);
             using var stream = File.Create(path);
-            WritePng(stream, width, height);
+            WritePng(stream, [report.PreparedPages[pages[i]]]);
         }
     }
 
-    private (int Width, int Height) PixelSize(Report report, int index)
+    /// <summary>Draws the pages one below the other in pixels at 96 per inch, then encodes them at Resolution.</summary>
+    private void WritePng(Stream stream, IReadOnlyList<PreparedPage> pages)
     {
-        var size = report.PreparedPages.GetPageSize(index);
-        var scale = Math.Max(1, Resolution) / 96f;
-        return (Math.Max(1, (int)Math.Round(size.Width * scale)), Math.Max(1, (int)Math.Round(size.Height * scale)));
-    }
-
-    private static void WritePng(Stream stream, int width, int height)
-    {
-        stream.Write([0x89, (byte)'P', (byte)'N', (byte)'G', 0x0D, 0x0A, 0x1A, 0x0A]);
-
-        var header = new byte[13];
-        BinaryPrimitives.WriteInt32BigEndian(header, width);
-        BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(4), height);
-        header[8] = 8; // bit depth
-        header[9] = 0; // colour type: greyscale; compression, filter and interlace stay 0
-        Chunk(stream, "IHDR", header);
-
-        using var pixels = new MemoryStream();
-        using (var zlib = new ZLibStream(pixels, CompressionLevel.Optimal, leaveOpen: true))
+        var visual = new DrawingVisual();
+        var typeface = new Typeface("Arial");
+        double width = 0, top = 0;
+        using (var drawing = visual.RenderOpen())
         {
-            // Each scanline is filter type 0 (none) followed by one white byte per pixel.
-            var row = new byte[width + 1];
-            Array.Fill(row, (byte)0xFF, 1, width);
-            for (var y = 0; y < height; y++)
-                zlib.Write(row);
+            foreach (var page in pages)
+            {
+                var area = new Rect(0, top, page.Size.Width, page.Size.Height);
+                drawing.DrawRectangle(Brushes.White, null, area);
+                drawing.PushClip(new RectangleGeometry(area));
+                var left = page.Page.LeftMargin * Units.Millimeters;
+                var y = top + page.Page.TopMargin * Units.Millimeters;
+                foreach (var line in page.Lines)
+                {
+                    var text = new FormattedText(
+                        string.Join(" | ", line.Cells.Select(cell => cell.Text.ReplaceLineEndings(" ").Trim())),
+                        CultureInfo.CurrentCulture, FlowDirection.LeftToRight, typeface, FontSize, Brushes.Black, 1)
+                    {
+                        MaxTextWidth = Math.Max(1, page.Size.Width - left - page.Page.RightMargin * Units.Millimeters)
+                    };
+                    drawing.DrawText(text, new Point(left, y));
+                    y += Math.Max(text.Height, Leading);
+                }
+                drawing.Pop();
+                width = Math.Max(width, page.Size.Width);
+                top += page.Size.Height;
+            }
         }
-        Chunk(stream, "IDAT", pixels.ToArray());
-        Chunk(stream, "IEND", []);
-    }
 
-    private static void Chunk(Stream stream, string type, byte[] data)
-    {
-        var typeAndData = new byte[4 + data.Length];
-        Encoding.ASCII.GetBytes(type, typeAndData);
-        data.CopyTo(typeAndData, 4);
-
-        var number = new byte[4];
-        BinaryPrimitives.WriteInt32BigEndian(number, data.Length);
-        stream.Write(number);
-        stream.Write(typeAndData);
-        BinaryPrimitives.WriteUInt32BigEndian(number, Crc32(typeAndData));
-        stream.Write(number);
-    }
-
-    /// <summary>The CRC-32 that PNG uses (polynomial 0xEDB88320), over the chunk type and data.</summary>
-    private static uint Crc32(byte[] bytes)
-    {
-        var crc = 0xFFFFFFFFu;
-        foreach (var b in bytes)
-        {
-            crc ^= b;
-            for (var bit = 0; bit < 8; bit++)
-                crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320u : crc >> 1;
-        }
-        return ~crc;
+        var dpi = Math.Max(1, Resolution);
+        var bitmap = new RenderTargetBitmap(Math.Max(1, (int)Math.Round(width * dpi / 96)),
+            Math.Max(1, (int)Math.Round(top * dpi / 96)), dpi, dpi, PixelFormats.Pbgra32);
+        bitmap.Render(visual);
+        var encoder = new PngBitmapEncoder();
+        encoder.Frames.Add(BitmapFrame.Create(bitmap));
+        encoder.Save(stream);
     }
 }
