@@ -993,16 +993,7 @@ public partial class DaljaMallitView : UserControl
 
     private FlowDocument BuildSalesInvoiceDocument(CompanyInfo company, string buyerPlace)
     {
-        var doc = new FlowDocument
-        {
-            FontFamily = new FontFamily("Tahoma"),
-            FontSize = 10,
-            PageWidth = 793,
-            PageHeight = 1122,
-            PagePadding = new Thickness(42, 34, 42, 34),
-            ColumnWidth = 709,
-            Background = Brushes.White
-        };
+        var doc = A4Document();
 
         doc.Blocks.Add(ParagraphText(company.KOMPANIA, 17, FontWeights.Bold, TextAlignment.Center));
         doc.Blocks.Add(ParagraphText((company.Adresa + "   Tel: " + company.Tel).Trim(), 9, FontWeights.Normal, TextAlignment.Center));
@@ -1100,6 +1091,18 @@ public partial class DaljaMallitView : UserControl
         AddCells(table, true, Cell("Vlera për pagesë", true, TextAlignment.Right), Cell(TxtTotalMeTvsh.Text, true, TextAlignment.Right));
         return new TableCell(table) { BorderBrush = Brushes.Transparent, BorderThickness = new Thickness(0), Padding = new Thickness(0) };
     }
+
+    /// <summary>An A4 page in Tahoma 10, as the printouts use.</summary>
+    internal static FlowDocument A4Document() => new()
+    {
+        FontFamily = new FontFamily("Tahoma"),
+        FontSize = 10,
+        PageWidth = 793,
+        PageHeight = 1122,
+        PagePadding = new Thickness(42, 34, 42, 34),
+        ColumnWidth = 709,
+        Background = Brushes.White
+    };
 
     internal static Table CreateTable(params double[] widths)
     {

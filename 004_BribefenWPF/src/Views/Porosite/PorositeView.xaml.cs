@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using System.Windows.Media;
 using Microsoft.Extensions.DependencyInjection;
 using Bribefen.Application.Session;
 using Bribefen.Domain.Models;
@@ -118,16 +117,7 @@ public partial class PorositeView : UserControl
 
     private FlowDocument BuildOrderDocument(CompanyInfo company, List<(PurchaseOrderWorksheetRow Row, decimal Sasia)> lines)
     {
-        var doc = new FlowDocument
-        {
-            FontFamily = new FontFamily("Tahoma"),
-            FontSize = 10,
-            PageWidth = 793,
-            PageHeight = 1122,
-            PagePadding = new Thickness(42, 34, 42, 34),
-            ColumnWidth = 709,
-            Background = Brushes.White
-        };
+        var doc = A4Document();
 
         doc.Blocks.Add(ParagraphText(company.KOMPANIA, 17, FontWeights.Bold, TextAlignment.Center));
         doc.Blocks.Add(ParagraphText((company.Adresa + "   Tel: " + company.Tel).Trim(), 9, FontWeights.Normal, TextAlignment.Center));
