@@ -39,6 +39,7 @@ GROUP BY Code
         catch (Exception ex)
         {
             Log.Error(ex, "ArticleImportRepository.FindExistingBarcodesAsync");
+            throw;
         }
         return result;
     }

@@ -62,7 +62,7 @@ namespace Bribefen.Infrastructure.Repositories
         {
             try
             {
-                const string sql = "SELECT ID, DYQANI FROM DYQANET_TBL WHERE Statusi = 1 ORDER BY DYQANI";
+                const string sql = "SELECT ID, DYQANI FROM DYQANET_TBL WHERE ISNULL(Statusi,1) = 1 ORDER BY DYQANI";
                 return await _db.QueryAsync<DyqaniRow>(sql);
             }
             catch (Exception ex)

@@ -78,9 +78,9 @@ public sealed class ExpenseRepository
                 {
                     // Legacy column pairs (PartneriID/FURNITORI, Komenti/Pershkrimi,
                     // LlojiShpenzimitID/LlojiID, Cash/MENYRA_E_PAGESES) get the same value, so
-                    // readers of either column agree. SCOPE_IDENTITY writes the new key back onto
-                    // the row.
-                    if (row.ID == 0) row.ID = await conn.ExecuteScalarAsync<int>(@"INSERT INTO Shpenzimettbl (NR_SHpen,DATA,NrFatures,EmriBiznesit,PartneriID,FURNITORI,Komenti,Pershkrimi,LlojiShpenzimitID,LlojiID,BlerjaPaTVSH,BlerjaMeTVSH,Vlera,TVSH,Cash,MENYRA_E_PAGESES,DYQANI,Investim,DataPagese,OperatoriID) VALUES (@NrShpen,@Data,@NrFatures,@EmriBiznesit,@PartneriID,@PartneriID,@Komenti,@Komenti,@LlojiShpenzimitID,@LlojiShpenzimitID,@BlerjaPaTVSH,@BlerjaMeTVSH,@Vlera,@TVSH,@Cash,@Cash,@Dyqani,@Investim,@DataPagese,@OperatoriID); SELECT CAST(SCOPE_IDENTITY() AS INT)", row, tx);
+                    // readers of either column agree. A row with an ID of zero or below was never
+                    // stored, so it is inserted and SCOPE_IDENTITY writes the new key back onto it.
+                    if (row.ID <= 0) row.ID = await conn.ExecuteScalarAsync<int>(@"INSERT INTO Shpenzimettbl (NR_SHpen,DATA,NrFatures,EmriBiznesit,PartneriID,FURNITORI,Komenti,Pershkrimi,LlojiShpenzimitID,LlojiID,BlerjaPaTVSH,BlerjaMeTVSH,Vlera,TVSH,Cash,MENYRA_E_PAGESES,DYQANI,Investim,DataPagese,OperatoriID) VALUES (@NrShpen,@Data,@NrFatures,@EmriBiznesit,@PartneriID,@PartneriID,@Komenti,@Komenti,@LlojiShpenzimitID,@LlojiShpenzimitID,@BlerjaPaTVSH,@BlerjaMeTVSH,@Vlera,@TVSH,@Cash,@Cash,@Dyqani,@Investim,@DataPagese,@OperatoriID); SELECT CAST(SCOPE_IDENTITY() AS INT)", row, tx);
                     else await conn.ExecuteAsync("UPDATE Shpenzimettbl SET NR_SHpen=@NrShpen,DATA=@Data,NrFatures=@NrFatures,EmriBiznesit=@EmriBiznesit,PartneriID=@PartneriID,FURNITORI=@PartneriID,Komenti=@Komenti,Pershkrimi=@Komenti,LlojiShpenzimitID=@LlojiShpenzimitID,LlojiID=@LlojiShpenzimitID,BlerjaPaTVSH=@BlerjaPaTVSH,BlerjaMeTVSH=@BlerjaMeTVSH,Vlera=@Vlera,TVSH=@TVSH,Cash=@Cash,MENYRA_E_PAGESES=@Cash,DYQANI=@Dyqani,Investim=@Investim,DataPagese=@DataPagese,OperatoriID=@OperatoriID WHERE ID=@ID", row, tx);
                     // Runs for every row, new or edited: the expense's ledger row is dropped and
                     // written again, so each expense keeps exactly one ledger entry carrying its

@@ -62,14 +62,15 @@ public sealed class InternalExitRepository
         try
         {
             // MAX+1 within the year, starting at 1 for an empty year. The read is unlocked, so two
-            // callers can receive the same number until one inserts a row. On error it returns 1.
+            // callers can receive the same number until one inserts a row. An error reaches the
+            // caller, since any number given back could belong to an existing document.
             return await _db.ExecuteScalarAsync<int>(
                 "SELECT ISNULL(MAX(NR_DOKUMENTIT),0)+1 FROM DaljeInterne WHERE VITI=@viti", new { viti });
         }
         catch (Exception ex)
         {
             Log.Error(ex, "InternalExitRepository.GetNextNrAsync");
-            return 1;
+            throw;
         }
     }
 
@@ -167,7 +168,7 @@ public sealed class InternalExitRepository
         try
         {
             // The VALIDIMI filter makes edits of validated rows silently change nothing; store,
-            // date and article are never changed here.
+            // date and article are never changed here. A database error reaches the caller.
             await _db.ExecuteAsync(
                 "UPDATE DaljeInterne SET SASIA=@SASIA,Arsyeja=@Arsyeja,"
                 + "Kosto=@Kostoja,TVSH=@TVSH,QmimiShitjes=@CmimiShitjes,LlojiDokumentit=@documentType,"
@@ -187,6 +188,7 @@ public sealed class InternalExitRepository
         catch (Exception ex)
         {
             Log.Error(ex, "InternalExitRepository.UpdateRowAsync");
+            throw;
         }
     }
 
@@ -194,13 +196,15 @@ public sealed class InternalExitRepository
     {
         try
         {
-            // Validated rows are left in place without any error.
+            // Validated rows are left in place without any error; a database error reaches the
+            // caller.
             await _db.ExecuteAsync(
                 "DELETE FROM DaljeInterne WHERE ID=@id AND ISNULL(VALIDIMI,0)=0", new { id });
         }
         catch (Exception ex)
         {
             Log.Error(ex, "InternalExitRepository.DeleteRowAsync");
+            throw;
         }
     }
 
@@ -242,16 +246,16 @@ public sealed class InternalExitRepository
                     return (false, $"Sasia duhet të jetë më e madhe se zero: {bad.Emertimi}");
                 }
 
-                // Sums quantities per IDN across the whole document and compares against the store
-                // stock, so split rows are checked together: stock 4 with rows of 3 and 2 fails
-                // with 5 requested. Locks on both tables hold from here to commit so the stock
-                // read cannot change before the deduction.
+                // Sums quantities per IDN across the document's unvalidated rows and compares
+                // against the store stock, so split rows are checked together: stock 4 with rows
+                // of 3 and 2 fails with 5 requested. Locks on both tables hold from here to commit
+                // so the stock read cannot change before the deduction.
                 var low = await conn.QueryFirstOrDefaultAsync<InternalExitRow>(
                     "WITH x AS ( "
                     + "SELECT d.IDN, MAX(ISNULL(a.PERSHKRIMI_I_ARTIKULLIT,'')) AS Emertimi, "
                     + "MAX(ISNULL(d.Dyqani,0)) AS Dyqani, SUM(ISNULL(d.SASIA,0)) AS SASIA "
                     + " FROM DaljeInterne d WITH (UPDLOCK,HOLDLOCK) LEFT JOIN ARTIKUJT a ON a.IDN=d.IDN "
-                    + " WHERE d.NR_DOKUMENTIT=@nr AND d.VITI=@viti GROUP BY d.IDN) "
+                    + " WHERE d.NR_DOKUMENTIT=@nr AND d.VITI=@viti AND ISNULL(d.VALIDIMI,0)=0 GROUP BY d.IDN) "
                     + "SELECT TOP 1 x.IDN, x.Emertimi, ISNULL(s.stoku,0) AS Stoku, x.SASIA "
                     + "FROM x LEFT JOIN Stoku_tbl s WITH (UPDLOCK,HOLDLOCK) ON s.IDN=x.IDN AND s.Dyqani=x.Dyqani "
                     + "WHERE ISNULL(s.stoku,0)<x.SASIA ORDER BY x.Emertimi",
@@ -263,15 +267,17 @@ public sealed class InternalExitRepository
                                    + $"Stoku: {low.Stoku:N3}, kërkohet: {low.SASIA:N3}.");
                 }
 
-                // Deducts per article and store: rows sharing an IDN are summed first, so two rows
-                // of 2 and 3 take 5 from stock in one update. Articles with no Stoku_tbl row are
-                // skipped here because the join is inner; the low-stock check treats a missing row
-                // as stock 0, so a positive quantity already failed before this point.
+                // Deducts per article and store for the rows not yet validated, so rows already
+                // deducted by an earlier validation are not taken again. Rows sharing an IDN are
+                // summed first, so two rows of 2 and 3 take 5 from stock in one update. Articles
+                // with no Stoku_tbl row are skipped here because the join is inner; the low-stock
+                // check treats a missing row as stock 0, so a positive quantity already failed
+                // before this point.
                 await conn.ExecuteAsync(
                     "UPDATE s SET s.stoku=ISNULL(s.stoku,0)-x.Sasia "
                     + "FROM Stoku_tbl s INNER JOIN ( "
                     + "SELECT IDN, MAX(ISNULL(Dyqani,0)) AS Dyqani, SUM(ISNULL(SASIA,0)) AS Sasia "
-                    + " FROM DaljeInterne WHERE NR_DOKUMENTIT=@nr AND VITI=@viti GROUP BY IDN) x "
+                    + " FROM DaljeInterne WHERE NR_DOKUMENTIT=@nr AND VITI=@viti AND ISNULL(VALIDIMI,0)=0 GROUP BY IDN) x "
                     + "ON s.IDN=x.IDN AND s.Dyqani=x.Dyqani",
                     new { nr, viti }, tx);
                 // Runs after the stock update inside the same transaction, so the flag and the
@@ -317,7 +323,8 @@ public sealed class InternalExitRepository
                     return (false, "Dokumenti nuk u gjet ose nuk është i validuar.");
                 }
 
-                // Returns stock with the same grouping used when validating. An article whose
+                // Returns stock with the same grouping used when validating, for the validated
+                // rows only, since unvalidated rows never left stock. An article whose
                 // stock row no longer exists gets a new row holding just the returned quantity;
                 // SERIALIZABLE keeps another session from inserting the same IDN and store between
                 // the match and the insert.
@@ -325,7 +332,7 @@ public sealed class InternalExitRepository
                     "MERGE Stoku_tbl WITH (SERIALIZABLE) AS tgt "
                     + "USING ( "
                     + "SELECT IDN, MAX(ISNULL(Dyqani,0)) AS Dyqani, SUM(ISNULL(SASIA,0)) AS Sasia "
-                    + " FROM DaljeInterne WHERE NR_DOKUMENTIT=@nr AND VITI=@viti GROUP BY IDN) src "
+                    + " FROM DaljeInterne WHERE NR_DOKUMENTIT=@nr AND VITI=@viti AND ISNULL(VALIDIMI,0)=1 GROUP BY IDN) src "
                     + "ON tgt.IDN=src.IDN AND tgt.Dyqani=src.Dyqani "
                     + "WHEN MATCHED THEN UPDATE SET stoku=ISNULL(tgt.stoku,0)+src.Sasia "
                     + "WHEN NOT MATCHED THEN INSERT (IDN,Dyqani,stoku) VALUES (src.IDN,src.Dyqani,src.Sasia);",

@@ -47,13 +47,14 @@ public sealed class LedgerRepository
     {
         try
         {
-            // A partner with no rows yields 0 instead of NULL because of the outer ISNULL.
+            // A partner with no rows yields 0 instead of NULL because of the outer ISNULL; a
+            // failed query reaches the caller rather than reading as a settled 0.
             return await _db.ExecuteScalarAsync<decimal>(
                 $"SELECT ISNULL(SUM(ISNULL(KREDI,0)-ISNULL(DEBI,0)),0) FROM {Table(kind)} " +
                 $"WHERE {PartnerColumn(kind)}=@partnerId",
                 new { partnerId });
         }
-        catch (Exception ex) { Log.Error(ex, "LedgerRepository.GetBalanceAsync {Kind}", kind); return 0; }
+        catch (Exception ex) { Log.Error(ex, "LedgerRepository.GetBalanceAsync {Kind}", kind); throw; }
     }
 
     public async Task<List<LedgerEntry>> GetStatementAsync(LedgerKind kind, int partnerId, DateTime from, DateTime to)

@@ -32,10 +32,11 @@ public sealed class MetadataRepository
         await Query("SELECT ID, Emri FROM VENDI ORDER BY Emri");
 
     /// <summary>
-    /// Only shops and agents with Statusi = 1 are listed, while other lists return every row.
+    /// Only shops with Statusi = 1 or null (active) and agents with Statusi = 1 are listed, while
+    /// other lists return every row.
     /// </summary>
     public async Task<List<LookupItem>> GetDyqanetAsync() =>
-        await Query("SELECT ID, DYQANI AS Emri FROM DYQANET_TBL WHERE Statusi = 1 ORDER BY DYQANI");
+        await Query("SELECT ID, DYQANI AS Emri FROM DYQANET_TBL WHERE ISNULL(Statusi,1) = 1 ORDER BY DYQANI");
 
     public async Task<List<LookupItem>> GetAgjentetAsync() =>
         await Query("SELECT ID, Emri FROM AgjentetShites WHERE Statusi = 1 ORDER BY Emri");

@@ -366,6 +366,7 @@ public sealed class PriceListRepository
     {
         // A document without lines is rejected before any database work.
         if (document.Lines.Count == 0) return (false, "Dokumenti nuk ka artikuj.", 0);
+        var number = document.Number;
         try
         {
             await using var conn = (SqlConnection)await _db.OpenAsync();
@@ -403,7 +404,9 @@ public sealed class PriceListRepository
                 await tx.CommitAsync();
                 return (true, "", document.Number);
             }
-            catch (Exception ex) { await tx.RollbackAsync(); return (false, ex.Message, document.Number); }
+            // A number taken for a new document is rolled back with it, so the document is given
+            // its old number again and a retry numbers it anew instead of rewriting that number.
+            catch (Exception ex) { document.Number = number; await tx.RollbackAsync(); return (false, ex.Message, document.Number); }
         }
         catch (Exception ex) { Log.Error(ex, "PriceListRepository.SaveAsync"); return (false, ex.Message, document.Number); }
     }

@@ -74,7 +74,7 @@ namespace Bribefen.Infrastructure.Repositories
                     if (byIdn != null) return new List<Artikulli> { byIdn };
                 }
 
-                var sql2 = $@"SELECT TOP 500 a.IDN, a.PERSHKRIMI_I_ARTIKULLIT, ISNULL(a.BARKODI_KRYESOR,'') AS BARKODI_KRYESOR, ISNULL(a.NJESIA,0) AS NJESIA, ISNULL(n.Njesia,'') AS NjesiaEmri, ISNULL(a.GrupiMallit,0) AS GrupiMallit, ISNULL(g.Grupi,'') AS GrupiEmri, ISNULL(a.FURNIZUESI,0) AS FURNIZUESI, ISNULL(f.EMRI_I_KOMPANIS,'') AS FurnizuesiEmri, ISNULL(a.[ÇMIMI_FURNIZUES],0) AS CmimiiBlerjes, ISNULL(a.RABATI,0) AS RABATI, ISNULL(a.BAZA,0) AS BAZA, ISNULL(a.MAZHA,0) AS MAZHA, ISNULL(a.TVSH,0) AS TVSH, ISNULL(a.[ÇMIMI_I_SHITJES],0) AS CmimiShitjes, ISNULL(a.[ÇMIMI_ME_SHUMICE],0) AS CmimiShumice, ISNULL(a.Kompleti,0) AS Kompleti, ISNULL(a.STOKU_MINIMAL,0) AS STOKU_MINIMAL, ISNULL(a.STATUSI,1) AS STATUSI, ISNULL(a.plu,'') AS plu, ISNULL(a.Dogana,0) AS Dogana, ISNULL(a.Shpenzimet_Varse,0) AS ShpenzVar, ISNULL(a.ExtraRabati,0) AS ExRabati, ISNULL(a.PAKETIMI,1) AS PAKETIMI, ISNULL(a.Pesha,0) AS Pesha, ISNULL(a.LlojiArtikullit,0) AS LlojiArtikullit, ISNULL(lt.Emri,'') AS LlojiEmri, ISNULL(a.EmriGj,0) AS EmriGj, ISNULL(a.Klasifikatori,0) AS Klasifikatori, ISNULL(a.PERSHKRIMI_I_ARTIKULLIT,'') AS Pershkrimi2, ISNULL(s.stoku,0) AS Stoku FROM ARTIKUJT a LEFT JOIN NjesitMatese n ON n.ID = a.NJESIA LEFT JOIN GrupetEMallrave g ON g.ID = a.GrupiMallit LEFT JOIN FURNITORET f ON f.ID = a.FURNIZUESI LEFT JOIN LlojeteArtikujvetbl lt ON lt.ID = a.LlojiArtikullit LEFT JOIN (SELECT IDN, SUM(ISNULL(stoku,0)) AS stoku FROM Stoku_tbl GROUP BY IDN) s ON s.IDN = a.IDN LEFT JOIN BARKODAT bk ON bk.IDN = a.IDN AND bk.BARKODI LIKE @q WHERE " + active + furnCls + @" AND (  a.PERSHKRIMI_I_ARTIKULLIT LIKE @q   OR a.BARKODI_KRYESOR      LIKE @q   OR a.plu                  LIKE @q   OR bk.IDN IS NOT NULL) ORDER BY a.PERSHKRIMI_I_ARTIKULLIT";
+                var sql2 = $@"SELECT TOP 500 a.IDN, a.PERSHKRIMI_I_ARTIKULLIT, ISNULL(a.BARKODI_KRYESOR,'') AS BARKODI_KRYESOR, ISNULL(a.NJESIA,0) AS NJESIA, ISNULL(n.Njesia,'') AS NjesiaEmri, ISNULL(a.GrupiMallit,0) AS GrupiMallit, ISNULL(g.Grupi,'') AS GrupiEmri, ISNULL(a.FURNIZUESI,0) AS FURNIZUESI, ISNULL(f.EMRI_I_KOMPANIS,'') AS FurnizuesiEmri, ISNULL(a.[ÇMIMI_FURNIZUES],0) AS CmimiiBlerjes, ISNULL(a.RABATI,0) AS RABATI, ISNULL(a.BAZA,0) AS BAZA, ISNULL(a.MAZHA,0) AS MAZHA, ISNULL(a.TVSH,0) AS TVSH, ISNULL(a.[ÇMIMI_I_SHITJES],0) AS CmimiShitjes, ISNULL(a.[ÇMIMI_ME_SHUMICE],0) AS CmimiShumice, ISNULL(a.Kompleti,0) AS Kompleti, ISNULL(a.STOKU_MINIMAL,0) AS STOKU_MINIMAL, ISNULL(a.STATUSI,1) AS STATUSI, ISNULL(a.plu,'') AS plu, ISNULL(a.Dogana,0) AS Dogana, ISNULL(a.Shpenzimet_Varse,0) AS ShpenzVar, ISNULL(a.ExtraRabati,0) AS ExRabati, ISNULL(a.PAKETIMI,1) AS PAKETIMI, ISNULL(a.Pesha,0) AS Pesha, ISNULL(a.LlojiArtikullit,0) AS LlojiArtikullit, ISNULL(lt.Emri,'') AS LlojiEmri, ISNULL(a.EmriGj,0) AS EmriGj, ISNULL(a.Klasifikatori,0) AS Klasifikatori, ISNULL(a.PERSHKRIMI_I_ARTIKULLIT,'') AS Pershkrimi2, ISNULL(s.stoku,0) AS Stoku FROM ARTIKUJT a LEFT JOIN NjesitMatese n ON n.ID = a.NJESIA LEFT JOIN GrupetEMallrave g ON g.ID = a.GrupiMallit LEFT JOIN FURNITORET f ON f.ID = a.FURNIZUESI LEFT JOIN LlojeteArtikujvetbl lt ON lt.ID = a.LlojiArtikullit LEFT JOIN (SELECT IDN, SUM(ISNULL(stoku,0)) AS stoku FROM Stoku_tbl GROUP BY IDN) s ON s.IDN = a.IDN OUTER APPLY (SELECT TOP 1 IDN FROM BARKODAT WHERE IDN = a.IDN AND BARKODI LIKE @q) bk WHERE " + active + furnCls + @" AND (  a.PERSHKRIMI_I_ARTIKULLIT LIKE @q   OR a.BARKODI_KRYESOR      LIKE @q   OR a.plu                  LIKE @q   OR bk.IDN IS NOT NULL) ORDER BY a.PERSHKRIMI_I_ARTIKULLIT";
                 return (await _db.QueryAsync<Artikulli>(sql2, new { q = "%" + q + "%", furnitorId })).ToList();
             }
             catch (Exception ex) { Log.Error(ex, "ProductRepository.SearchAsync"); return new(); }
@@ -416,7 +416,7 @@ WHERE (a.STATUSI = 1 OR a.STATUSI IS NULL)
                     new { name, excludeIdn });
                 return count > 0;
             }
-            catch { return false; }
+            catch (Exception ex) { Log.Error(ex, "ProductRepository.DuplicateNameExistsAsync"); throw; }
         }
 
         public async Task<int> InsertAsync(Artikulli a)
@@ -461,7 +461,8 @@ WHERE IDN=@IDN";
             try
             {
                 // The insert-or-update is keyed on IDN plus barcode text. Setting one barcode
-                // primary does not clear Primar on the article's other barcodes.
+                // primary does not clear Primar on the article's other barcodes. A database error
+                // reaches the caller.
                 await _db.ExecuteAsync(
                     @"IF EXISTS (SELECT 1 FROM BARKODAT WHERE IDN=@idn AND BARKODI=@barkodi)
                         UPDATE BARKODAT SET Primar=@isPrimar WHERE IDN=@idn AND BARKODI=@barkodi
@@ -469,7 +470,7 @@ WHERE IDN=@IDN";
                         INSERT INTO BARKODAT (IDN, BARKODI, Primar) VALUES (@idn, @barkodi, @isPrimar)",
                     new { idn, barkodi, isPrimar });
             }
-            catch (Exception ex) { Log.Error(ex, "ProductRepository.AddBarcodeAsync"); }
+            catch (Exception ex) { Log.Error(ex, "ProductRepository.AddBarcodeAsync"); throw; }
         }
 
         public async Task<string?> FindProductByBarcodeAsync(string barkodi, int excludeIdn)
@@ -491,15 +492,15 @@ WHERE IDN=@IDN";
         public async Task DeleteBarcodeAsync(int idn, string barkodi)
         {
             try { await _db.ExecuteAsync("DELETE FROM BARKODAT WHERE IDN=@idn AND BARKODI=@barkodi", new { idn, barkodi }); }
-            catch (Exception ex) { Log.Error(ex, "ProductRepository.DeleteBarcodeAsync"); }
+            catch (Exception ex) { Log.Error(ex, "ProductRepository.DeleteBarcodeAsync"); throw; }
         }
 
         public async Task DeleteAsync(int idn)
         {
             // Deletion only sets status 0. The row stays, active-only searches skip it, and
-            // GetByIdAsync still finds it.
+            // GetByIdAsync still finds it. A database error reaches the caller.
             try { await _db.ExecuteAsync("UPDATE ARTIKUJT SET STATUSI=0 WHERE IDN=@idn", new { idn }); }
-            catch (Exception ex) { Log.Error(ex, "ProductRepository.DeleteAsync"); }
+            catch (Exception ex) { Log.Error(ex, "ProductRepository.DeleteAsync"); throw; }
         }
 
         /// <summary>

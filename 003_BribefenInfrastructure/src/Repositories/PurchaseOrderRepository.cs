@@ -25,8 +25,8 @@ public sealed class PurchaseOrderRepository
         string search = "",
         int limit = 0)
     {
-        // Any failure is logged and returns an empty list, so callers cannot tell an error apart
-        // from no matching items.
+        // Any failure is logged and reaches the caller, so an error is never shown as an empty
+        // worksheet.
         try
         {
             var where = new StringBuilder("WHERE ISNULL(a.STATUSI,1)=1 ");
@@ -112,7 +112,7 @@ public sealed class PurchaseOrderRepository
             FillRecommendedQuantities(rows);
             return rows;
         }
-        catch (Exception ex) { Log.Error(ex, "PurchaseOrderRepository.GetWorksheetAsync");return     new List<PurchaseOrderWorksheetRow>(); }
+        catch (Exception ex) { Log.Error(ex, "PurchaseOrderRepository.GetWorksheetAsync");throw; }
     }
 
     public async Task<CompanyInfo> GetCompanyInfoAsync()

@@ -129,7 +129,7 @@ FROM ARTIKUJT a
 LEFT JOIN NjesitMatese n ON n.ID = a.NJESIA
 LEFT JOIN Stoku_tbl s ON s.IDN = a.IDN AND s.Dyqani = @dyqani
 LEFT JOIN (SELECT IDN, MIN(BARKODI) AS BarkodPrimar FROM BARKODAT WHERE Primar=1 GROUP BY IDN) bkp ON bkp.IDN = a.IDN
-LEFT JOIN BARKODAT bk ON bk.IDN = a.IDN AND bk.BARKODI LIKE @q
+OUTER APPLY (SELECT TOP 1 IDN, BARKODI FROM BARKODAT WHERE IDN = a.IDN AND BARKODI LIKE @q ORDER BY ID) bk
 WHERE (a.STATUSI = 1 OR a.STATUSI IS NULL) AND (
   a.PERSHKRIMI_I_ARTIKULLIT LIKE @q
   OR a.BARKODI_KRYESOR      LIKE @q
@@ -140,8 +140,8 @@ ORDER BY a.PERSHKRIMI_I_ARTIKULLIT";
         try
         {
             // A prefix match only: "ab" becomes "ab%". LIKE wildcards typed by the user are passed
-            // through. The BARKODAT join can repeat an article once per matching barcode inside
-            // the 60-row limit.
+            // through. The BARKODAT apply takes one matching barcode, so an article is listed
+            // once however many of its barcodes match.
             var rows = await _db.QueryAsync<Artikulli>(sql, new { q = q + "%", dyqani });
             return rows.ToList();
         }
@@ -337,7 +337,7 @@ ORDER BY a.PERSHKRIMI_I_ARTIKULLIT";
                         SA = l.Sasia,
                         BZ = l.BAZA, TV = l.TVSH,
                         RB = l.Rabati,
-                        XR = lirimi,
+                        XR = l.ExtraRabati,
                         QP = l.Cmimi,         // çmimi pa rabatin
                         CM = netUnit,         // çmimi me rabat
                         LI = lirimi,

@@ -26,12 +26,13 @@ public sealed class StockCorrectionRepository
         try
         {
             // Numbers run per year and per correction type, as max plus one, so the first document
-            // of a year is 1. On error it also returns 1.
+            // of a year is 1. An error reaches the caller, since any number given back could
+            // belong to an existing document.
             return await _db.ExecuteScalarAsync<int>(
                 "SELECT ISNULL(MAX(NR_I_HYRJES),0)+1 FROM Hyrja_Mallit_LOCAL WHERE VITI=@viti AND LlojiDokumentit=@lloji",
                 new { viti, lloji = CorrectionType });
         }
-        catch (Exception ex) { Log.Error(ex, "StockCorrectionRepository.GetNextNrAsync"); return 1; }
+        catch (Exception ex) { Log.Error(ex, "StockCorrectionRepository.GetNextNrAsync"); throw; }
     }
 
     // ── Read detail rows ──
@@ -64,12 +65,13 @@ public sealed class StockCorrectionRepository
     {
         try
         {
-            // A missing Stoku_tbl row reads as stock 0, and so does any failure.
+            // A missing Stoku_tbl row reads as stock 0; a failure reaches the caller, so it is
+            // never taken for a real 0.
             return await _db.ExecuteScalarAsync<decimal?>(
                 "SELECT ISNULL(stoku,0) FROM Stoku_tbl WHERE IDN=@idn AND Dyqani=@dyqani",
                 new { idn, dyqani }) ?? 0;
         }
-        catch (Exception ex) { Log.Error(ex, "StockCorrectionRepository.GetStockAsync"); return 0; }
+        catch (Exception ex) { Log.Error(ex, "StockCorrectionRepository.GetStockAsync"); throw; }
     }
 
     // ── Insert/Update row ──
@@ -111,26 +113,27 @@ public sealed class StockCorrectionRepository
         try
         {
             // Only unvalidated correction lines are changed; a validated or foreign id is a silent
-            // no-op.
+            // no-op. A database error reaches the caller.
             await _db.ExecuteAsync(
                 "UPDATE Hyrja_Mallit_LOCAL SET Stoku=@StokuAktual, SASIAREGJISTRIM=@SASIAREGJISTRIM, SASIA=@SASIA, " +
                 "Kostoja=@Kostoja, [ÇMIMI_I_SHITJES]=@CmimiShitjes, Regjistrimi=1, LogedBy=@logedBy " +
                 "WHERE ID=@ID AND ISNULL(VALIDIMI,0)=0 AND LlojiDokumentit=@lloji",
                 new { r.StokuAktual, r.SASIAREGJISTRIM, r.SASIA, r.Kostoja, r.CmimiShitjes, r.ID, lloji = CorrectionType, logedBy = UserSession.Current.Emri });
         }
-        catch (Exception ex) { Log.Error(ex, "StockCorrectionRepository.UpdateRowAsync"); }
+        catch (Exception ex) { Log.Error(ex, "StockCorrectionRepository.UpdateRowAsync"); throw; }
     }
 
     public async Task DeleteRowAsync(int id)
     {
         try
         {
-            // Like the update, validated lines and other document types are never deleted here.
+            // Like the update, validated lines and other document types are never deleted here,
+            // and a database error reaches the caller.
             await _db.ExecuteAsync(
                 "DELETE FROM Hyrja_Mallit_LOCAL WHERE ID=@id AND ISNULL(VALIDIMI,0)=0 AND LlojiDokumentit=@lloji",
                 new { id, lloji = CorrectionType });
         }
-        catch (Exception ex) { Log.Error(ex, "StockCorrectionRepository.DeleteRowAsync"); }
+        catch (Exception ex) { Log.Error(ex, "StockCorrectionRepository.DeleteRowAsync"); throw; }
     }
 
     // ── Validate ──

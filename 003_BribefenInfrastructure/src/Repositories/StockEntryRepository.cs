@@ -31,12 +31,13 @@ public sealed class StockEntryRepository
             // value to match.
             documentType = NormalizeDocumentType(documentType);
             // MAX+1 is read with no lock, so two callers can get the same number before either
-            // inserts. Numbering restarts at 1 for each year and document type.
+            // inserts. Numbering restarts at 1 for each year and document type. An error reaches
+            // the caller, since any number given back could belong to an existing receipt.
             return await _db.ExecuteScalarAsync<int>(
                 "SELECT ISNULL(MAX(NR_I_HYRJES), 0) + 1 FROM HYRJA_E_MALLIT WHERE VITI = @viti AND ISNULL(LlojiDokumentit, 1) = @lloji",
                 new { viti, lloji = documentType });
         }
-        catch (Exception ex) { Log.Error(ex, "StockEntryRepository.GetNextNrHyrjesAsync"); return 1; }
+        catch (Exception ex) { Log.Error(ex, "StockEntryRepository.GetNextNrHyrjesAsync"); throw; }
     }
 
     public async Task<CompanyInfo> GetCompanyInfoAsync()
@@ -336,7 +337,7 @@ public sealed class StockEntryRepository
         try
         {
             // Validated rows and rows of another type are left untouched. In that case the update
-            // changes nothing and raises no error.
+            // changes nothing and raises no error; a database error reaches the caller.
             var sql = @"UPDATE HYRJA_E_MALLIT SET IDN=@IDN, Bar=@Bar, Emertimi=@Emertimi, Njesia=@Njesia, FURNITORI=@FURNITORI,
                         NR_I_HYRJES=@NR_I_HYRJES, VITI=@VITI, DATA=@DATA, Dyqani=@Dyqani, SASIA=@SASIA,
                         Qmimi_Baze=@Qmimi_Baze, RABATI=@RABATI, ExtraRabati=@ExRabati, Transporti=@Transporti,
@@ -347,7 +348,7 @@ public sealed class StockEntryRepository
                         WHERE ID=@ID AND ISNULL(VALIDIMI,0)=0 AND ISNULL(LlojiDokumentit, 1)=@LlojiDokumentit";
             await _db.ExecuteAsync(sql, MapRow(row));
         }
-        catch (Exception ex) { Log.Error(ex, "StockEntryRepository.UpdateRowAsync"); }
+        catch (Exception ex) { Log.Error(ex, "StockEntryRepository.UpdateRowAsync"); throw; }
     }
 
     public async Task DeleteRowAsync(
@@ -358,12 +359,12 @@ public sealed class StockEntryRepository
         {
             documentType = NormalizeDocumentType(documentType);
             // Only draft rows of the given type are removed. Validated rows must be reversed
-            // through UnvalidateAsync first.
+            // through UnvalidateAsync first. A database error reaches the caller.
             await _db.ExecuteAsync(
                 "DELETE FROM HYRJA_E_MALLIT WHERE ID=@id AND ISNULL(VALIDIMI,0)=0 AND ISNULL(LlojiDokumentit, 1)=@lloji",
                 new { id, lloji = documentType });
         }
-        catch (Exception ex) { Log.Error(ex, "StockEntryRepository.DeleteRowAsync"); }
+        catch (Exception ex) { Log.Error(ex, "StockEntryRepository.DeleteRowAsync"); throw; }
     }
 
     public async Task<(bool ok, string error)> ValidateAsync(
@@ -392,7 +393,7 @@ public sealed class StockEntryRepository
                 const string sql = @"SELECT IDN, SASIA, Qmimi_Baze, RABATI, ISNULL(ExtraRabati,0) AS ExRabati,
                                             Kostoja, ISNULL(ShpenzimetVarse,0) AS ShpenzimetVarse,
                                             MAZHA, TVSH, [ÇMIMI_I_SHITJES] AS CmimiShitjes, ISNULL(Dyqani,0) AS Dyqani
-                                     FROM HYRJA_E_MALLIT
+                                     FROM HYRJA_E_MALLIT WITH (UPDLOCK, HOLDLOCK)
                                      WHERE NR_I_HYRJES=@nr AND VITI=@viti
                                        AND ISNULL(LlojiDokumentit, 1)=@lloji
                                        AND ISNULL(VALIDIMI,0)=0";
@@ -406,9 +407,10 @@ public sealed class StockEntryRepository
                     await TryRollbackAsync(tx, "StockEntryRepository.ValidateAsync empty rows"); return (false, "Dokumenti nuk u gjet ose është validuar më parë.");
                 }
 
-                // Flips only rows still at VALIDIMI=0, the same set just read, so a second
-                // validate that starts after this one commits finds no rows and returns the
-                // "already validated" error instead of adding stock twice.
+                // Flips only rows still at VALIDIMI=0, the same set just read. The read above
+                // holds its rows locked until commit, so a second validate of the same document
+                // waits there, then finds no rows and returns the "already validated" error
+                // instead of adding stock twice.
                 await conn.ExecuteAsync(
                     "UPDATE HYRJA_E_MALLIT SET VALIDIMI=1 WHERE NR_I_HYRJES=@nr AND VITI=@viti AND ISNULL(LlojiDokumentit, 1)=@lloji AND ISNULL(VALIDIMI,0)=0",
                     new { nr = nrHyrjes, viti, lloji = documentType }, tx);
@@ -495,7 +497,9 @@ public sealed class StockEntryRepository
             await using var tx = await conn.BeginTransactionAsync();
             try
             {
-                const string sql = @"SELECT IDN, SASIA, ISNULL(Dyqani,0) AS Dyqani FROM HYRJA_E_MALLIT
+                // The rows stay locked until commit, so a second unvalidate of the same document
+                // waits here and then finds none, instead of reversing stock twice.
+                const string sql = @"SELECT IDN, SASIA, ISNULL(Dyqani,0) AS Dyqani FROM HYRJA_E_MALLIT WITH (UPDLOCK, HOLDLOCK)
                                      WHERE NR_I_HYRJES=@nr AND VITI=@viti AND ISNULL(LlojiDokumentit, 1)=@lloji AND ISNULL(VALIDIMI,0)=1";
                 var rows = (await conn.QueryAsync<HyrjaRow>(
                     sql,

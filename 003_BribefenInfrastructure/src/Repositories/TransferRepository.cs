@@ -34,12 +34,13 @@ FROM HYRJA_E_MALLIT h LEFT JOIN DYQANET_TBL src ON src.ID=h.PrejDyqanit LEFT JOI
     }
     /// <summary>
     /// Numbers run separately per year and source; a store with no transfers gets 1. Nothing
-    /// reserves the number, so two callers can receive the same value. On error 1 is returned.
+    /// reserves the number, so two callers can receive the same value. An error reaches the
+    /// caller, since any number given back could belong to an existing transfer.
     /// </summary>
     public async Task<int> GetNextNrAsync(int viti,int sourceStoreId)
     {
         try{return await DbContext.ExecuteScalarAsync<int>("SELECT ISNULL(MAX(NR_I_HYRJES),0)+1 FROM HYRJA_E_MALLIT WHERE VITI=@viti AND LlojiDokumentit=@lloji AND ISNULL(PrejDyqanit,0)=@sourceStoreId",new{viti,sourceStoreId,lloji=TransferType});}
-        catch(Exception ex){Log.Error(ex,"TransferRepository.GetNextNrAsync");return 1;}
+        catch(Exception ex){Log.Error(ex,"TransferRepository.GetNextNrAsync");throw;}
     }
     /// <summary>
     /// Where a line leaves a field empty, the item's master data fills it. Stoku is the current
@@ -71,14 +72,15 @@ VALUES (@IDN,@Bar,@Emertimi,@Njesia,@nr,@viti,@data,@destinationStoreId,@sourceS
     }
     /// <summary>
     /// Confirmed rows are left untouched by the VALIDIMI filter; no error is raised when nothing
-    /// matches.
+    /// matches. A database error reaches the caller.
     /// </summary>
     public async Task UpdateRowAsync(TransferRow row)
-    {try{await DbContext.ExecuteAsync("UPDATE HYRJA_E_MALLIT SET SASIA=@SASIA,Kostoja=@Kostoja,Qmimi_Baze=@Kostoja,TVSH=@TVSH,[ÇMIMI_I_SHITJES]=@CmimiShitjes,LogedBy=@logedBy WHERE ID=@ID AND LlojiDokumentit=@lloji AND ISNULL(VALIDIMI,0)=0",new{row.ID,row.SASIA,row.Kostoja,row.TVSH,row.CmimiShitjes,lloji=TransferType,logedBy=UserSession.Current!.Emri});}catch(Exception ex){Log.Error(ex,"TransferRepository.UpdateRowAsync");}}
+    {try{await DbContext.ExecuteAsync("UPDATE HYRJA_E_MALLIT SET SASIA=@SASIA,Kostoja=@Kostoja,Qmimi_Baze=@Kostoja,TVSH=@TVSH,[ÇMIMI_I_SHITJES]=@CmimiShitjes,LogedBy=@logedBy WHERE ID=@ID AND LlojiDokumentit=@lloji AND ISNULL(VALIDIMI,0)=0",new{row.ID,row.SASIA,row.Kostoja,row.TVSH,row.CmimiShitjes,lloji=TransferType,logedBy=UserSession.Current!.Emri});}catch(Exception ex){Log.Error(ex,"TransferRepository.UpdateRowAsync");throw;}}
     /// <summary>
-    /// Same rule as the update: a confirmed row is never deleted.
+    /// Same rule as the update: a confirmed row is never deleted, and a database error reaches the
+    /// caller.
     /// </summary>
-    public async Task DeleteRowAsync(int id){try{await DbContext.ExecuteAsync("DELETE FROM HYRJA_E_MALLIT WHERE ID=@id AND LlojiDokumentit=@lloji AND ISNULL(VALIDIMI,0)=0",new{id,lloji=TransferType});}catch(Exception ex){Log.Error(ex,"TransferRepository.DeleteRowAsync");}}
+    public async Task DeleteRowAsync(int id){try{await DbContext.ExecuteAsync("DELETE FROM HYRJA_E_MALLIT WHERE ID=@id AND LlojiDokumentit=@lloji AND ISNULL(VALIDIMI,0)=0",new{id,lloji=TransferType});}catch(Exception ex){Log.Error(ex,"TransferRepository.DeleteRowAsync");throw;}}
     // Transfer ka doc-level source/destination. Administrative validation locks both document rows and stock rows; no blind stock movement.
     public async Task<(bool Ok,string Message)> ValidateAsync(int nr,int viti,int sourceStoreId)
     {
@@ -88,18 +90,19 @@ VALUES (@IDN,@Bar,@Emertimi,@Njesia,@nr,@viti,@data,@destinationStoreId,@sourceS
         // The document rows are locked with UPDLOCK,HOLDLOCK before any check, so a second
         // confirmation of the same document waits here and then finds VALIDIMI already set,
         // instead of moving stock twice.
-        try{var doc=await conn.QueryFirstOrDefaultAsync<(int Destination,int Rows)>("SELECT ISNULL(MAX(Dyqani),0) AS Destination, COUNT(1) AS Rows FROM HYRJA_E_MALLIT WITH (UPDLOCK,HOLDLOCK) WHERE NR_I_HYRJES=@nr AND VITI=@viti AND LlojiDokumentit=@lloji AND ISNULL(PrejDyqanit,0)=@sourceStoreId AND ISNULL(VALIDIMI,0)=0",new{nr,viti,sourceStoreId,lloji=TransferType},tr);if(doc.Rows==0){await tr.RollbackAsync();return(false,"Dokumenti nuk u gjet ose është validuar më parë.");}if(doc.Destination<=0||doc.Destination==sourceStoreId){await tr.RollbackAsync();return(false,"Zgjidhni dy filiale/projekte të ndryshme.");}var badRow=await conn.QueryFirstOrDefaultAsync<TransferRow>("SELECT TOP 1 IDN, Emertimi, SASIA FROM HYRJA_E_MALLIT WHERE NR_I_HYRJES=@nr AND VITI=@viti AND LlojiDokumentit=@lloji AND ISNULL(PrejDyqanit,0)=@sourceStoreId AND ISNULL(SASIA,0)<=0",new{nr,viti,sourceStoreId,lloji=TransferType},tr);if(badRow!=null){await tr.RollbackAsync();return(false,$"Sasia duhet të jetë më e madhe se zero: {badRow.Emertimi}");}var low=await conn.QueryFirstOrDefaultAsync<TransferRow>(@"WITH x AS ( SELECT IDN, MAX(Emertimi) AS Emertimi, SUM(ISNULL(SASIA,0)) AS SASIA FROM HYRJA_E_MALLIT WITH (UPDLOCK,HOLDLOCK) WHERE NR_I_HYRJES=@nr AND VITI=@viti AND LlojiDokumentit=@lloji AND ISNULL(PrejDyqanit,0)=@sourceStoreId GROUP BY IDN) SELECT TOP 1 x.IDN, x.Emertimi, ISNULL(s.stoku,0) AS Stoku, x.SASIA FROM x LEFT JOIN Stoku_tbl s WITH (UPDLOCK,HOLDLOCK) ON s.IDN=x.IDN AND s.Dyqani=@sourceStoreId WHERE ISNULL(s.stoku,0)<x.SASIA ORDER BY x.Emertimi",new{nr,viti,sourceStoreId,lloji=TransferType},tr);
+        try{var doc=await conn.QueryFirstOrDefaultAsync<(int Destination,int Rows)>("SELECT ISNULL(MAX(Dyqani),0) AS Destination, COUNT(1) AS Rows FROM HYRJA_E_MALLIT WITH (UPDLOCK,HOLDLOCK) WHERE NR_I_HYRJES=@nr AND VITI=@viti AND LlojiDokumentit=@lloji AND ISNULL(PrejDyqanit,0)=@sourceStoreId AND ISNULL(VALIDIMI,0)=0",new{nr,viti,sourceStoreId,lloji=TransferType},tr);if(doc.Rows==0){await tr.RollbackAsync();return(false,"Dokumenti nuk u gjet ose është validuar më parë.");}if(doc.Destination<=0||doc.Destination==sourceStoreId){await tr.RollbackAsync();return(false,"Zgjidhni dy filiale/projekte të ndryshme.");}var badRow=await conn.QueryFirstOrDefaultAsync<TransferRow>("SELECT TOP 1 IDN, Emertimi, SASIA FROM HYRJA_E_MALLIT WHERE NR_I_HYRJES=@nr AND VITI=@viti AND LlojiDokumentit=@lloji AND ISNULL(PrejDyqanit,0)=@sourceStoreId AND ISNULL(SASIA,0)<=0",new{nr,viti,sourceStoreId,lloji=TransferType},tr);if(badRow!=null){await tr.RollbackAsync();return(false,$"Sasia duhet të jetë më e madhe se zero: {badRow.Emertimi}");}var low=await conn.QueryFirstOrDefaultAsync<TransferRow>(@"WITH x AS ( SELECT IDN, MAX(Emertimi) AS Emertimi, SUM(ISNULL(SASIA,0)) AS SASIA FROM HYRJA_E_MALLIT WITH (UPDLOCK,HOLDLOCK) WHERE NR_I_HYRJES=@nr AND VITI=@viti AND LlojiDokumentit=@lloji AND ISNULL(PrejDyqanit,0)=@sourceStoreId AND ISNULL(VALIDIMI,0)=0 GROUP BY IDN) SELECT TOP 1 x.IDN, x.Emertimi, ISNULL(s.stoku,0) AS Stoku, x.SASIA FROM x LEFT JOIN Stoku_tbl s WITH (UPDLOCK,HOLDLOCK) ON s.IDN=x.IDN AND s.Dyqani=@sourceStoreId WHERE ISNULL(s.stoku,0)<x.SASIA ORDER BY x.Emertimi",new{nr,viti,sourceStoreId,lloji=TransferType},tr);
         if(low!=null){await tr.RollbackAsync();return(false,$"Artikulli {low.Emertimi} nuk ka stok të mjaftueshëm. Stoku: {low.Stoku:N3}, kërkohet: {low.SASIA:N3}.");}
+        // Only the lines not yet confirmed move, so a line confirmed earlier is not moved again.
         // Stock leaves the source only where a Stoku_tbl row already exists for the item; the
-        // shortage check above has just proved each such row holds at least the document total, so
+        // shortage check above has just proved each such row holds at least those lines' total, so
         // no item is skipped here.
         await conn.ExecuteAsync(@"MERGE Stoku_tbl WITH (SERIALIZABLE) AS tgt USING (SELECT IDN, SUM(ISNULL(SASIA,0)) AS Sasia FROM HYRJA_E_MALLIT
-WHERE NR_I_HYRJES=@nr AND VITI=@viti AND LlojiDokumentit=@lloji AND ISNULL(PrejDyqanit,0)=@sourceStoreId GROUP BY IDN) AS src ON tgt.IDN=src.IDN AND tgt.Dyqani=@sourceStoreId
+WHERE NR_I_HYRJES=@nr AND VITI=@viti AND LlojiDokumentit=@lloji AND ISNULL(PrejDyqanit,0)=@sourceStoreId AND ISNULL(VALIDIMI,0)=0 GROUP BY IDN) AS src ON tgt.IDN=src.IDN AND tgt.Dyqani=@sourceStoreId
 WHEN MATCHED THEN UPDATE SET stoku=ISNULL(tgt.stoku,0)-src.Sasia;",new{nr,viti,sourceStoreId,lloji=TransferType},tr);
         // The destination gets a new Stoku_tbl row when it has never held the item, so the
         // transferred quantity is never dropped.
         await conn.ExecuteAsync(@"MERGE Stoku_tbl WITH (SERIALIZABLE) AS tgt USING (SELECT IDN, SUM(ISNULL(SASIA,0)) AS Sasia FROM HYRJA_E_MALLIT
-WHERE NR_I_HYRJES=@nr AND VITI=@viti AND LlojiDokumentit=@lloji AND ISNULL(PrejDyqanit,0)=@sourceStoreId GROUP BY IDN) AS src ON tgt.IDN=src.IDN AND tgt.Dyqani=@destinationStoreId
+WHERE NR_I_HYRJES=@nr AND VITI=@viti AND LlojiDokumentit=@lloji AND ISNULL(PrejDyqanit,0)=@sourceStoreId AND ISNULL(VALIDIMI,0)=0 GROUP BY IDN) AS src ON tgt.IDN=src.IDN AND tgt.Dyqani=@destinationStoreId
 WHEN MATCHED THEN UPDATE SET stoku=ISNULL(tgt.stoku,0)+src.Sasia WHEN NOT MATCHED THEN INSERT (IDN,Dyqani,stoku) VALUES (src.IDN,@destinationStoreId,src.Sasia);",new{nr,viti,sourceStoreId,destinationStoreId=doc.Destination,lloji=TransferType},tr);
         // The lock flags are written in the same transaction as the stock movement, so either both
         // are committed or neither is.
@@ -111,22 +114,22 @@ WHEN MATCHED THEN UPDATE SET stoku=ISNULL(tgt.stoku,0)+src.Sasia WHEN NOT MATCHE
         // stored rows, not from the caller.
         try{using var conn=await DbContext.OpenAsync();using var tr=await conn.BeginTransactionAsync();
         try{var doc=await conn.QueryFirstOrDefaultAsync<(int Destination,int Rows)>("SELECT ISNULL(MAX(Dyqani),0) AS Destination, COUNT(1) AS Rows FROM HYRJA_E_MALLIT WITH (UPDLOCK,HOLDLOCK) WHERE NR_I_HYRJES=@nr AND VITI=@viti AND LlojiDokumentit=@lloji AND ISNULL(PrejDyqanit,0)=@sourceStoreId AND ISNULL(VALIDIMI,0)=1",new{nr,viti,sourceStoreId,lloji=TransferType},tr);if(doc.Rows==0){await tr.RollbackAsync();return(false,"Dokumenti nuk u gjet ose nuk është i validuar.");}
-        // Undoing needs the destination to still hold the full per-item quantity; if 7 arrived and
-        // 2 were sold since, stock 5 < 7 blocks the reversal rather than driving the destination
-        // negative.
+        // Only confirmed lines are reversed, since unconfirmed ones never moved stock. Undoing needs
+        // the destination to still hold their full per-item quantity; if 7 arrived and 2 were sold
+        // since, stock 5 < 7 blocks the reversal rather than driving the destination negative.
         var forward=await conn.QueryFirstOrDefaultAsync<TransferRow>(@"WITH x AS ( SELECT IDN, MAX(Emertimi) AS Emertimi, SUM(ISNULL(SASIA,0)) AS SASIA 
- FROM HYRJA_E_MALLIT WITH (UPDLOCK,HOLDLOCK)  WHERE NR_I_HYRJES=@nr AND VITI=@viti AND LlojiDokumentit=@lloji AND ISNULL(PrejDyqanit,0)=@sourceStoreId GROUP BY IDN) SELECT TOP 1 x.IDN, x.Emertimi, ISNULL(s.stoku,0) AS Stoku, x.SASIA FROM x LEFT JOIN Stoku_tbl s WITH (UPDLOCK,HOLDLOCK) ON s.IDN=x.IDN AND s.Dyqani=@destinationStoreId WHERE ISNULL(s.stoku,0)<x.SASIA ORDER BY x.Emertimi",new{nr,viti,sourceStoreId,destinationStoreId=doc.Destination,lloji=TransferType},tr);
+ FROM HYRJA_E_MALLIT WITH (UPDLOCK,HOLDLOCK)  WHERE NR_I_HYRJES=@nr AND VITI=@viti AND LlojiDokumentit=@lloji AND ISNULL(PrejDyqanit,0)=@sourceStoreId AND ISNULL(VALIDIMI,0)=1 GROUP BY IDN) SELECT TOP 1 x.IDN, x.Emertimi, ISNULL(s.stoku,0) AS Stoku, x.SASIA FROM x LEFT JOIN Stoku_tbl s WITH (UPDLOCK,HOLDLOCK) ON s.IDN=x.IDN AND s.Dyqani=@destinationStoreId WHERE ISNULL(s.stoku,0)<x.SASIA ORDER BY x.Emertimi",new{nr,viti,sourceStoreId,destinationStoreId=doc.Destination,lloji=TransferType},tr);
         if(forward!=null){await tr.RollbackAsync();return(false,$"Nuk mund të çvalidohet. Në destinacion mungon stoku për {forward.Emertimi}.");}
         // The source may have lost its stock row since confirmation, so a missing row is recreated
         // with the returned quantity.
         await conn.ExecuteAsync(@"MERGE Stoku_tbl WITH (SERIALIZABLE) AS tgt USING (SELECT IDN, SUM(ISNULL(SASIA,0)) AS Sasia FROM HYRJA_E_MALLIT
-WHERE NR_I_HYRJES=@nr AND VITI=@viti AND LlojiDokumentit=@lloji AND ISNULL(PrejDyqanit,0)=@sourceStoreId GROUP BY IDN) AS src ON tgt.IDN=src.IDN AND tgt.Dyqani=@sourceStoreId
+WHERE NR_I_HYRJES=@nr AND VITI=@viti AND LlojiDokumentit=@lloji AND ISNULL(PrejDyqanit,0)=@sourceStoreId AND ISNULL(VALIDIMI,0)=1 GROUP BY IDN) AS src ON tgt.IDN=src.IDN AND tgt.Dyqani=@sourceStoreId
 WHEN MATCHED THEN UPDATE SET stoku=ISNULL(tgt.stoku,0)+src.Sasia WHEN NOT MATCHED THEN INSERT (IDN,Dyqani,stoku) VALUES (src.IDN,@sourceStoreId,src.Sasia);",new{nr,viti,sourceStoreId,lloji=TransferType},tr);
         // An inner join is enough here because the check above guarantees a destination row with
         // enough stock for every item.
         await conn.ExecuteAsync(@"UPDATE tgt SET stoku=ISNULL(tgt.stoku,0)-src.Sasia FROM Stoku_tbl tgt INNER JOIN (
 SELECT IDN, SUM(ISNULL(SASIA,0)) AS Sasia FROM HYRJA_E_MALLIT
-WHERE NR_I_HYRJES=@nr AND VITI=@viti AND LlojiDokumentit=@lloji AND ISNULL(PrejDyqanit,0)=@sourceStoreId GROUP BY IDN) src ON tgt.IDN=src.IDN AND tgt.Dyqani=@destinationStoreId",new{nr,viti,sourceStoreId,destinationStoreId=doc.Destination,lloji=TransferType},tr);
+WHERE NR_I_HYRJES=@nr AND VITI=@viti AND LlojiDokumentit=@lloji AND ISNULL(PrejDyqanit,0)=@sourceStoreId AND ISNULL(VALIDIMI,0)=1 GROUP BY IDN) src ON tgt.IDN=src.IDN AND tgt.Dyqani=@destinationStoreId",new{nr,viti,sourceStoreId,destinationStoreId=doc.Destination,lloji=TransferType},tr);
         // Clearing VALIDIMI puts the lines back under the update and delete rules, which only
         // touch rows with VALIDIMI 0.
         await conn.ExecuteAsync("UPDATE HYRJA_E_MALLIT SET VALIDIMI=0, PranuarNgaDyqani=0 WHERE NR_I_HYRJES=@nr AND VITI=@viti AND LlojiDokumentit=@lloji AND ISNULL(PrejDyqanit,0)=@sourceStoreId",new{nr,viti,sourceStoreId,lloji=TransferType},tr);await tr.CommitAsync();return(true,"");}catch(Exception ex){try{await tr.RollbackAsync();}catch{}Log.Error(ex,"TransferRepository.UnvalidateAsync inner");return(false,ex.Message);}}catch(Exception ex){Log.Error(ex,"TransferRepository.UnvalidateAsync");return(false,ex.Message);}

@@ -66,12 +66,12 @@ public sealed class VatChangeRepository
                 }
                 else
                 {
-                    // The rate is changed first so the margin is derived from the unchanged price
-                    // at the new rate. For example, price 132 at 10% gives net 120, so BAZA 100
-                    // gives margin 20%. When BAZA is 0, the margin is kept as it was.
+                    // The rate and the margin change in one statement, on the articles at the old
+                    // rate only, so the margin is derived from the unchanged price at the new
+                    // rate. For example, price 132 at 10% gives net 120, so BAZA 100 gives margin
+                    // 20%. When BAZA is 0, the margin is kept as it was.
                     await cn.ExecuteAsync(
-                        "UPDATE ARTIKUJT SET TVSH=@toVat WHERE ISNULL(TVSH,0)=@fromVat AND ISNULL(STATUSI,1)=1; " +
-                        "UPDATE ARTIKUJT SET MAZHA=CASE WHEN ISNULL(BAZA,0)=0 THEN ISNULL(MAZHA,0) ELSE (([ÇMIMI_I_SHITJES]/(1+ISNULL(TVSH,0)/100.0))-BAZA)/BAZA*100 END WHERE ISNULL(TVSH,0)=@toVat AND ISNULL(STATUSI,1)=1;",
+                        "UPDATE ARTIKUJT SET TVSH=@toVat, MAZHA=CASE WHEN ISNULL(BAZA,0)=0 THEN ISNULL(MAZHA,0) ELSE (([ÇMIMI_I_SHITJES]/(1+@toVat/100.0))-BAZA)/BAZA*100 END WHERE ISNULL(TVSH,0)=@fromVat AND ISNULL(STATUSI,1)=1;",
                         p, transaction: tx);
                 }
                 // Rows is the count taken under lock before the updates.

@@ -247,19 +247,31 @@ ELSE BEGIN SELECT CASE WHEN s.IDN IS NULL THEN ISNULL(a.HYRJE,0) - ISNULL(a.DALJ
 
         /// <summary>
         /// Replaces every draft line of the document with the given lines and rewrites its comment,
-        /// all in one transaction. A number of 0 or less gets the next free number; that number is
-        /// looked up before the transaction opens. Returns the number used.
+        /// all in one transaction. A number of 0 or less gets the next free number, taken again
+        /// under lock inside the transaction, so two new documents never share it. Returns the
+        /// number used.
         /// </summary>
         public async Task<int> SaveDraftAsync(int nrFatures, int viti, DateTime data, int dyqani, int llojiDokumentit,
             int? bleresiId, int menyraPageses, decimal paguar, int agjentiId, string komenti, List<KasaLinjaShitjes> lines, string logedBy)
         {
-            if (nrFatures <= 0) nrFatures = await GetNextNrDaljesAsync(dyqani, viti, llojiDokumentit);
+            bool isNew = nrFatures <= 0;
+            if (isNew) nrFatures = await GetNextNrDaljesAsync(dyqani, viti, llojiDokumentit);
             await using var conn = await db.OpenAsync();
             await using var tx = await conn.BeginTransactionAsync();
             try
             {
+                // UPDLOCK and HOLDLOCK keep the range locked until commit, so a second new
+                // document of this shop and year waits here and then takes the next number.
+                if (isNew) nrFatures = await conn.ExecuteScalarAsync<int>(
+                    @"SELECT ISNULL(MAX(v),0)+1 FROM (
+                        SELECT NR_I_FATURES AS v FROM Paragonat WITH (UPDLOCK, HOLDLOCK) WHERE VITI=@viti AND Dyqani=@dyqani
+                        UNION ALL
+                        SELECT NR_I_FATURES FROM DALJA_E_MALLIT WITH (UPDLOCK, HOLDLOCK)
+                        WHERE VITI=@viti AND Dyqani=@dyqani AND LlojiDokumentit=@lloji) t",
+                    new { lloji = llojiDokumentit, dyqani = dyqani, viti = viti }, tx);
+                // Lines with no type belong to a retail document too, as load and list read them.
                 int validated = await conn.ExecuteScalarAsync<int>(
-                    "SELECT COUNT(1) FROM DALJA_E_MALLIT WHERE NR_I_FATURES=@nr AND VITI=@viti AND Dyqani=@dyqani AND LlojiDokumentit=@lloji AND ISNULL(VALIDIMI,0)=1",
+                    "SELECT COUNT(1) FROM DALJA_E_MALLIT WHERE NR_I_FATURES=@nr AND VITI=@viti AND Dyqani=@dyqani AND " + DocumentTypePredicate("DALJA_E_MALLIT") + " AND ISNULL(VALIDIMI,0)=1",
                     new { lloji = llojiDokumentit, nr = nrFatures, viti = viti, dyqani = dyqani }, tx);
                 // A validated document must be unvalidated before it can be changed. Otherwise its
                 // draft lines would be replaced while the buyer card and stock still reflect the
@@ -268,7 +280,7 @@ ELSE BEGIN SELECT CASE WHEN s.IDN IS NULL THEN ISNULL(a.HYRJE,0) - ISNULL(a.DALJ
 
                 // Delete-then-insert is how lines are edited, so line IDs change on every save.
                 await conn.ExecuteAsync(
-                    "DELETE FROM DALJA_E_MALLIT WHERE NR_I_FATURES=@nr AND VITI=@viti AND Dyqani=@dyqani AND LlojiDokumentit=@lloji AND ISNULL(VALIDIMI,0)=0",
+                    "DELETE FROM DALJA_E_MALLIT WHERE NR_I_FATURES=@nr AND VITI=@viti AND Dyqani=@dyqani AND " + DocumentTypePredicate("DALJA_E_MALLIT") + " AND ISNULL(VALIDIMI,0)=0",
                     new { lloji = llojiDokumentit, nr = nrFatures, viti = viti, dyqani = dyqani }, tx);
 
                 foreach (var l in lines)

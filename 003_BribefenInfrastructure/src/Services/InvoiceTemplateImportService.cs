@@ -366,7 +366,7 @@ public sealed class InvoiceTemplateImportService
         foreach (string line in lines.Take(15))
         {
             string upper = NormalizeHeader(line);
-            if (!upper.Contains("FATURE") && !upper.Contains("INVOICE"))
+            if (!upper.Contains("FATUR") && !upper.Contains("INVOICE"))
                 continue;
 
             string[] parts = line.Split(new[] { ':', '#' }, 2, StringSplitOptions.TrimEntries);

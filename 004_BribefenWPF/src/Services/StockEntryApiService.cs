@@ -15,11 +15,11 @@ public sealed class StockEntryApiService
 
     public bool Enabled => _api.Enabled;
 
-    public Task<List<HyrjaDraftHeader>> GetDocumentsAsync(bool onlyUnvalidated, string search, int? year, int limit, int documentType)
-        => _api.GetAsync<List<HyrjaDraftHeader>>($"api/v1/purchases/documents?onlyUnvalidated={onlyUnvalidated.ToString().ToLowerInvariant()}&search={Uri.EscapeDataString(search)}&year={year}&limit={limit}&documentType={documentType}")!;
+    public Task<List<HyrjaDraftHeader>> GetDocumentsAsync(bool onlyUnvalidated, string? search, int? year, int limit, int documentType)
+        => _api.GetAsync<List<HyrjaDraftHeader>>($"api/v1/purchases/documents?onlyUnvalidated={onlyUnvalidated.ToString().ToLowerInvariant()}&search={Uri.EscapeDataString(search ?? "")}&year={year}&limit={limit}&documentType={documentType}")!;
 
-    public Task<List<HyrjaDraftHeader>> FindValidatedDocumentsAsync(string query, int year, int supplierId, int documentType)
-        => _api.GetAsync<List<HyrjaDraftHeader>>($"api/v1/purchases/validated-search?query={Uri.EscapeDataString(query)}&year={year}&supplierId={supplierId}&documentType={documentType}")!;
+    public Task<List<HyrjaDraftHeader>> FindValidatedDocumentsAsync(string? query, int year, int supplierId, int documentType)
+        => _api.GetAsync<List<HyrjaDraftHeader>>($"api/v1/purchases/validated-search?query={Uri.EscapeDataString(query ?? "")}&year={year}&supplierId={supplierId}&documentType={documentType}")!;
 
     public async Task<List<HyrjaRow>> GetRowsAsync(int entryNumber, int year, int documentType)
         => await _api.GetAsync<List<HyrjaRow>>($"api/v1/purchases/documents/{year}/{entryNumber}/rows?documentType={documentType}") ?? [];
@@ -35,11 +35,11 @@ public sealed class StockEntryApiService
         return dto is null ? new() : new PurchasePaymentInfo { Menyra = dto.PaymentMethodId, Paguar = dto.Paid };
     }
 
-    public async Task<int?> FindDuplicateSupplierInvoiceAsync(string invoiceNumber, int supplierId, int entryNumber, int year, int documentType)
+    public async Task<int?> FindDuplicateSupplierInvoiceAsync(string? invoiceNumber, int supplierId, int entryNumber, int year, int documentType)
     {
         // Every free-text value is escaped with Uri.EscapeDataString so spaces, ampersands or
-        // slashes cannot split the query string.
-        string url = $"api/v1/purchases/duplicate-supplier-invoice?invoiceNumber={Uri.EscapeDataString(invoiceNumber)}&supplierId={supplierId}&entryNumber={entryNumber}&year={year}&documentType={documentType}";
+        // slashes cannot split the query string; a missing value is sent empty.
+        string url = $"api/v1/purchases/duplicate-supplier-invoice?invoiceNumber={Uri.EscapeDataString(invoiceNumber ?? "")}&supplierId={supplierId}&entryNumber={entryNumber}&year={year}&documentType={documentType}";
         var dto = await _api.GetAsync<DuplicateDto>(url);
         // Returns the entry number of another document with the same supplier invoice number, or
         // null when the server finds none or returns nothing.

@@ -87,10 +87,12 @@ public sealed class StockEntryGateway
             row.HyrjePerjashtuar = vatExempt;
             row.LlojiDokumentit = type;
             // A zero ID marks a row not yet stored; the ID returned by the insert is written back
-            // so a later save updates the row instead of inserting it again.
+            // so a later save updates the row instead of inserting it again. An insert that
+            // returns 0 stored nothing, so the save is reported as failed.
             if (row.ID == 0)
             {
                 row.ID = await _local.InsertRowAsync(row);
+                if (row.ID == 0) return new PurchaseSaveClientResult(false, "Rreshti nuk u ruajt.", entry, year, rows);
             }
             else
             {

@@ -96,6 +96,9 @@ namespace Bribefen.WPF.Views.Artikujt
             // FetchDirectAsync runs the full search and can open an exact match directly.
             if (q.All(char.IsDigit)) { PanelSearch.Visibility = Visibility.Collapsed; return; }
             var list = await SearchLightAsync(q);
+            // A slower search for text changed since, or cleared when the search closed, is
+            // dropped, so it neither replaces newer results nor reopens the panel.
+            if (TxtKerko.Text.Trim() != q) return;
             GridSearch.ItemsSource = list;
             PanelSearch.Visibility = Visibility.Visible;
             PanelHyrja.Visibility  = Visibility.Collapsed;
@@ -311,14 +314,14 @@ namespace Bribefen.WPF.Views.Artikujt
             if (e.Key != Key.Delete) return;
             if (GridBarkoda.SelectedItem is not BarkodaRow row) return;
             e.Handled = true;
+            // The stored barcode is deleted only for an article that has already been saved, and
+            // first, so a failed delete leaves the row in the grid.
+            if (_current?.IDN > 0)
+                await DeleteBarcodeAsync(_current.IDN, row.Barkodi);
             var list = (GridBarkoda.ItemsSource as List<BarkodaRow>) ?? [];
-            // The row leaves the grid at once. The stored barcode is deleted only for an article
-            // that has already been saved.
             list.Remove(row);
             GridBarkoda.ItemsSource = null;
             GridBarkoda.ItemsSource = list;
-            if (_current?.IDN > 0)
-                await DeleteBarcodeAsync(_current.IDN, row.Barkodi);
         }
 
         private async void BtnGjeneroBarkod_Click(object s, RoutedEventArgs e)

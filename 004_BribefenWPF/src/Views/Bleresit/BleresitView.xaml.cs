@@ -34,9 +34,12 @@ public partial class BleresitView : UserControl
         var kerko    = TxtKerko.Text.Trim();
         // The box is labelled to show inactive ones too, so unchecked or null means active only.
         var onlyAktiv = ChkJoAktiv.IsChecked != true;
-        Grid.ItemsSource = _api.Enabled
+        var rows = _api.Enabled
             ? await _api.SearchAsync(kerko, onlyAktiv)
             : await _repo.SearchAsync(kerko, onlyAktiv);
+        // A slower search for text or a filter changed since is dropped, so it never replaces the
+        // newer result.
+        if (kerko == TxtKerko.Text.Trim() && onlyAktiv == (ChkJoAktiv.IsChecked != true)) Grid.ItemsSource = rows;
     }
 
     private async void Refresh(object s, RoutedEventArgs e)              => await LoadGridAsync();
@@ -46,14 +49,17 @@ public partial class BleresitView : UserControl
     private async void Refresh(object s, TextChangedEventArgs e)         => await LoadGridAsync();
     private void Grid_SelectionChanged(object s, SelectionChangedEventArgs e)
     {
+        // While the edit form is open the buttons stay as ShowEdit left them.
+        if (PanelEdit.Visibility == Visibility.Visible) return;
         var sel = Grid.SelectedItem is Bleresi;
         BtnModifiko.IsEnabled = Application.Session.UserSession.Current.IsManager && sel;
         BtnFshi    .IsEnabled = Application.Session.UserSession.Current.IsManager && sel;
     }
 
+    // Double-click edits only where the Edit button may: a manager, with the form closed.
     private void Grid_DoubleClick(object s, MouseButtonEventArgs e)
     {
-        if (Grid.SelectedItem is Bleresi) BtnModifiko_Click(s, e);
+        if (Grid.SelectedItem is Bleresi && BtnModifiko.IsEnabled) BtnModifiko_Click(s, e);
     }
 
     private void BtnIRi_Click(object s, RoutedEventArgs e)
@@ -144,7 +150,7 @@ public partial class BleresitView : UserControl
         TxtTel         .Text = b.TEL;
         TxtAdresa      .Text = b.Adresa;
         TxtBanka       .Text = b.BANKA;
-        TxtZbritja     .Text = b.Zbritja.ToString("N1");
+        TxtZbritja     .Text = b.Zbritja.ToString("N4");
         TxtBonusKartela.Text = b.BonusKartela;
         ChkAktiv       .IsChecked = b.Aktiv;
     }
@@ -159,7 +165,8 @@ public partial class BleresitView : UserControl
         b.BANKA           = TxtBanka       .Text.Trim();
         // Unparsable or empty input quietly becomes 0, and the value is not trimmed or
         // range-checked. It is parsed with the current culture, the same culture that BindToForm's
-        // "N1" uses. For example, 12.5 shows as "12.5" and parses back to 12.5.
+        // "N4" uses, and N4 holds every place the column stores. For example, 12.25 shows as
+        // "12.2500" and parses back to 12.25.
         b.Zbritja         = decimal.TryParse(TxtZbritja.Text, out var d) ? d : 0;
         b.BonusKartela    = TxtBonusKartela.Text.Trim();
         // An indeterminate checkbox (null) counts as active. Only an explicit unchecked state

@@ -411,7 +411,9 @@ public partial class CmimorjaView : UserControl
             Vat = product.Vat,
             OldPrice = product.OldPrice,
             NewPrice = Math.Round(price, 2),
-            Margin = margin
+            Margin = margin,
+            // The discount the entered price gives, so discount mode keeps that price.
+            Discount = product.OldPrice == 0 ? 0 : (product.OldPrice - Math.Round(price, 2)) * 100 / product.OldPrice
         };
         Recalculate(line);
         _lines.Add(line);
@@ -456,7 +458,8 @@ public partial class CmimorjaView : UserControl
 
     private void LinesGrid_CellEditEnding(object? sender, DataGridCellEditEndingEventArgs e)
     {
-        if (e.Row.Item is not PriceListLine line || e.EditingElement is not TextBox box) return;
+        // A cancelled edit (Escape) leaves the line as it was.
+        if (e.EditAction != DataGridEditAction.Commit || e.Row.Item is not PriceListLine line || e.EditingElement is not TextBox box) return;
         if (!TryDecimal(box.Text, out var value)) return;
         if (e.Column == PriceColumn) line.NewPrice = value;
         else if (e.Column == MarginColumn) line.Margin = value;
@@ -791,9 +794,12 @@ public partial class CmimorjaView : UserControl
 
     /// <summary>
     /// Tries the current culture first, then reads a comma as a decimal point under the invariant
-    /// culture, so both "12,5" and "12.5" parse.
+    /// culture, so both "12,5" and "12.5" parse. The current culture is taken only when each of
+    /// its group separators is followed by three digits, so under en-US "1,234.50" is 1234.50
+    /// while "12,5" is 12.5, not 125.
     /// </summary>
     internal static bool TryDecimal(string? text, out decimal value) =>
+        (text ?? "").Split(CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator).Skip(1).All(g => g.TakeWhile(char.IsDigit).Count() == 3) &&
         decimal.TryParse(text, NumberStyles.Any, CultureInfo.CurrentCulture, out value) ||
         decimal.TryParse(text?.Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out value);
 }

@@ -38,14 +38,16 @@ namespace Bribefen.WPF.Views.Dyqanet
 
         // Editing always goes through the edit panel (BtnIRi / BtnModifiko / dbl-click).
 
+        // While the edit panel is open, Modify stays disabled as ShowEdit left it.
         private void Grid_SelectionChanged(object s, SelectionChangedEventArgs e) =>
-            BtnModifiko.IsEnabled = UserSession.Current.IsManager && Grid.SelectedItem is DyqaniModel;
+            BtnModifiko.IsEnabled = UserSession.Current.IsManager && Grid.SelectedItem is DyqaniModel &&
+                                    PanelEdit.Visibility != Visibility.Visible;
 
         private void Grid_DoubleClick(object s, System.Windows.Input.MouseButtonEventArgs e)
         {
-            // Double-click goes through the same path as Modify, so it loads the selected row into
-            // the edit panel.
-            if (Grid.SelectedItem is DyqaniModel) BtnModifiko_Click(s, e);
+            // Double-click goes through the same path as Modify, and only when Modify is enabled,
+            // so it loads the selected row into the edit panel for a manager with no edit open.
+            if (Grid.SelectedItem is DyqaniModel && BtnModifiko.IsEnabled) BtnModifiko_Click(s, e);
         }
 
         private void BtnIRi_Click(object s, RoutedEventArgs e)

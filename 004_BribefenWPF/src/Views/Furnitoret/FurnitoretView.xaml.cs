@@ -39,12 +39,17 @@ namespace Bribefen.WPF.Views.Furnitoret
 
         /// <summary>
         /// Reloads on first load, on every keystroke in the search box, and after each save or
-        /// deactivation. Search text is trimmed first.
+        /// deactivation. Search text is trimmed first, and a slower search for text changed since
+        /// is dropped, so it never replaces the newer result.
         /// </summary>
-        private async Task LoadGridAsync() =>
-            Grid.ItemsSource = _api.Enabled
-                ? await _api.SearchAsync(TxtKerko.Text.Trim(), false)
-                : await _repo.SearchAsync(TxtKerko.Text.Trim(), false);
+        private async Task LoadGridAsync()
+        {
+            var kerko = TxtKerko.Text.Trim();
+            var rows = _api.Enabled
+                ? await _api.SearchAsync(kerko, false)
+                : await _repo.SearchAsync(kerko, false);
+            if (kerko == TxtKerko.Text.Trim()) Grid.ItemsSource = rows;
+        }
 
         private async void Refresh(object s, TextChangedEventArgs e) => await LoadGridAsync();
 

@@ -50,8 +50,8 @@ public partial class ImportimiArtikujveView : UserControl
         CmbStore.SelectedValue = UserSession.Current.DyqaniID;
         DpDate.SelectedDate = DateTime.Today;
         var units = await _metadata.GetNjesiteAsync();
-        // Unit names that collide after normalization make ToDictionary throw.
-        _unitIds = units.ToDictionary(x => Normalize(x.Emri), x => x.ID, StringComparer.OrdinalIgnoreCase);
+        // Of unit names that collide after normalization, such as "m²" and "m³", the first is kept.
+        _unitIds = units.DistinctBy(x => Normalize(x.Emri), StringComparer.OrdinalIgnoreCase).ToDictionary(x => Normalize(x.Emri), x => x.ID, StringComparer.OrdinalIgnoreCase);
         // Prefers a piece-type unit as the default, then the first unit, then 0.
         _defaultUnitId = units.FirstOrDefault(x => Normalize(x.Emri) is "cope" or "cop" or "pcs")?.ID ?? units.FirstOrDefault()?.ID ?? 0;
     }

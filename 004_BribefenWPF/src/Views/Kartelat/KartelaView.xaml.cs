@@ -104,10 +104,14 @@ public partial class KartelaView : UserControl
 
         try
         {
-            GridStatement.ItemsSource = await _repo.GetStatementAsync(_kind, partnerId, from, to);
+            var rows = await _repo.GetStatementAsync(_kind, partnerId, from, to);
             // The balance is read without the date range, so it is the partner's full balance and
             // can differ from the sum of the rows shown.
             var balance = await _repo.GetBalanceAsync(_kind, partnerId);
+            // A slower statement for a partner no longer selected is dropped, so it never shows
+            // under the newly selected one.
+            if (!Equals(PartnerCombo.SelectedValue, partnerId)) return;
+            GridStatement.ItemsSource = rows;
             var label = _kind == LedgerKind.Blerësi ? "Borxhi i blerësit" : "Detyrimi ndaj furnitorit";
             BalanceText.Text = $"{label}: {balance:N2}";
         }

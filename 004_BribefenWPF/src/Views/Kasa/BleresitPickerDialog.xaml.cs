@@ -17,11 +17,11 @@ public partial class BleresitPickerDialog : Window
         _repo = repo;
 
         // The full list loads after the window is shown, so the grid stays empty until the first
-        // search returns and typing before then may be overwritten by this result.
+        // search returns; once typing has begun, the typed search's result is kept instead.
         Loaded += async (_, _) =>
         {
             var lista = await _repo.SearchAsync("", activeOnly: true);
-            GridBleresit.ItemsSource = lista;
+            if (TxtKerko.Text.Trim().Length == 0) GridBleresit.ItemsSource = lista;
             TxtKerko.Focus();
         };
     }
@@ -29,10 +29,10 @@ public partial class BleresitPickerDialog : Window
     private async void TxtKerko_TextChanged(object s, TextChangedEventArgs e)
     {
         var q = TxtKerko.Text.Trim();
-        // Each keystroke starts its own search; results are assigned in completion order, so a
-        // slower earlier query can replace a newer one.
+        // Each keystroke starts its own search; a result for text changed since is dropped, so a
+        // slower earlier query never replaces a newer one.
         var lista = await _repo.SearchAsync(q, activeOnly: true);
-        GridBleresit.ItemsSource = lista;
+        if (q == TxtKerko.Text.Trim()) GridBleresit.ItemsSource = lista;
     }
 
     private void TxtKerko_KeyDown(object s, KeyEventArgs e)

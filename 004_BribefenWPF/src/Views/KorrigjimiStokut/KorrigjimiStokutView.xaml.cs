@@ -150,10 +150,12 @@ public partial class KorrigjimiStokutView : UserControl
         TxtNr.Text = _nr.ToString();
     }
 
+    // The article is taken only once its stock is read, so a failed read leaves the earlier
+    // article and its stock together.
     private async void Kerkimi_ProductChosen(object? sender, Artikulli art)
     {
-        _selected = art;
         _selectedStock = await _repo.GetStockAsync(art.IDN, Store);
+        _selected = art;
         TxtArtikulli.Text = art.PERSHKRIMI_I_ARTIKULLIT;
         TxtStoku.Text = _selectedStock.ToString("N2");
         TxtSasia.Text = "";

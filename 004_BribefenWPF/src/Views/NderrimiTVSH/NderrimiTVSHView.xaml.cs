@@ -48,6 +48,8 @@ public partial class NderrimiTVSHView : UserControl
         }
 
         var count = await _repository.CountAffectedAsync(fromVat);
+        // A count for a rate no longer selected is dropped.
+        if (!Equals(CmbFromVat.SelectedValue, fromVat)) return;
         // The selected Id is displayed directly as the percentage.
         TxtAffected.Text = $"{count:N0} artikuj përdorin normën {fromVat}%";
     }

@@ -57,10 +57,13 @@ public partial class ShpenzimetView : UserControl
 
             ShopCombo.ItemsSource = shopsTask.Result;
             // Selects the session's shop. If that shop is not in the list, the first shop is
-            // chosen so that SelectedShopId points at a listed shop.
+            // chosen so that SelectedShopId points at a listed shop. The handler is detached
+            // meanwhile, so these selections do not load the expense types.
+            ShopCombo.SelectionChanged -= Shop_SelectionChanged;
             ShopCombo.SelectedValue = UserSession.Current.DyqaniID;
             if (ShopCombo.SelectedIndex < 0 && shopsTask.Result.Count > 0)
                 ShopCombo.SelectedIndex = 0;
+            ShopCombo.SelectionChanged += Shop_SelectionChanged;
             // Only managers may switch shops; everyone else stays on their own.
             ShopCombo.IsEnabled = UserSession.Current.IsManager;
 
@@ -108,8 +111,8 @@ public partial class ShpenzimetView : UserControl
 
     private async void Shop_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        // The selection set during loading raises this event before _loaded is true in effect, so
-        // skip it; ReloadExpenseTypesAsync runs once at the end of loading instead.
+        // The selection set during loading is made with this handler detached, and
+        // ReloadExpenseTypesAsync runs once at the end of loading instead.
         if (!_loaded) return;
         await ReloadExpenseTypesAsync();
     }
