@@ -247,22 +247,20 @@ ELSE BEGIN SELECT CASE WHEN s.IDN IS NULL THEN ISNULL(a.HYRJE,0) - ISNULL(a.DALJ
 
         /// <summary>
         /// Replaces every draft line of the document with the given lines and rewrites its comment,
-        /// all in one transaction. A number of 0 or less gets the next free number, taken again
-        /// under lock inside the transaction, so two new documents never share it. Returns the
-        /// number used.
+        /// all in one transaction. A number of 0 or less gets the next free number, taken under
+        /// lock inside the transaction, so two new documents never share it. Returns the number
+        /// used.
         /// </summary>
         public async Task<int> SaveDraftAsync(int nrFatures, int viti, DateTime data, int dyqani, int llojiDokumentit,
             int? bleresiId, int menyraPageses, decimal paguar, int agjentiId, string komenti, List<KasaLinjaShitjes> lines, string logedBy)
         {
-            bool isNew = nrFatures <= 0;
-            if (isNew) nrFatures = await GetNextNrDaljesAsync(dyqani, viti, llojiDokumentit);
             await using var conn = await db.OpenAsync();
             await using var tx = await conn.BeginTransactionAsync();
             try
             {
                 // UPDLOCK and HOLDLOCK keep the range locked until commit, so a second new
                 // document of this shop and year waits here and then takes the next number.
-                if (isNew) nrFatures = await conn.ExecuteScalarAsync<int>(
+                if (nrFatures <= 0) nrFatures = await conn.ExecuteScalarAsync<int>(
                     @"SELECT ISNULL(MAX(v),0)+1 FROM (
                         SELECT NR_I_FATURES AS v FROM Paragonat WITH (UPDLOCK, HOLDLOCK) WHERE VITI=@viti AND Dyqani=@dyqani
                         UNION ALL
