@@ -1,13 +1,9 @@
 namespace Bribefen.Domain.Models;
 
-/// <summary>
-/// Which ledger card: the customer's or the supplier's. The repository names the customer card
-/// Customer and the view Blerësi, so both names share one value.
-/// </summary>
+/// <summary>Which ledger card: the customer's or the supplier's.</summary>
 public enum LedgerKind
 {
     Customer,
-    Blerësi = Customer,
     Furnitori
 }
 

@@ -76,10 +76,8 @@ public sealed class ReportFilter
 }
 
 /// <summary>
-/// Which report to run and how to lay it out. ReportRepository names the reports in English and
-/// FastReportReportFactory by their older Albanian names, so each factory name is an alias of the
-/// repository kind whose columns its layout reads. Factory names must stay on distinct values: the
-/// factory tells them apart in the same if chain.
+/// Which report to run and how to lay it out: ReportRepository picks its query and
+/// FastReportReportFactory its layout by the same kind.
 /// </summary>
 public enum ReportKind
 {
@@ -102,7 +100,9 @@ public enum ReportKind
     CashSummary,
     StockAll,
     StockPositive,
+    // Runs the dated query, which leaves Njesia empty.
     StockNonZero,
+    // The dated stock kinds put receipts in Rabati and issues in ExtraRabati (Hyrje / Dalje).
     StockDated,
     DatedStockValue,
     StockValue,
@@ -115,6 +115,7 @@ public enum ReportKind
     ExpiryDates,
     ProductionClosed,
     ProductionInProgress,
+    // Cmimi is BAZA and Vlera the balance at BAZA, as its layout's "Çmimi" and "Vlera" expect.
     RawMaterials,
     SalesByProduct,
     SalesByProductInvoices,
@@ -133,52 +134,5 @@ public enum ReportKind
 
     // Factory layout with no repository report: its "Baza" column would show the sales lines'
     // price before discount, and the generic layout already fits those reports.
-    ShpenzimetPo,
-
-    Payments = SalesByPayment,
-    TaxasAndKufizime = SalesJournal,
-    InvoiceAndDund = PurchaseJournal,
-    Expenses = ExpenseJournal,
-    Investments = InvestmentsJournal,
-    IncomeStatement = ProfitSummary,
-    NdryshimetStoku = TopList,
-    FaturaShitjeStatement = CustomerObligations,
-    FaturaHyrjeStatement = SupplierObligations,
-    SalesVAT = ReceiptSales,
-    CashRegister = CashSummary,
-    Arka = Cash,
-    MovementTransfer = TransfersBook,
-    MarketingActions = ExecutionsBook,
-    Artikujt = StockOrderList,
-    ArtikullFinal = ProductsSoldList,
-    // The dated stock kinds put receipts in Rabati and issues in ExtraRabati (Hyrje / Dalje).
-    StokuMeVlere = DatedStockValue,
-    KartelaArtikelomaVlere = StockDated,
-    ProductReportQuantity = StockValue,
-    FaturaDita = StockByGroup,
-    FaturaMuaj = StockByGeneric,
-    // One layout with STOKU_MINIMAL as "Min.", shared by four names: spread over the plain stock
-    // lists, which all return that shape. Only StokuMinimal has a counterpart by name.
-    FaturaHyrje = StockAll,
-    FaturaHyrjeProjekti = StockPositive,
-    ReportHyrjet = StockNegative,
-    StokuMinimal = StockMissing,
-    PartneriStatement = PurchaseEntries,
-    ApprovedAndBlockedProducts = ExpiryDates,
-    ShpenzimetPerProdukt = ProductionClosed,
-    ShpenzimetMujore = ProductionInProgress,
-    RaportPrejLokacione = SalesByProduct,
-    StatistikatBlerje = SalesByProductInvoices,
-    ShitjetRoje = SalesByProductPlaces,
-    Parapagime = DeletedItems,
-    FaturatLikuiduara = SalesBySupplier,
-    ShizimetObligime = SalesByProducer,
-    Konsumi000 = SalesByCustomer,
-    ArtikujNgaFurnitori = ProductProfit,
-    FaturaHyrjeAfati = PaymentDue,
-    // Cmimi is BAZA and Vlera the balance at BAZA, as this layout's "Çmimi" and "Vlera" expect.
-    ArtikujNgaNdryshimetGjendjes = RawMaterials,
-    // Stock list with the unit column. StockNonZero runs the dated query, which leaves Njesia empty.
-    KartelaArtikelit = StockSelected,
-    KartelaArtikelitProjekti = StockNonZero
+    ShpenzimetPo
 }

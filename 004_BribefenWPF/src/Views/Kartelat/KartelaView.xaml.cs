@@ -22,7 +22,7 @@ public partial class KartelaView : UserControl
     private readonly LedgerKind _kind;
     private bool _initialized;
 
-    public KartelaView() : this(LedgerKind.Blerësi) { }
+    public KartelaView() : this(LedgerKind.Customer) { }
 
     public KartelaView(LedgerKind kind)
     {
@@ -30,7 +30,7 @@ public partial class KartelaView : UserControl
         _kind = kind;
         _repo = App.Services.GetRequiredService<LedgerRepository>();
 
-        if (kind == LedgerKind.Blerësi)
+        if (kind == LedgerKind.Customer)
         {
             HeaderBox.Header = "Kartela e Blerësit";
             LblPartner.Content = "Blerësi:";
@@ -112,7 +112,7 @@ public partial class KartelaView : UserControl
             // under the newly selected one.
             if (!Equals(PartnerCombo.SelectedValue, partnerId)) return;
             GridStatement.ItemsSource = rows;
-            var label = _kind == LedgerKind.Blerësi ? "Borxhi i blerësit" : "Detyrimi ndaj furnitorit";
+            var label = _kind == LedgerKind.Customer ? "Borxhi i blerësit" : "Detyrimi ndaj furnitorit";
             BalanceText.Text = $"{label}: {balance:N2}";
         }
         catch (Exception ex) { ShowError(ex); }
@@ -155,7 +155,7 @@ public partial class KartelaView : UserControl
             IsCharge = isCharge,
             PaymentMethodId = method,
             Dyqani = UserSession.Current.DyqaniID,
-            Komenti = _kind == LedgerKind.Blerësi ? TxtKomenti.Text.Trim() : "",
+            Komenti = _kind == LedgerKind.Customer ? TxtKomenti.Text.Trim() : "",
         };
 
         try
@@ -163,7 +163,7 @@ public partial class KartelaView : UserControl
             await _repo.AddPaymentAsync(_kind, payment);
             TxtAmount.Clear();
             TxtNrf.Clear();
-            if (_kind == LedgerKind.Blerësi) TxtKomenti.Clear();
+            if (_kind == LedgerKind.Customer) TxtKomenti.Clear();
             // The statement is reloaded only after a successful save, so the inputs are not
             // cleared when the save throws.
             await LoadStatementAsync();

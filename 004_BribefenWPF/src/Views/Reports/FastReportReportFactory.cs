@@ -52,14 +52,14 @@ internal static class FastReportReportFactory
 
         AddTitle(page, company, title, from, to, branch, width);
         AddColumnHeader(page, columns, width);
-        // Payments replace the flat data band with a grouped layout. The other kinds never get
+        // SalesByPayment replaces the flat data band with a grouped layout. The other kinds never get
         // group headers or subtotals.
-        if (kind == ReportKind.Payments)
+        if (kind == ReportKind.SalesByPayment)
             AddPaymentRows(report, page, columns, width);
         else
             AddRows(report, page, columns, width);
         // The summary is computed from the original rows, not the adjusted ones. That difference
-        // only matters for IncomeStatement, where the row set is collapsed to one aggregate row
+        // only matters for ProfitSummary, where the row set is collapsed to one aggregate row
         // and SummaryFor returns an empty string anyway.
         AddSummary(page, SummaryFor(kind, rows), operatorName, width);
         AddPageFooter(page, width);
@@ -94,10 +94,10 @@ internal static class FastReportReportFactory
             var values = new object[columns.Count + 2];
             for (var i = 0; i < columns.Count; i++)
                 values[i] = columns[i].Value(row);
-            // GroupKey is filled only for Payments, where it drives the group header condition;
+            // GroupKey is filled only for SalesByPayment, where it drives the group header condition;
             // every other kind stores an empty string so the table keeps one fixed shape for all
             // kinds.
-            values[^2] = kind == ReportKind.Payments ? row.Subjekti : "";
+            values[^2] = kind == ReportKind.SalesByPayment ? row.Subjekti : "";
             // Amount holds the raw decimal, not the formatted text, so the group total can sum it;
             // the visible C columns are strings and would not sum.
             values[^1] = row.VleraMeTvsh;
@@ -266,7 +266,7 @@ internal static class FastReportReportFactory
 
     internal static IReadOnlyList<ReportColumn> ColumnsFor(ReportKind kind)
     {
-        if (kind == ReportKind.Payments)
+        if (kind == ReportKind.SalesByPayment)
             return
             [
                 new ReportColumn("Lloji i pagesës", 190, row => row.Subjekti),
@@ -275,7 +275,7 @@ internal static class FastReportReportFactory
                 new ReportColumn("Vlera", 100, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right)
             ];
 
-        if (kind == ReportKind.TaxasAndKufizime)
+        if (kind == ReportKind.SalesJournal)
             return
             [
                 new ReportColumn("Data", 62, r => r.DataText, FastReportHorzAlign.Center),
@@ -291,7 +291,7 @@ internal static class FastReportReportFactory
                 new ReportColumn("TVSH 18%", 76, r => Money(r.Tvsh), FastReportHorzAlign.Right)
             ];
 
-        if (kind == ReportKind.InvoiceAndDund)
+        if (kind == ReportKind.PurchaseJournal)
             return
             [
                 new ReportColumn("Nr", 28, row => row.Nr.ToString(), FastReportHorzAlign.Right),
@@ -310,9 +310,9 @@ internal static class FastReportReportFactory
                 new ReportColumn("TVSH\nvendor", 66, row => Money(row.ExtraRabati), FastReportHorzAlign.Right)
             ];
 
-        if (kind is ReportKind.Expenses or ReportKind.Investments)
+        if (kind is ReportKind.ExpenseJournal or ReportKind.InvestmentsJournal)
         {
-            var docHeader = kind == ReportKind.Investments ? "Nr. investimit" : "Nr. shpenzimit";
+            var docHeader = kind == ReportKind.InvestmentsJournal ? "Nr. investimit" : "Nr. shpenzimit";
             return
             [
                 new ReportColumn("Nr", 28, row => row.Nr.ToString(), FastReportHorzAlign.Right),
@@ -328,7 +328,7 @@ internal static class FastReportReportFactory
             ];
         }
 
-        if (kind == ReportKind.IncomeStatement)
+        if (kind == ReportKind.ProfitSummary)
             return
             [
                 new ReportColumn("Qarkullimi", 170, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right),
@@ -336,7 +336,7 @@ internal static class FastReportReportFactory
                 new ReportColumn("Fitimi %", 120, row => Percentage(row), FastReportHorzAlign.Right)
             ];
 
-        if (kind == ReportKind.NdryshimetStoku)
+        if (kind == ReportKind.TopList)
             return
             [
                 new ReportColumn("Nr", 32, row => row.Nr.ToString(), FastReportHorzAlign.Right),
@@ -347,7 +347,7 @@ internal static class FastReportReportFactory
                 new ReportColumn("Vlera", 100, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right)
             ];
 
-        if (kind == ReportKind.FaturaShitjeStatement)
+        if (kind == ReportKind.CustomerObligations)
             return
             [
                 new ReportColumn("Nr", 35, row => row.Nr.ToString(), FastReportHorzAlign.Right),
@@ -355,7 +355,7 @@ internal static class FastReportReportFactory
                 new ReportColumn("Obligimi", 120, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right)
             ];
 
-        if (kind == ReportKind.FaturaHyrjeStatement)
+        if (kind == ReportKind.SupplierObligations)
             return
             [
                 new ReportColumn("Nr", 35, row => row.Nr.ToString(), FastReportHorzAlign.Right),
@@ -363,7 +363,7 @@ internal static class FastReportReportFactory
                 new ReportColumn("Obligimi", 120, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right)
             ];
 
-        if (kind == ReportKind.SalesVAT)
+        if (kind == ReportKind.ReceiptSales)
             return
             [
                 new ReportColumn("Nr", 35, row => row.Nr.ToString(), FastReportHorzAlign.Right),
@@ -373,15 +373,15 @@ internal static class FastReportReportFactory
                 new ReportColumn("Vlera", 120, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right)
             ];
 
-        if (kind is ReportKind.CashRegister or ReportKind.Arka)
+        if (kind is ReportKind.CashSummary or ReportKind.Cash)
         {
-            // The cash register and Arka reports share one layout. Only Arka adds a date column
+            // The cash summary and Cash reports share one layout. Only Cash adds a date column
             // after Nr, so the index of every later column shifts by one between the two.
             var columns = new List<ReportColumn>
             {
                 new ReportColumn("Nr", 35, row => row.Nr.ToString(), FastReportHorzAlign.Right)
             };
-            if (kind == ReportKind.Arka)
+            if (kind == ReportKind.Cash)
                 columns.Add(new ReportColumn("Data", 85, row => row.DataText, FastReportHorzAlign.Center));
             columns.Add(new ReportColumn("Subjekti", 330, row => row.Subjekti));
             columns.Add(new ReportColumn("Njësia", 140, row => row.Dyqani));
@@ -391,7 +391,7 @@ internal static class FastReportReportFactory
             return columns;
         }
 
-        if (kind == ReportKind.MovementTransfer)
+        if (kind == ReportKind.TransfersBook)
             return
             [
                 new ReportColumn("Nr", 32, row => row.Nr.ToString(), FastReportHorzAlign.Right),
@@ -404,7 +404,7 @@ internal static class FastReportReportFactory
                 new ReportColumn("Vlera", 105, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right)
             ];
 
-        if (kind == ReportKind.MarketingActions)
+        if (kind == ReportKind.ExecutionsBook)
             return
             [
                 new ReportColumn("Nr", 35, row => row.Nr.ToString(), FastReportHorzAlign.Right),
@@ -415,7 +415,7 @@ internal static class FastReportReportFactory
                 new ReportColumn("Vlera", 110, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right)
             ];
 
-        if (kind is ReportKind.Artikujt or ReportKind.ArtikullFinal)
+        if (kind is ReportKind.StockOrderList or ReportKind.ProductsSoldList)
             return
             [
                 new ReportColumn("Nr", 30, row => row.Nr.ToString(), FastReportHorzAlign.Right),
@@ -429,7 +429,7 @@ internal static class FastReportReportFactory
                 new ReportColumn("Çmimi i shitjes", 95, row => Money(row.Rabati), FastReportHorzAlign.Right)
             ];
 
-        if (kind == ReportKind.StokuMeVlere)
+        if (kind == ReportKind.DatedStockValue)
             return
             [
                 new ReportColumn("Nr", 28, row => row.Nr.ToString(), FastReportHorzAlign.Right),
@@ -442,7 +442,7 @@ internal static class FastReportReportFactory
                 new ReportColumn("Vlera", 85, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right)
             ];
 
-        if (kind == ReportKind.ProductReportQuantity)
+        if (kind == ReportKind.StockValue)
             return
             [
                 new ReportColumn("Nr", 28, row => row.Nr.ToString(), FastReportHorzAlign.Right),
@@ -454,15 +454,15 @@ internal static class FastReportReportFactory
                 new ReportColumn("Vlera", 88, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right)
             ];
 
-        if (kind is ReportKind.FaturaDita or ReportKind.FaturaMuaj)
+        if (kind is ReportKind.StockByGroup or ReportKind.StockByGeneric)
             return
             [
                 new ReportColumn("Nr", 36, row => row.Nr.ToString(), FastReportHorzAlign.Right),
-                new ReportColumn(kind == ReportKind.FaturaMuaj ? "Klasifikatori" : "Grupi", 390, row => row.Emertimi),
+                new ReportColumn(kind == ReportKind.StockByGeneric ? "Klasifikatori" : "Grupi", 390, row => row.Emertimi),
                 new ReportColumn("Stoku", 120, row => Quantity(row.Sasia), FastReportHorzAlign.Right)
             ];
 
-        if (kind is ReportKind.FaturaHyrje or ReportKind.FaturaHyrjeProjekti or ReportKind.ReportHyrjet or ReportKind.StokuMinimal)
+        if (kind is ReportKind.StockAll or ReportKind.StockPositive or ReportKind.StockNegative or ReportKind.StockMissing)
             return
             [
                 new ReportColumn("Nr", 28, row => row.Nr.ToString(), FastReportHorzAlign.Right),
@@ -476,7 +476,7 @@ internal static class FastReportReportFactory
                 new ReportColumn("Min.", 55, row => Quantity(row.Rabati), FastReportHorzAlign.Right)
             ];
 
-        if (kind == ReportKind.PartneriStatement)
+        if (kind == ReportKind.PurchaseEntries)
             return
             [
                 new ReportColumn("Nr", 28, row => row.Nr.ToString(), FastReportHorzAlign.Right),
@@ -491,7 +491,7 @@ internal static class FastReportReportFactory
                 new ReportColumn("Vlera", 75, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right)
             ];
 
-        if (kind == ReportKind.ApprovedAndBlockedProducts)
+        if (kind == ReportKind.ExpiryDates)
             return
             [
                 new ReportColumn("Nr", 32, row => row.Nr.ToString(), FastReportHorzAlign.Right),
@@ -502,7 +502,7 @@ internal static class FastReportReportFactory
                 new ReportColumn("Sasia", 85, row => Quantity(row.Sasia), FastReportHorzAlign.Right)
             ];
 
-        if (kind is ReportKind.ShpenzimetPerProdukt or ReportKind.ShpenzimetMujore)
+        if (kind is ReportKind.ProductionClosed or ReportKind.ProductionInProgress)
             return
             [
                 new ReportColumn("Nr", 32, row => row.Nr.ToString(), FastReportHorzAlign.Right),
@@ -516,7 +516,7 @@ internal static class FastReportReportFactory
                 new ReportColumn("Vlera", 90, row => Money(row.VleraPaTvsh), FastReportHorzAlign.Right)
             ];
 
-        if (kind == ReportKind.KartelaArtikelomaVlere)
+        if (kind == ReportKind.StockDated)
             return
             [
                 new ReportColumn("Nr", 30, row => row.Nr.ToString(), FastReportHorzAlign.Right),
@@ -529,7 +529,7 @@ internal static class FastReportReportFactory
                 new ReportColumn("Baza", 75, row => Money(row.CmimiPaRabat), FastReportHorzAlign.Right)
             ];
 
-        if (kind == ReportKind.RaportPrejLokacione)
+        if (kind == ReportKind.SalesByProduct)
             return
             [
                 new ReportColumn("Nr", 32, row => row.Nr.ToString(), FastReportHorzAlign.Right),
@@ -541,7 +541,7 @@ internal static class FastReportReportFactory
                 new ReportColumn("Vlera", 95, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right)
             ];
 
-        if (kind == ReportKind.StatistikatBlerje)
+        if (kind == ReportKind.SalesByProductInvoices)
             return
             [
                 new ReportColumn("Nr", 32, row => row.Nr.ToString(), FastReportHorzAlign.Right),
@@ -553,7 +553,7 @@ internal static class FastReportReportFactory
                 new ReportColumn("Vlera", 100, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right)
             ];
 
-        if (kind == ReportKind.ShitjetRoje)
+        if (kind == ReportKind.SalesByProductPlaces)
             return
             [
                 new ReportColumn("Nr", 36, row => row.Nr.ToString(), FastReportHorzAlign.Right),
@@ -561,7 +561,7 @@ internal static class FastReportReportFactory
                 new ReportColumn("Sasia", 120, row => Quantity(row.Sasia), FastReportHorzAlign.Right)
             ];
 
-        if (kind == ReportKind.Parapagime)
+        if (kind == ReportKind.DeletedItems)
             return
             [
                 new ReportColumn("Nr", 32, row => row.Nr.ToString(), FastReportHorzAlign.Right),
@@ -589,17 +589,17 @@ internal static class FastReportReportFactory
                 new ReportColumn("Vlera", 75, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right)
             ];
 
-        if (kind is ReportKind.FaturatLikuiduara or ReportKind.ShizimetObligime)
+        if (kind is ReportKind.SalesBySupplier or ReportKind.SalesByProducer)
             return
             [
                 new ReportColumn("Nr", 35, row => row.Nr.ToString(), FastReportHorzAlign.Right),
-                new ReportColumn(kind == ReportKind.FaturatLikuiduara ? "Llogaria" : "Shifra", 130, row => kind == ReportKind.FaturatLikuiduara ? row.Subjekti : Number(row.Shifra)),
-                new ReportColumn(kind == ReportKind.FaturatLikuiduara ? "Furnitori" : "Prodhuesi", 360, row => row.Emertimi),
+                new ReportColumn(kind == ReportKind.SalesBySupplier ? "Llogaria" : "Shifra", 130, row => kind == ReportKind.SalesBySupplier ? row.Subjekti : Number(row.Shifra)),
+                new ReportColumn(kind == ReportKind.SalesBySupplier ? "Furnitori" : "Prodhuesi", 360, row => row.Emertimi),
                 new ReportColumn("Sasia", 90, row => Quantity(row.Sasia), FastReportHorzAlign.Right),
                 new ReportColumn("Vlera", 110, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right)
             ];
 
-        if (kind == ReportKind.Konsumi000)
+        if (kind == ReportKind.SalesByCustomer)
             return
             [
                 new ReportColumn("Nr", 32, row => row.Nr.ToString(), FastReportHorzAlign.Right),
@@ -609,7 +609,7 @@ internal static class FastReportReportFactory
                 new ReportColumn("Vlera", 110, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right)
             ];
 
-        if (kind == ReportKind.ArtikujNgaFurnitori)
+        if (kind == ReportKind.ProductProfit)
             return
             [
                 new ReportColumn("Nr", 30, row => row.Nr.ToString(), FastReportHorzAlign.Right),
@@ -622,7 +622,7 @@ internal static class FastReportReportFactory
                 new ReportColumn("Fitimi", 90, row => Money(row.TvshVlera), FastReportHorzAlign.Right)
             ];
 
-        if (kind == ReportKind.FaturaHyrjeAfati)
+        if (kind == ReportKind.PaymentDue)
             return
             [
                 new ReportColumn("Nr", 32, row => row.Nr.ToString(), FastReportHorzAlign.Right),
@@ -635,7 +635,7 @@ internal static class FastReportReportFactory
                 new ReportColumn("Vlera", 100, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right)
             ];
 
-        if (kind == ReportKind.ArtikujNgaNdryshimetGjendjes)
+        if (kind == ReportKind.RawMaterials)
             return
             [
                 new ReportColumn("Nr", 28, row => row.Nr.ToString(), FastReportHorzAlign.Right),
@@ -647,7 +647,7 @@ internal static class FastReportReportFactory
                 new ReportColumn("Vlera", 90, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right)
             ];
 
-        if (kind is ReportKind.KartelaArtikelit or ReportKind.KartelaArtikelitProjekti)
+        if (kind is ReportKind.StockSelected or ReportKind.StockNonZero)
             return
             [
                 new ReportColumn("Nr", 28, row => row.Nr.ToString(), FastReportHorzAlign.Right),
@@ -685,14 +685,14 @@ internal static class FastReportReportFactory
 
     internal static IReadOnlyList<ReportRow> RowsFor(ReportKind kind, IReadOnlyList<ReportRow> rows)
     {
-        if (kind != ReportKind.IncomeStatement)
+        if (kind != ReportKind.ProfitSummary)
             return rows;
 
         IReadOnlyList<ReportRow> adjusted =
         [
             new ReportRow
             {
-                // IncomeStatement prints a single row that aggregates every input row, so its
+                // ProfitSummary prints a single row that aggregates every input row, so its
                 // columns show grand totals. Its summary line is empty, since there is nothing
                 // left to total.
                 VleraMeTvsh = rows.Sum(row => row.VleraMeTvsh),
@@ -705,7 +705,7 @@ internal static class FastReportReportFactory
 
     private static string SummaryFor(ReportKind kind, IReadOnlyList<ReportRow> rows)
     {
-        if (kind == ReportKind.Payments)
+        if (kind == ReportKind.SalesByPayment)
         {
             // Rows with Shifra equal to 1 are counted as cash, and every other value counts as
             // card, including zero and unknown codes. Cash plus card therefore always equals the
@@ -714,59 +714,59 @@ internal static class FastReportReportFactory
             var card = rows.Where(row => row.Shifra != 1).Sum(row => row.VleraMeTvsh);
             return $"Cash: {cash:N2}     Kartelë: {card:N2}     Total Shitja: {rows.Sum(row => row.VleraMeTvsh):N2}";
         }
-        if (kind == ReportKind.TaxasAndKufizime)
+        if (kind == ReportKind.SalesJournal)
             return $"Total shitjet: {rows.Sum(row => row.VleraMeTvsh):N2}     " +
                    $"Përjashtuara: {rows.Sum(row => row.VleraPaTvsh):N2}     " +
                    $"Eksportet: {rows.Sum(row => row.Rabati):N2}     " +
                    $"Baza/TVSH 8%: {rows.Sum(row => row.Cmimi):N2} / {rows.Sum(row => row.CmimiPaRabat):N2}     " +
                    $"Baza/TVSH 18%: {rows.Sum(row => row.ExtraRabati):N2} / {rows.Sum(row => row.Tvsh):N2}";
-        if (kind == ReportKind.InvoiceAndDund)
+        if (kind == ReportKind.PurchaseJournal)
             return $"Rreshta: {rows.Count:N0}     Blerjet/importet pa TVSH: {rows.Sum(row => row.VleraPaTvsh):N2}     " +
                    $"Import: {rows.Sum(row => row.Cmimi):N2} / TVSH {rows.Sum(row => row.CmimiPaRabat):N2}     " +
                    $"Vendor: {rows.Sum(row => row.Rabati):N2} / TVSH {rows.Sum(row => row.ExtraRabati):N2}";
-        if (kind is ReportKind.Expenses or ReportKind.Investments)
+        if (kind is ReportKind.ExpenseJournal or ReportKind.InvestmentsJournal)
         {
-            var label = kind == ReportKind.Investments ? "Investime" : "Shpenzime";
+            var label = kind == ReportKind.InvestmentsJournal ? "Investime" : "Shpenzime";
             return $"{label}: {rows.Count:N0}     Pa TVSH: {rows.Sum(row => row.VleraPaTvsh):N2}     " +
                    $"TVSH: {rows.Sum(row => row.TvshVlera):N2}     Vlera: {rows.Sum(row => row.VleraMeTvsh):N2}";
         }
-        if (kind == ReportKind.IncomeStatement)
+        if (kind == ReportKind.ProfitSummary)
             return "";
-        if (kind == ReportKind.FaturaShitjeStatement)
+        if (kind == ReportKind.CustomerObligations)
             return $"Blerës me obligime: {rows.Count:N0}     Totali i obligimeve: {rows.Sum(row => row.VleraMeTvsh):N2}";
-        if (kind == ReportKind.FaturaHyrjeStatement)
+        if (kind == ReportKind.SupplierObligations)
             return $"Furnitorë me obligime: {rows.Count:N0}     Totali i obligimeve: {rows.Sum(row => row.VleraMeTvsh):N2}";
-        if (kind == ReportKind.SalesVAT)
+        if (kind == ReportKind.ReceiptSales)
             return $"Paragona: {rows.Count:N0}     Totali pa TVSH: {rows.Sum(row => row.VleraPaTvsh):N2}     Totali: {rows.Sum(row => row.VleraMeTvsh):N2}";
-        if (kind is ReportKind.CashRegister or ReportKind.Arka)
+        if (kind is ReportKind.CashSummary or ReportKind.Cash)
             return $"Hyrje: {rows.Sum(row => row.VleraPaTvsh):N2}     Dalje: {rows.Sum(row => row.TvshVlera):N2}     Gjendja: {rows.Sum(row => row.VleraMeTvsh):N2}";
-        if (kind == ReportKind.MovementTransfer)
+        if (kind == ReportKind.TransfersBook)
             return $"Transferë: {rows.Count:N0}     Sasia: {rows.Sum(row => row.Sasia):N3}     Vlera: {rows.Sum(row => row.VleraMeTvsh):N2}";
-        if (kind == ReportKind.MarketingActions)
+        if (kind == ReportKind.ExecutionsBook)
             return $"Ekzekutime: {rows.Count:N0}     Vlera: {rows.Sum(row => row.VleraMeTvsh):N2}";
-        if (kind is ReportKind.Artikujt or ReportKind.ArtikullFinal)
+        if (kind is ReportKind.StockOrderList or ReportKind.ProductsSoldList)
             return $"Artikuj: {rows.Count:N0}     Stoku: {rows.Sum(row => row.Sasia):N3}     " +
                    $"Shitja: {rows.Sum(row => row.Cmimi):N3}     Vlera e stokut: {rows.Sum(row => row.VleraMeTvsh):N2}";
-        if (kind is ReportKind.StokuMeVlere or ReportKind.ProductReportQuantity or ReportKind.KartelaArtikelit or ReportKind.KartelaArtikelitProjekti)
+        if (kind is ReportKind.DatedStockValue or ReportKind.StockValue or ReportKind.StockSelected or ReportKind.StockNonZero)
             return $"Rreshta: {rows.Count:N0}     Stoku: {rows.Sum(row => row.Sasia):N3}     Vlera: {rows.Sum(row => row.VleraMeTvsh):N2}";
-        if (kind is ReportKind.FaturaDita or ReportKind.FaturaMuaj)
+        if (kind is ReportKind.StockByGroup or ReportKind.StockByGeneric)
             return $"Grupe: {rows.Count:N0}     Stoku: {rows.Sum(row => row.Sasia):N3}";
-        if (kind is ReportKind.FaturaHyrje or ReportKind.FaturaHyrjeProjekti or ReportKind.ReportHyrjet or ReportKind.StokuMinimal)
+        if (kind is ReportKind.StockAll or ReportKind.StockPositive or ReportKind.StockNegative or ReportKind.StockMissing)
             return $"Artikuj: {rows.Count:N0}     Stoku: {rows.Sum(row => row.Sasia):N3}     Vlera: {rows.Sum(row => row.VleraPaTvsh):N2}";
-        if (kind == ReportKind.PartneriStatement)
+        if (kind == ReportKind.PurchaseEntries)
             return $"Rreshta: {rows.Count:N0}     Sasia: {rows.Sum(row => row.Sasia):N3}     Vlera: {rows.Sum(row => row.VleraMeTvsh):N2}";
-        if (kind == ReportKind.ApprovedAndBlockedProducts)
+        if (kind == ReportKind.ExpiryDates)
             return $"Afate: {rows.Count:N0}     Sasia: {rows.Sum(row => row.Sasia):N3}";
-        if (kind is ReportKind.ShpenzimetPerProdukt or ReportKind.ShpenzimetMujore)
+        if (kind is ReportKind.ProductionClosed or ReportKind.ProductionInProgress)
             return $"Artikuj: {rows.Count:N0}     Sasia: {rows.Sum(row => row.Sasia):N3}     Kosto: {rows.Sum(row => row.VleraPaTvsh):N2}";
-        if (kind == ReportKind.KartelaArtikelomaVlere)
+        if (kind == ReportKind.StockDated)
             return $"Artikuj: {rows.Count:N0}     Hyrje: {rows.Sum(row => row.Rabati):N3}     Dalje: {rows.Sum(row => row.ExtraRabati):N3}     Gjendja: {rows.Sum(row => row.Sasia):N3}";
-        if (kind is ReportKind.RaportPrejLokacione or ReportKind.StatistikatBlerje or ReportKind.ShitjetRoje)
+        if (kind is ReportKind.SalesByProduct or ReportKind.SalesByProductInvoices or ReportKind.SalesByProductPlaces)
             return $"Rreshta: {rows.Count:N0}     Sasia: {rows.Sum(row => row.Sasia):N3}     Vlera: {rows.Sum(row => row.VleraMeTvsh):N2}";
-        if (kind == ReportKind.Parapagime)
+        if (kind == ReportKind.DeletedItems)
             return $"Fshirje: {rows.Count:N0}     Sasia: {rows.Sum(row => row.Sasia):N3}     Vlera: {rows.Sum(row => row.VleraMeTvsh):N2}";
-        if (kind is ReportKind.FaturatLikuiduara or ReportKind.ShizimetObligime or ReportKind.ShpenzimetPo
-            or ReportKind.Konsumi000 or ReportKind.ArtikujNgaFurnitori or ReportKind.FaturaHyrjeAfati or ReportKind.ArtikujNgaNdryshimetGjendjes)
+        if (kind is ReportKind.SalesBySupplier or ReportKind.SalesByProducer or ReportKind.ShpenzimetPo
+            or ReportKind.SalesByCustomer or ReportKind.ProductProfit or ReportKind.PaymentDue or ReportKind.RawMaterials)
             return $"Rreshta: {rows.Count:N0}     Sasia: {rows.Sum(row => row.Sasia):N3}     Vlera: {rows.Sum(row => row.VleraMeTvsh):N2}";
         // This is the default totals line for kinds with no specific branch above.
         return $"Rreshta: {rows.Count:N0}     Vlera pa TVSH: {rows.Sum(row => row.VleraPaTvsh):N2}     " +
