@@ -154,8 +154,8 @@ public class InternalExitDocumentSummary
 }
 
 /// <summary>
-/// Each setter stores the value before calling N, so a change notification always sees the new
-/// value.
+/// Each setter stores the value before calling OnPropertyChanged, so a change notification always
+/// sees the new value.
 /// </summary>
 public sealed class TransferRow : InternalMovementRowBase
 {
@@ -163,12 +163,12 @@ public sealed class TransferRow : InternalMovementRowBase
     private int _prejDyqanit;
     private bool _pranuarNgaDyqani;
 
-    public int Dyqani  { get => _dyqani;  set { _dyqani  = value; N(); } }
-    public int PrejDyqanit { get => _prejDyqanit; set { _prejDyqanit = value; N(); } }
+    public int Dyqani  { get => _dyqani;  set { _dyqani  = value; OnPropertyChanged(); } }
+    public int PrejDyqanit { get => _prejDyqanit; set { _prejDyqanit = value; OnPropertyChanged(); } }
     public bool PranuarNgaDyqani
     {
         get => _pranuarNgaDyqani;
-        set { _pranuarNgaDyqani = value; N(); }
+        set { _pranuarNgaDyqani = value; OnPropertyChanged(); }
     }
 }
 
@@ -178,9 +178,9 @@ public sealed class InternalExitRow : InternalMovementRowBase
     private int _llojiDokumentit;
     private string _arsyeja = "";
 
-    public int Dyqani           { get => _dyqani;           set { _dyqani           = value; N(); } }
-    public int LlojiDokumentit  { get => _llojiDokumentit;  set { _llojiDokumentit  = value; N(); } }
-    public string Arsyeja       { get => _arsyeja;           set { _arsyeja           = value; N(); } }
+    public int Dyqani           { get => _dyqani;           set { _dyqani           = value; OnPropertyChanged(); } }
+    public int LlojiDokumentit  { get => _llojiDokumentit;  set { _llojiDokumentit  = value; OnPropertyChanged(); } }
+    public string Arsyeja       { get => _arsyeja;           set { _arsyeja           = value; OnPropertyChanged(); } }
 }
 
 public sealed class DaljaDocument

@@ -19,12 +19,12 @@ public class KasaLinjaShitjes : INotifyPropertyChanged
     public string NjesiaEmri { get; set; } = "";
     public int GrupiMallit { get; set; }
     public int Kompleti { get; set; }
-    public decimal Sasia { get => _sasia; set { _sasia = value; N(); } }
-    public decimal Cmimi { get => _cmimi; set { _cmimi = value; N(); } }
+    public decimal Sasia { get => _sasia; set { _sasia = value; NotifyAll(); } }
+    public decimal Cmimi { get => _cmimi; set { _cmimi = value; NotifyAll(); } }
     public decimal CmimiShitjes { get; set; }
     public decimal CmimiShumice { get; set; }
-    public decimal Rabati { get => _rabati; set { _rabati = value; N(); } }
-    public decimal ExtraRabati { get => _extraRabati; set { _extraRabati = value; N(); } }
+    public decimal Rabati { get => _rabati; set { _rabati = value; NotifyAll(); } }
+    public decimal ExtraRabati { get => _extraRabati; set { _extraRabati = value; NotifyAll(); } }
     public decimal TVSH { get; set; }
     /// <summary>Unit cost without VAT.</summary>
     public decimal BAZA { get; set; }
@@ -42,7 +42,7 @@ public class KasaLinjaShitjes : INotifyPropertyChanged
     public event PropertyChangedEventHandler? PropertyChanged;
 
     /// <summary>Every edited field changes the computed values too, so all bindings refresh.</summary>
-    private void N() => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(string.Empty));
+    private void NotifyAll() => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(string.Empty));
 }
 
 /// <summary>A line of a parked cart; ShportaID is the cart it belongs to.</summary>

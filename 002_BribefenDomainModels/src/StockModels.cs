@@ -5,8 +5,8 @@ namespace Bribefen.Domain.Models;
 
 /// <summary>
 /// Fields shared by the rows of transfers and internal exits. Each setter stores the value before
-/// calling N, so a change notification always sees the new value. The store columns are declared by
-/// each row type, since they differ.
+/// calling OnPropertyChanged, so a change notification always sees the new value. The store columns
+/// are declared by each row type, since they differ.
 /// </summary>
 public abstract class InternalMovementRowBase : INotifyPropertyChanged
 {
@@ -16,23 +16,23 @@ public abstract class InternalMovementRowBase : INotifyPropertyChanged
     private decimal _stoku, _sasia, _kostoja, _tvsh, _cmimiShitjes;
     private bool _validimi;
 
-    public int ID { get => _id; set { _id = value; N(); } }
-    public int IDN { get => _idn; set { _idn = value; N(); } }
-    public string Bar { get => _bar; set { _bar = value; N(); } }
-    public string Emertimi { get => _emertimi; set { _emertimi = value; N(); } }
-    public int Njesia { get => _njesia; set { _njesia = value; N(); } }
-    public string NjesiaEmri { get => _njesiaEmri; set { _njesiaEmri = value; N(); } }
-    public DateTime DATA { get => _data; set { _data = value; N(); } }
-    public decimal Stoku { get => _stoku; set { _stoku = value; N(); } }
-    public decimal SASIA { get => _sasia; set { _sasia = value; N(); } }
-    public decimal Kostoja { get => _kostoja; set { _kostoja = value; N(); } }
-    public decimal TVSH { get => _tvsh; set { _tvsh = value; N(); } }
-    public decimal CmimiShitjes { get => _cmimiShitjes; set { _cmimiShitjes = value; N(); } }
-    public bool VALIDIMI { get => _validimi; set { _validimi = value; N(); } }
+    public int ID { get => _id; set { _id = value; OnPropertyChanged(); } }
+    public int IDN { get => _idn; set { _idn = value; OnPropertyChanged(); } }
+    public string Bar { get => _bar; set { _bar = value; OnPropertyChanged(); } }
+    public string Emertimi { get => _emertimi; set { _emertimi = value; OnPropertyChanged(); } }
+    public int Njesia { get => _njesia; set { _njesia = value; OnPropertyChanged(); } }
+    public string NjesiaEmri { get => _njesiaEmri; set { _njesiaEmri = value; OnPropertyChanged(); } }
+    public DateTime DATA { get => _data; set { _data = value; OnPropertyChanged(); } }
+    public decimal Stoku { get => _stoku; set { _stoku = value; OnPropertyChanged(); } }
+    public decimal SASIA { get => _sasia; set { _sasia = value; OnPropertyChanged(); } }
+    public decimal Kostoja { get => _kostoja; set { _kostoja = value; OnPropertyChanged(); } }
+    public decimal TVSH { get => _tvsh; set { _tvsh = value; OnPropertyChanged(); } }
+    public decimal CmimiShitjes { get => _cmimiShitjes; set { _cmimiShitjes = value; OnPropertyChanged(); } }
+    public bool VALIDIMI { get => _validimi; set { _validimi = value; OnPropertyChanged(); } }
 
     public event PropertyChangedEventHandler? PropertyChanged;
 
-    protected void N([CallerMemberName] string? propertyName = null) =>
+    protected void OnPropertyChanged([CallerMemberName] string? propertyName = null) =>
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 }
 
