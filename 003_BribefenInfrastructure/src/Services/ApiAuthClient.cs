@@ -69,7 +69,7 @@ public sealed class ApiAuthClient : IDisposable
             }
 
             var message = await ReadErrorMessageAsync(response, cancellationToken);
-            var result = response.StatusCode switch
+            return response.StatusCode switch
             {
                 HttpStatusCode.Unauthorized => new ApiLoginResult(ApiLoginStatus.InvalidCredentials, null, message),
                 HttpStatusCode.BadRequest or HttpStatusCode.NotFound => new ApiLoginResult(ApiLoginStatus.TenantNotConfigured, null, message),
@@ -77,7 +77,6 @@ public sealed class ApiAuthClient : IDisposable
                 HttpStatusCode.TooManyRequests => new ApiLoginResult(ApiLoginStatus.RateLimited, null, message),
                 _ => new ApiLoginResult(ApiLoginStatus.Error, null, message)
             };
-            return result;
         }
         catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
         {

@@ -34,11 +34,11 @@ public sealed class AuthService
         }
 
         var effectiveDyqani = op.dyqani > 0 ? op.dyqani : dyqaniId;
-        var d = await _repo.GetDyqaniAsync(effectiveDyqani);
+        var dyqani = await _repo.GetDyqaniAsync(effectiveDyqani);
         UserSession.Login(op.ID, op.Emri_dhe_Mbiemri, effectiveDyqani,
-                          d?.DYQANI ?? "—", op.Roli, op.PasiQvalido);
-        Log.Information("Login OK: {Username} (Dyqani={Dyqani})", username, d?.DYQANI);
-        return LoginResult.OK;
+                          dyqani?.DYQANI ?? "—", op.Roli, op.PasiQvalido);
+        Log.Information("Login OK: {Username} (Dyqani={Dyqani})", username, dyqani?.DYQANI);
+        return LoginResult.Success;
     }
 
     public void Logout() => UserSession.Logout();

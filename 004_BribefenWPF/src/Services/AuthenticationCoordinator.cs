@@ -35,9 +35,9 @@ public sealed class AuthenticationCoordinator
             return local switch
             {
                 LoginResult.Success => new(true, ""),
-                LoginResult.OperatorNotFound => new(false, "Operatori nuk u gjet në sistem."),
+                LoginResult.UserNotFound => new(false, "Operatori nuk u gjet në sistem."),
                 LoginResult.WrongPassword => new(false, "Fjalëkalimi është i gabuar."),
-                LoginResult.Disabled => new(false, "Llogaria është joaktive."),
+                LoginResult.Inactive => new(false, "Llogaria është joaktive."),
                 _ => new(false, "Gabim gjatë kyçjes.")
             };
         }
@@ -50,8 +50,8 @@ public sealed class AuthenticationCoordinator
             var message = api.Status switch
             {
                 ApiLoginStatus.InvalidCredentials => "Operatori ose fjalëkalimi është i gabuar.",
-                ApiLoginStatus.UnknownTenant => "Kompania nuk është konfiguruar në server.",
-                ApiLoginStatus.SubscriptionExpired => "Abonimi i kompanisë nuk është aktiv.",
+                ApiLoginStatus.TenantNotConfigured => "Kompania nuk është konfiguruar në server.",
+                ApiLoginStatus.SubscriptionInactive => "Abonimi i kompanisë nuk është aktiv.",
                 ApiLoginStatus.RateLimited => "Ka shumë tentativa. Provoni përsëri pas një minute.",
                 ApiLoginStatus.ValidationError => api.Message,
                 _ => string.IsNullOrWhiteSpace(api.Message) ? "Gabim gjatë kyçjes online." : api.Message

@@ -42,7 +42,6 @@ public class ApiClientTests
         using var noTenant = new ApiAuthClient(Settings(("Enabled", "true"), ("BaseUrl", "https://127.0.0.1:1")));
         var result = await noTenant.LoginAsync("u", "p", 1);
         Assert.Equal(ApiLoginStatus.TenantNotConfigured, result.Status);
-        Assert.Equal(ApiLoginStatus.UnknownTenant, result.Status);
         Assert.Empty(await noTenant.GetStoresAsync());
     }
 }
