@@ -178,48 +178,48 @@ public sealed class InvoiceImportService
     private static ScannedInvoice ParseInvoiceJson(string json)
     {
         using var doc = JsonDocument.Parse(json);
-        var e = doc.RootElement;
+        var root = doc.RootElement;
         var invoice = new ScannedInvoice
         {
-            SupplierName = ReadString(e, "supplierName"),
-            SupplierTaxNumber = ReadString(e, "supplierTaxNumber"),
-            InvoiceNumber = ReadString(e, "invoiceNumber"),
-            InvoiceDate = ReadDate(e, "invoiceDate"),
-            TotalWithVat = ReadNullableDecimal(e, "totalWithVat")
+            SupplierName = ReadString(root, "supplierName"),
+            SupplierTaxNumber = ReadString(root, "supplierTaxNumber"),
+            InvoiceNumber = ReadString(root, "invoiceNumber"),
+            InvoiceDate = ReadDate(root, "invoiceDate"),
+            TotalWithVat = ReadNullableDecimal(root, "totalWithVat")
         };
 
         // A missing or non-array "lines" leaves Lines empty rather than failing.
-        if (e.TryGetProperty("lines", out var lines) && lines.ValueKind == JsonValueKind.Array)
+        if (root.TryGetProperty("lines", out var lines) && lines.ValueKind == JsonValueKind.Array)
         {
-            foreach (var l in lines.EnumerateArray())
+            foreach (var line in lines.EnumerateArray())
             {
-                var vatPercent = ReadDecimal(l, "vatPercent");
-                var unitsPerPackage = ReadUnitsPerPackage(l);
-                var unitNet = ReadDecimal(l, "unitPriceWithoutVat");
-                var unitWith = ReadDecimal(l, "unitPriceWithVat");
+                var vatPercent = ReadDecimal(line, "vatPercent");
+                var unitsPerPackage = ReadUnitsPerPackage(line);
+                var unitNet = ReadDecimal(line, "unitPriceWithoutVat");
+                var unitWith = ReadDecimal(line, "unitPriceWithVat");
                 // The net price is tried in this order: unitPriceWithoutVat, then unitPrice, then
                 // derived from the VAT-inclusive price. Example: 11.80 at 18% VAT gives 11.80 *
                 // 100 / 118 = 10.000000.
                 if (unitNet <= 0)
                 {
-                    unitNet = ReadDecimal(l, "unitPrice");
+                    unitNet = ReadDecimal(line, "unitPrice");
                     if (unitNet <= 0 && unitWith > 0 && vatPercent > 0)
                         unitNet = Math.Round(unitWith * 100m / (100m + vatPercent), 6);
                 }
 
                 invoice.Lines.Add(new ScannedInvoiceLine
                 {
-                    Barcode = ReadString(l, "barcode"),
-                    ProductCode = ReadString(l, "productCode"),
-                    Description = ReadString(l, "description"),
-                    Quantity = ReadDecimal(l, "quantity"),
+                    Barcode = ReadString(line, "barcode"),
+                    ProductCode = ReadString(line, "productCode"),
+                    Description = ReadString(line, "description"),
+                    Quantity = ReadDecimal(line, "quantity"),
                     UnitsPerPackage = unitsPerPackage,
                     UnitPrice = unitNet,
                     UnitPriceWithVat = unitWith,
-                    DiscountPercent = ReadDecimal(l, "discountPercent"),
-                    ExtraDiscountPercent = ReadDecimal(l, "extraDiscountPercent"),
+                    DiscountPercent = ReadDecimal(line, "discountPercent"),
+                    ExtraDiscountPercent = ReadDecimal(line, "extraDiscountPercent"),
                     VatPercent = vatPercent,
-                    LineTotal = ReadNullableDecimal(l, "lineTotal")
+                    LineTotal = ReadNullableDecimal(line, "lineTotal")
                 });
             }
         }

@@ -263,7 +263,7 @@ public sealed class InvoiceTemplateImportService
         char[] candidates = ['\t', ';', ',', '|'];
         // The separator that occurs most often wins; on a tie the earlier candidate in this list
         // is kept, and a line with none of them yields a tab.
-        return candidates.OrderByDescending(c => line.Count(ch => ch == c)).FirstOrDefault(',');
+        return candidates.OrderByDescending(c => line.Count(ch => ch == c)).First();
     }
 
     private static List<string> SplitDelimited(string line, char delimiter)
