@@ -62,7 +62,6 @@ namespace Bribefen.Infrastructure.Repositories
                     return (await _db.QueryAsync<Artikulli>(sql, new { furnitorId })).ToList();
                 }
 
-                // If query is a number, prefer exact IDN match
                 if (int.TryParse(q, out int qInt))
                 {
                     // A purely numeric query first tries an exact IDN match and returns just that
@@ -74,7 +73,7 @@ namespace Bribefen.Infrastructure.Repositories
                     if (byIdn != null) return new List<Artikulli> { byIdn };
                 }
 
-                var sql2 = $@"SELECT TOP 500 a.IDN, a.PERSHKRIMI_I_ARTIKULLIT, ISNULL(a.BARKODI_KRYESOR,'') AS BARKODI_KRYESOR, ISNULL(a.NJESIA,0) AS NJESIA, ISNULL(n.Njesia,'') AS NjesiaEmri, ISNULL(a.GrupiMallit,0) AS GrupiMallit, ISNULL(g.Grupi,'') AS GrupiEmri, ISNULL(a.FURNIZUESI,0) AS FURNIZUESI, ISNULL(f.EMRI_I_KOMPANIS,'') AS FurnizuesiEmri, ISNULL(a.[ÇMIMI_FURNIZUES],0) AS CmimiiBlerjes, ISNULL(a.RABATI,0) AS RABATI, ISNULL(a.BAZA,0) AS BAZA, ISNULL(a.MAZHA,0) AS MAZHA, ISNULL(a.TVSH,0) AS TVSH, ISNULL(a.[ÇMIMI_I_SHITJES],0) AS CmimiShitjes, ISNULL(a.[ÇMIMI_ME_SHUMICE],0) AS CmimiShumice, ISNULL(a.Kompleti,0) AS Kompleti, ISNULL(a.STOKU_MINIMAL,0) AS STOKU_MINIMAL, ISNULL(a.STATUSI,1) AS STATUSI, ISNULL(a.plu,'') AS plu, ISNULL(a.Dogana,0) AS Dogana, ISNULL(a.Shpenzimet_Varse,0) AS ShpenzVar, ISNULL(a.ExtraRabati,0) AS ExRabati, ISNULL(a.PAKETIMI,1) AS PAKETIMI, ISNULL(a.Pesha,0) AS Pesha, ISNULL(a.LlojiArtikullit,0) AS LlojiArtikullit, ISNULL(lt.Emri,'') AS LlojiEmri, ISNULL(a.EmriGj,0) AS EmriGj, ISNULL(a.Klasifikatori,0) AS Klasifikatori, ISNULL(a.PERSHKRIMI_I_ARTIKULLIT,'') AS Pershkrimi2, ISNULL(s.stoku,0) AS Stoku FROM ARTIKUJT a LEFT JOIN NjesitMatese n ON n.ID = a.NJESIA LEFT JOIN GrupetEMallrave g ON g.ID = a.GrupiMallit LEFT JOIN FURNITORET f ON f.ID = a.FURNIZUESI LEFT JOIN LlojeteArtikujvetbl lt ON lt.ID = a.LlojiArtikullit LEFT JOIN (SELECT IDN, SUM(ISNULL(stoku,0)) AS stoku FROM Stoku_tbl GROUP BY IDN) s ON s.IDN = a.IDN OUTER APPLY (SELECT TOP 1 IDN FROM BARKODAT WHERE IDN = a.IDN AND BARKODI LIKE @q) bk WHERE " + active + furnCls + @" AND (  a.PERSHKRIMI_I_ARTIKULLIT LIKE @q   OR a.BARKODI_KRYESOR      LIKE @q   OR a.plu                  LIKE @q   OR bk.IDN IS NOT NULL) ORDER BY a.PERSHKRIMI_I_ARTIKULLIT";
+                var sql2 = $@"SELECT TOP 500 {SelectCols} {FromJoins} OUTER APPLY (SELECT TOP 1 IDN FROM BARKODAT WHERE IDN = a.IDN AND BARKODI LIKE @q) bk WHERE " + active + furnCls + @" AND (  a.PERSHKRIMI_I_ARTIKULLIT LIKE @q   OR a.BARKODI_KRYESOR      LIKE @q   OR a.plu                  LIKE @q   OR bk.IDN IS NOT NULL) ORDER BY a.PERSHKRIMI_I_ARTIKULLIT";
                 return (await _db.QueryAsync<Artikulli>(sql2, new { q = "%" + q + "%", furnitorId })).ToList();
             }
             catch (Exception ex) { Log.Error(ex, "ProductRepository.SearchAsync"); return new(); }
@@ -273,7 +272,7 @@ ORDER BY a.PERSHKRIMI_I_ARTIKULLIT";
                 // SQL strips only spaces, dashes and dots from stored codes before comparing them
                 // with the normalized value. Results rank an exact main-barcode hit first, then an
                 // exact plu hit, then any other match.
-                var sql = @"SELECT TOP 1 a.IDN, a.PERSHKRIMI_I_ARTIKULLIT, ISNULL(NULLIF(a.BARKODI_KRYESOR,''), ISNULL(bkd.BARKODI,'')) AS BARKODI_KRYESOR, ISNULL(a.NJESIA,0) AS NJESIA, ISNULL(n.Njesia,'') AS NjesiaEmri, ISNULL(a.GrupiMallit,0) AS GrupiMallit, ISNULL(g.Grupi,'') AS GrupiEmri, ISNULL(a.FURNIZUESI,0) AS FURNIZUESI, ISNULL(f.EMRI_I_KOMPANIS,'') AS FurnizuesiEmri, ISNULL(a.[ÇMIMI_FURNIZUES],0) AS CmimiiBlerjes, ISNULL(a.RABATI,0) AS RABATI, ISNULL(a.BAZA,0) AS BAZA, ISNULL(a.MAZHA,0) AS MAZHA, ISNULL(a.TVSH,0) AS TVSH, ISNULL(a.[ÇMIMI_I_SHITJES],0) AS CmimiShitjes, ISNULL(a.Dogana,0) AS Dogana, ISNULL(a.Shpenzimet_Varse,0) AS ShpenzVar, ISNULL(a.ExtraRabati,0) AS ExRabati, ISNULL(a.PAKETIMI,1) AS PAKETIMI, ISNULL(a.Pesha,0) AS Pesha, ISNULL(st.Stoku,0) AS Stoku FROM ARTIKUJT a LEFT JOIN NjesitMatese n ON n.ID = a.NJESIA LEFT JOIN GrupetEMallrave g ON g.ID = a.GrupiMallit LEFT JOIN FURNITORET f ON f.ID = a.FURNIZUESI OUTER APPLY (SELECT TOP 1 b.BARKODI FROM BARKODAT b WHERE b.IDN = a.IDN ORDER BY ISNULL(b.Primar,0) DESC, b.ID) bkd OUTER APPLY (SELECT SUM(ISNULL(s.stoku,0)) AS Stoku FROM Stoku_tbl s WHERE s.IDN = a.IDN) st WHERE (a.STATUSI = 1 OR a.STATUSI IS NULL) AND (a.BARKODI_KRYESOR = @code OR a.plu = @code OR REPLACE(REPLACE(REPLACE(ISNULL(a.BARKODI_KRYESOR,''),' ',''),'-',''),'.','') = @normalizedCode OR REPLACE(REPLACE(REPLACE(ISNULL(a.plu,''),' ',''),'-',''),'.','') = @normalizedCode OR EXISTS (SELECT 1 FROM BARKODAT bk WHERE bk.IDN = a.IDN AND     (bk.BARKODI = @code OR REPLACE(REPLACE(REPLACE(ISNULL(bk.BARKODI,''),' ',''),'-',''),'.','') = @normalizedCode))) ORDER BY CASE WHEN a.BARKODI_KRYESOR = @code THEN 0 WHEN a.plu = @code THEN 1 ELSE 2 END, a.PERSHKRIMI_I_ARTIKULLIT";
+                var sql = $@"SELECT TOP 1 {PurchaseSearchCols} {PurchaseSearchJoins} WHERE (a.STATUSI = 1 OR a.STATUSI IS NULL) AND (a.BARKODI_KRYESOR = @code OR a.plu = @code OR REPLACE(REPLACE(REPLACE(ISNULL(a.BARKODI_KRYESOR,''),' ',''),'-',''),'.','') = @normalizedCode OR REPLACE(REPLACE(REPLACE(ISNULL(a.plu,''),' ',''),'-',''),'.','') = @normalizedCode OR EXISTS (SELECT 1 FROM BARKODAT bk WHERE bk.IDN = a.IDN AND     (bk.BARKODI = @code OR REPLACE(REPLACE(REPLACE(ISNULL(bk.BARKODI,''),' ',''),'-',''),'.','') = @normalizedCode))) ORDER BY CASE WHEN a.BARKODI_KRYESOR = @code THEN 0 WHEN a.plu = @code THEN 1 ELSE 2 END, a.PERSHKRIMI_I_ARTIKULLIT";
                 return await _db.QueryFirstOrDefaultAsync<Artikulli>(sql, new { code = query, normalizedCode = normalized });
             }
             catch (Exception ex) { Log.Error(ex, "ProductRepository.FindByBarcodeOrCodeAsync"); return null; }
@@ -331,7 +330,7 @@ ORDER BY {orderBy}";
             try
             {
                 // This returns null for deactivated articles, unlike GetByIdAsync.
-                var sql = $@"SELECT a.IDN, a.PERSHKRIMI_I_ARTIKULLIT, ISNULL(NULLIF(a.BARKODI_KRYESOR,''), ISNULL(bkd.BARKODI,'')) AS BARKODI_KRYESOR, ISNULL(a.NJESIA,0) AS NJESIA, ISNULL(n.Njesia,'') AS NjesiaEmri, ISNULL(a.GrupiMallit,0) AS GrupiMallit, ISNULL(g.Grupi,'') AS GrupiEmri, ISNULL(a.FURNIZUESI,0) AS FURNIZUESI, ISNULL(f.EMRI_I_KOMPANIS,'') AS FurnizuesiEmri, ISNULL(a.[ÇMIMI_FURNIZUES],0) AS CmimiiBlerjes, ISNULL(a.RABATI,0) AS RABATI, ISNULL(a.BAZA,0) AS BAZA, ISNULL(a.MAZHA,0) AS MAZHA, ISNULL(a.TVSH,0) AS TVSH, ISNULL(a.[ÇMIMI_I_SHITJES],0) AS CmimiShitjes, ISNULL(a.Dogana,0) AS Dogana, ISNULL(a.Shpenzimet_Varse,0) AS ShpenzVar, ISNULL(a.ExtraRabati,0) AS ExRabati, ISNULL(a.PAKETIMI,1) AS PAKETIMI, ISNULL(a.Pesha,0) AS Pesha, ISNULL(st.Stoku,0) AS Stoku
+                var sql = $@"SELECT {PurchaseSearchCols}
 {PurchaseSearchJoins}
 WHERE (a.STATUSI = 1 OR a.STATUSI IS NULL)
   AND a.IDN = @idn";
@@ -398,9 +397,9 @@ WHERE (a.STATUSI = 1 OR a.STATUSI IS NULL)
             try
             {
                 // Use max barcode row ID + 1
-                var max = await _db.ExecuteScalarAsync<int>(
+                var nextId = await _db.ExecuteScalarAsync<int>(
                     "SELECT ISNULL(MAX(ID), 0) + 1 FROM BARKODAT");
-                return max.ToString();
+                return nextId.ToString();
             }
             catch (Exception ex) { Log.Error(ex, "ProductRepository.GenerateBarcodeAsync"); return ""; }
         }

@@ -13,7 +13,7 @@ public sealed class StockCorrectionRepository
 {
     private readonly DbContext _db;
     private const int CorrectionType = 3;
-    private const string SeedColumns =
+    private const string InsertColumns =
         "(IDN, Bar, Emertimi, Njesia, NR_I_HYRJES, VITI, DATA, Dyqani, " +
         "Stoku, SASIAREGJISTRIM, SASIA, [ÇMIMI_I_SHITJES], Kostoja, Regjistrimi, VALIDIMI, LlojiDokumentit, LogedBy, EntryDate) ";
 
@@ -81,8 +81,7 @@ public sealed class StockCorrectionRepository
         try
         {
             var id = await _db.ExecuteScalarAsync<object>(
-                "INSERT INTO Hyrja_Mallit_LOCAL (IDN, Bar, Emertimi, Njesia, NR_I_HYRJES, VITI, DATA, Dyqani, " +
-                "Stoku, SASIAREGJISTRIM, SASIA, [ÇMIMI_I_SHITJES], Kostoja, Regjistrimi, VALIDIMI, LlojiDokumentit, LogedBy, EntryDate) " +
+                "INSERT INTO Hyrja_Mallit_LOCAL " + InsertColumns +
                 "VALUES (@IDN, @Bar, @Emertimi, @Njesia, @nr, @viti, @data, @dyqani, @StokuAktual, @SASIAREGJISTRIM, @SASIA, @CmimiShitjes, @Kostoja, 1, 0, @lloji, @logedBy, GETDATE()); SELECT CAST(SCOPE_IDENTITY() AS INT);",
                 new
                 {
@@ -232,8 +231,7 @@ public sealed class StockCorrectionRepository
             // Korrigjim per artikujt aktive me stok zero ne dyqan.
             // Rreshtat fillojne te paregjistruar (SASIAREGJISTRIM=0) dhe perdoruesi pastaj vendos sasine reale te fizike.
             await _db.ExecuteAsync(
-                "INSERT INTO Hyrja_Mallit_LOCAL (IDN, Bar, Emertimi, Njesia, NR_I_HYRJES, VITI, DATA, Dyqani, " +
-                "Stoku, SASIAREGJISTRIM, SASIA, [ÇMIMI_I_SHITJES], Kostoja, Regjistrimi, VALIDIMI, LlojiDokumentit, LogedBy, EntryDate) " +
+                "INSERT INTO Hyrja_Mallit_LOCAL " + InsertColumns +
                 "SELECT a.IDN, ISNULL(a.BARKODI_KRYESOR,''), a.PERSHKRIMI_I_ARTIKULLIT, a.NJESIA, @nr, @viti, @data, @dyqani, " +
                 "ISNULL(s.stoku,0), 0, -ISNULL(s.stoku,0), ISNULL(a.[ÇMIMI_I_SHITJES],0), " +
                 "ISNULL(NULLIF(a.BAZA,0), ISNULL(a.[ÇMIMI_FURNIZUES],0)), " +
@@ -263,8 +261,7 @@ public sealed class StockCorrectionRepository
             if (grupiId > 0) filter += "AND a.GrupiMallit=@grupiId ";
 
             var inserted = await _db.ExecuteAsync(
-                "INSERT INTO Hyrja_Mallit_LOCAL (IDN, Bar, Emertimi, Njesia, NR_I_HYRJES, VITI, DATA, Dyqani, " +
-                "Stoku, SASIAREGJISTRIM, SASIA, [ÇMIMI_I_SHITJES], Kostoja, Regjistrimi, VALIDIMI, LlojiDokumentit, LogedBy, EntryDate) " +
+                "INSERT INTO Hyrja_Mallit_LOCAL " + InsertColumns +
                 "SELECT DISTINCT a.IDN, ISNULL(a.BARKODI_KRYESOR,''), a.PERSHKRIMI_I_ARTIKULLIT, a.NJESIA, @nr, @viti, @data, @dyqani, " +
                 "ISNULL(st.stoku,0), ISNULL(st.stoku,0), 0, ISNULL(a.[ÇMIMI_I_SHITJES],0), " +
                 "ISNULL(NULLIF(a.BAZA,0), ISNULL(a.[ÇMIMI_FURNIZUES],0)), " +

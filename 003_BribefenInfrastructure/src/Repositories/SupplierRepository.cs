@@ -49,11 +49,7 @@ public sealed class SupplierRepository
         try
         {
             return await _db.QueryFirstOrDefaultAsync<Furnitori>(
-                "SELECT ID, EMRI_I_KOMPANIS, ISNULL(PRONARI,'') AS PRONARI, ISNULL(nr_i_biznesit,'') AS nr_i_biznesit, " +
-                "ISNULL(NRF,'') AS NRF, ISNULL(FJTVSH,'') AS FJTVSH, ISNULL(NRTVSH,'') AS NRTVSH, " +
-                "ISNULL(BANKA,'') AS BANKA, ISNULL(XHEROLLOGARIA,'') AS XHEROLLOGARIA, ISNULL(TEL,'') AS TEL, " +
-                "ISNULL(ADRESA,'') AS ADRESA, ISNULL(CAST(Vendi AS NVARCHAR(100)),'') AS Vendi, ISNULL(Aktiv,1) AS Aktiv " +
-                "FROM FURNITORET WHERE ID=@id", new { id });
+                $"SELECT {Cols} FROM FURNITORET WHERE ID=@id", new { id });
         }
         catch (Exception ex) { Log.Error(ex, "SupplierRepository.GetByIdAsync"); return null; }
     }
