@@ -50,7 +50,7 @@ GROUP BY Code
         if (rows.Count == 0) throw new InvalidOperationException("Nuk ka rreshta validë për import.");
         if (supplierId <= 0) throw new InvalidOperationException("Zgjidhni furnitorin.");
         if (storeId <= 0) throw new InvalidOperationException("Zgjidhni filialen / projektin.");
-        if (documentType is not 1 and not 2) throw new InvalidOperationException("Zgjidhni llojin e blerjes.");
+        if (documentType is not StockEntryRepository.DomesticPurchaseType and not StockEntryRepository.ImportPurchaseType) throw new InvalidOperationException("Zgjidhni llojin e blerjes.");
 
         await using var conn = await _db.OpenAsync();
         await using var tx = await conn.BeginTransactionAsync(IsolationLevel.Serializable);

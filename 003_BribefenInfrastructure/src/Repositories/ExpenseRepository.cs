@@ -5,24 +5,19 @@ using Bribefen.Infrastructure.Database;
 namespace Bribefen.Infrastructure.Repositories;
 
 /// <summary>
-/// ExpenseRepository class.
+/// Each method opens its own work on the context, except SaveAsync, which holds one connection and
+/// transaction.
 /// </summary>
 public sealed class ExpenseRepository
 {
-    /// <summary>
-    /// Each method below opens its own work on this context, except SaveAsync, which holds one
-    /// connection and transaction.
-    /// </summary>
     private readonly DbContext _db;
     public ExpenseRepository(DbContext db) => _db = db;
-    // GetExpenseTypesAsync method.
     public async Task<List<LookupItem>> GetExpenseTypesAsync(int shopId)
     {
         // Types with no shop are shared and appear for every shop.
         try { return (await _db.QueryAsync<LookupItem>("SELECT ID, Emri FROM Shpenzimet_Llojet WHERE DYQANI IS NULL OR DYQANI=@shopId ORDER BY Emri", new { shopId })).ToList(); }
         catch (Exception ex) { Log.Error(ex, "ExpenseRepository.GetExpenseTypesAsync"); return []; }
     }
-    // GetPartnersAsync method.
     public async Task<List<LookupItem>> GetPartnersAsync()
     {
         // A null Statusi counts as active.
@@ -30,13 +25,11 @@ public sealed class ExpenseRepository
         catch (Exception ex) { Log.Error(ex, "ExpenseRepository.GetPartnersAsync"); return new();
         }
     }
-    // GetPaymentMethodsAsync method.
     public async Task<List<LookupItem>> GetPaymentMethodsAsync()
     {
         try { return (await _db.QueryAsync<LookupItem>("SELECT ID, Emri FROM MenyraPageses_tbl ORDER BY ID")).ToList(); }
         catch (Exception ex) { Log.Error(ex, "ExpenseRepository.GetPaymentMethodsAsync"); return []; }
     }
-    // GetNextDocumentNumberAsync method.
     public async Task<int> GetNextDocumentNumberAsync()
     {
         // Uses the largest NR_SHpen, or ID where that is null, plus one. An empty table gives 1.
@@ -45,7 +38,6 @@ public sealed class ExpenseRepository
         catch (Exception ex) { Log.Error(ex, "ExpenseRepository.GetNextDocumentNumberAsync"); return 1;
         }
     }
-    // GetRowsAsync method.
     public async Task<List<ExpenseRow>> GetRowsAsync(DateTime from, DateTime to, int shopId)
     {
         // Every column falls back to its legacy twin and then to a default. Where BlerjaPaTVSH or
@@ -55,13 +47,10 @@ public sealed class ExpenseRepository
         try { return (await _db.QueryAsync<ExpenseRow>(@"SELECT s.ID, ISNULL(s.NR_SHpen,s.ID) AS NrShpen, ISNULL(s.DATA,GETDATE()) AS Data, ISNULL(s.NrFatures,'') AS NrFatures, ISNULL(NULLIF(s.EmriBiznesit,''),ISNULL(NULLIF(p.Emri,''),ISNULL(s.Pershkrimi,''))) AS EmriBiznesit, ISNULL(s.PartneriID,ISNULL(s.FURNITORI,0)) AS PartneriID, ISNULL(s.LlojiShpenzimitID,ISNULL(s.LlojiID,0)) AS LlojiShpenzimitID, ISNULL(sl.Emri,'') AS LlojiShpenzimit, ISNULL(NULLIF(s.Komenti,''),CASE WHEN p.ID IS NULL THEN ISNULL(s.Pershkrimi,'') ELSE '' END) AS Komenti, ISNULL(s.BlerjaPaTVSH,CASE WHEN ISNULL(s.TVSH,0)=0 THEN ISNULL(s.Vlera,0) ELSE 0 END) AS BlerjaPaTVSH, ISNULL(s.BlerjaMeTVSH,CASE WHEN ISNULL(s.TVSH,0)>0 THEN ISNULL(s.Vlera,0) ELSE 0 END) AS BlerjaMeTVSH, ISNULL(s.TVSH,0) AS TVSH, ISNULL(s.Cash,ISNULL(s.MENYRA_E_PAGESES,0)) AS Cash, ISNULL(mp.Emri,'') AS MenyraPageses, ISNULL(s.DYQANI,0) AS Dyqani, ISNULL(d.DYQANI,'') AS DyqaniEmri, ISNULL(s.Investim,0) AS Investim, ISNULL(s.DataPagese,ISNULL(s.DATA,GETDATE())) AS DataPagese, ISNULL(s.OperatoriID,0) AS OperatoriID FROM Shpenzimettbl s LEFT JOIN Parneret_Tbl p ON p.ID=ISNULL(s.PartneriID,s.FURNITORI) LEFT JOIN Shpenzimet_Llojet sl ON sl.ID=ISNULL(s.LlojiShpenzimitID,s.LlojiID) LEFT JOIN MenyraPageses_tbl mp ON mp.ID=ISNULL(s.Cash,s.MENYRA_E_PAGESES) LEFT JOIN DYQANET_TBL d ON d.ID=s.DYQANI WHERE s.DATA>=@from AND s.DATA<@toExclusive AND (@shopId=0 OR s.DYQANI=@shopId) ORDER BY s.DATA,s.ID", new { from = from.Date, toExclusive = to.Date.AddDays(1), shopId })).ToList(); }
         catch (Exception ex) { Log.Error(ex, "ExpenseRepository.GetRowsAsync"); return []; }
     }
-    // AddExpenseTypeAsync method.
     public async Task<int> AddExpenseTypeAsync(string name, int shopId)
         => await _db.ExecuteScalarAsync<int>("INSERT INTO Shpenzimet_Llojet(Emri,DYQANI) VALUES(@name,@shopId); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { name, shopId });
-    // AddPartnerAsync method.
     public async Task<int> AddPartnerAsync(string name)
         => await _db.ExecuteScalarAsync<int>("INSERT INTO Parneret_Tbl(Emri,Statusi) VALUES(@name,1); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { name });
-    // SaveAsync method.
     public async Task<(bool Ok, string Message)> SaveAsync(IReadOnlyCollection<ExpenseRow> rows, IReadOnlyCollection<int> deletedIds)
     {
         try

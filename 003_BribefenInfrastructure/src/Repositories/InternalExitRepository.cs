@@ -358,4 +358,4 @@ public sealed class InternalExitRepository
             return (false, ex.Message);
         }
     }
-} // end InternalExitRepository
+}

@@ -1,5 +1,4 @@
 using Dapper;
-using Microsoft.Data.SqlClient;
 using Serilog;
 using Bribefen.Infrastructure.Database;
 using Bribefen.Domain.Models;
@@ -90,7 +89,7 @@ public sealed class PriceListRepository
         if (lines.Count == 0) return (true, "");
         try
         {
-            await using var conn = (SqlConnection)await _db.OpenAsync();
+            await using var conn = await _db.OpenAsync();
             await using (var tx = await conn.BeginTransactionAsync())
             {
                 try
@@ -99,9 +98,6 @@ public sealed class PriceListRepository
                     // together.
                     foreach (var x in lines.Where(line => line.IsChanged))
                     {
-                        // The price is read before the update so the audit entry keeps the value
-                        // shown before the edit.
-                        var original = x.OriginalPrice;
                         int rows = await conn.ExecuteAsync(
                             "UPDATE Stoku_tbl SET [ÇMIMI_I_SHITJES]=@Price WHERE IDN=@Shifra AND Dyqani=@StoreId",
                             x, tx);
@@ -125,7 +121,7 @@ public sealed class PriceListRepository
                             {
                                 tableName = "Stoku_tbl.ÇMIMI_I_SHITJES",
                                 recordId = x.Shifra,
-                                oldValues = $"Dyqani={x.StoreId}; Cmimi={original.ToString(System.Globalization.CultureInfo.InvariantCulture)}",
+                                oldValues = $"Dyqani={x.StoreId}; Cmimi={x.OriginalPrice.ToString(System.Globalization.CultureInfo.InvariantCulture)}",
                                 newValues = $"Dyqani={x.StoreId}; Cmimi={x.Price.ToString(System.Globalization.CultureInfo.InvariantCulture)}",
                                 operatorName = UserSession.Current.Emri
                             }, tx);
@@ -369,7 +365,7 @@ public sealed class PriceListRepository
         var number = document.Number;
         try
         {
-            await using var conn = (SqlConnection)await _db.OpenAsync();
+            await using var conn = await _db.OpenAsync();
             // Serializable isolation together with UPDLOCK and HOLDLOCK on the numbering query
             // stops two concurrent saves from taking the same number.
             await using var tx = await conn.BeginTransactionAsync(System.Data.IsolationLevel.Serializable);
@@ -415,7 +411,7 @@ public sealed class PriceListRepository
     {
         try
         {
-            await using var conn = (SqlConnection)await _db.OpenAsync();
+            await using var conn = await _db.OpenAsync();
             await using var tx = await conn.BeginTransactionAsync();
             try
             {

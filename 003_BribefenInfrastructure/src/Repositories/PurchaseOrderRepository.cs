@@ -48,7 +48,7 @@ public sealed class PurchaseOrderRepository
             // This clause filters on the computed Stoku and Shitja columns, so it is applied to
             // the outer query over x rather than inside it. Like the other clause fragments, it
             // ends with a space so it can be joined directly.
-            var having = stockFilter switch
+            var stockWhere = stockFilter switch
             {
                 PurchaseOrderStockFilter.Low => "WHERE x.Stoku < x.StokuMinimal ",
                 PurchaseOrderStockFilter.SaleGreaterThanStock => "WHERE x.Stoku < x.Shitja ",
@@ -91,7 +91,7 @@ public sealed class PurchaseOrderRepository
                 + " LEFT JOIN stock ON stock.IDN=a.IDN"
                 + " OUTER APPLY (SELECT TOP 1 b.BARKODI FROM BARKODAT b WHERE b.IDN=a.IDN ORDER BY ISNULL(b.Primar,0) DESC, b.ID) bk "
                 + where
-                + ") SELECT " + top + "* FROM x " + having + "ORDER BY Emertimi, Shifra OPTION (RECOMPILE, MAXDOP 1)";
+                + ") SELECT " + top + "* FROM x " + stockWhere + "ORDER BY Emertimi, Shifra OPTION (RECOMPILE, MAXDOP 1)";
 
             // Parameters that a clause does not use are still passed, which is harmless. A
             // non-numeric search sends idn as 0, but the IDN test is only added when the text

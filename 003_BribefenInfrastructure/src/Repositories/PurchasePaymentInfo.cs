@@ -1,7 +1,3 @@
-using Dapper;
-using Microsoft.Data.SqlClient;
-using Serilog;
-
 namespace Bribefen.Infrastructure.Repositories;
 
 /// <summary>

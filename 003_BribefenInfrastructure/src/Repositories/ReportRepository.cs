@@ -620,8 +620,8 @@ OUTER APPLY (SELECT TOP 1 LTRIM(RTRIM(BARKODI)) AS BARKODI FROM BARKODAT WHERE I
     {
         var sb=new StringBuilder("WHERE d.LlojiDokumentit IN (7,8) AND d.DATA>=@from AND d.DATA<@to AND ISNULL(d.VALIDIMI,0)=1 ");
         if(f.Dyqani>0) sb.Append("AND d.Dyqani=@dyqani ");
-        string Q="SELECT 0 AS Nr, MAX(d.DATA) AS Data, NULL AS DataRegjistrimit, CONVERT(VARCHAR(20), d.NR_I_FATURES) AS Dokumenti, CONVERT(VARCHAR(8), MAX(ISNULL(d.EntryDate,d.DATA)), 108) AS Subjekti, 0 AS Shifra, '' AS Barkodi, 'Paragon' AS Emertimi, '' AS Njesia, 0 AS Sasia, 0 AS Cmimi, 0 AS CmimiPaRabat, 0 AS Rabati, 0 AS ExtraRabati, 0 AS Tvsh, SUM(ISNULL(d.SASIA,0) * CASE WHEN ISNULL(d.TVSH,0)=0 THEN ISNULL(d.[ÇMIMI],0) ELSE ISNULL(d.[ÇMIMI],0)*100/(100+ISNULL(d.TVSH,0)) END) AS VleraPaTvsh, 0 AS TvshVlera, SUM(ISNULL(d.SASIA,0)*ISNULL(d.[ÇMIMI],0)) AS VleraMeTvsh, '' AS Dyqani, 'Po' AS Validimi, 'Paragon' AS Lloji FROM DALJA_E_MALLIT d ";
-        return Q+sb+"GROUP BY d.NR_I_FATURES ORDER BY MAX(d.EntryDate), d.NR_I_FATURES OPTION (RECOMPILE, MAXDOP 1)";
+        string selectFrom="SELECT 0 AS Nr, MAX(d.DATA) AS Data, NULL AS DataRegjistrimit, CONVERT(VARCHAR(20), d.NR_I_FATURES) AS Dokumenti, CONVERT(VARCHAR(8), MAX(ISNULL(d.EntryDate,d.DATA)), 108) AS Subjekti, 0 AS Shifra, '' AS Barkodi, 'Paragon' AS Emertimi, '' AS Njesia, 0 AS Sasia, 0 AS Cmimi, 0 AS CmimiPaRabat, 0 AS Rabati, 0 AS ExtraRabati, 0 AS Tvsh, SUM(ISNULL(d.SASIA,0) * CASE WHEN ISNULL(d.TVSH,0)=0 THEN ISNULL(d.[ÇMIMI],0) ELSE ISNULL(d.[ÇMIMI],0)*100/(100+ISNULL(d.TVSH,0)) END) AS VleraPaTvsh, 0 AS TvshVlera, SUM(ISNULL(d.SASIA,0)*ISNULL(d.[ÇMIMI],0)) AS VleraMeTvsh, '' AS Dyqani, 'Po' AS Validimi, 'Paragon' AS Lloji FROM DALJA_E_MALLIT d ";
+        return selectFrom+sb+"GROUP BY d.NR_I_FATURES ORDER BY MAX(d.EntryDate), d.NR_I_FATURES OPTION (RECOMPILE, MAXDOP 1)";
     }
 
     /// <summary>
@@ -861,18 +861,18 @@ OUTER APPLY (SELECT TOP 1 LTRIM(RTRIM(BARKODI)) AS BARKODI FROM BARKODAT WHERE I
     /// </summary>
     private static string VatSummarySql(ReportFilter f)
     {
-        string h=PurchaseWhere(f,"h","ISNULL(h.LlojiDokumentit,1)=1")+"AND ISNULL(h.VALIDIMI,0)=1 ";
-        string d=SalesWhere(f);
+        string purchaseWhere=PurchaseWhere(f,"h","ISNULL(h.LlojiDokumentit,1)=1")+"AND ISNULL(h.VALIDIMI,0)=1 ";
+        string salesWhere=SalesWhere(f);
         return "WITH Blerje AS ("+
             "SELECT SUM(ISNULL(h.SASIA,0) * ISNULL(h.Kostoja,0)) AS PaTvsh, "+
             "        SUM(ISNULL(h.SASIA,0) * ISNULL(h.Kostoja,0) * ISNULL(h.TVSH,0) / 100) AS Tvsh, "+
             "        SUM(ISNULL(h.SASIA,0) * (ISNULL(h.Kostoja,0) * (1 + ISNULL(h.TVSH,0) / 100))) AS MeTvsh "+
-            " FROM HYRJA_E_MALLIT h LEFT JOIN ARTIKUJT a ON a.IDN=h.IDN "+h+"), "+
+            " FROM HYRJA_E_MALLIT h LEFT JOIN ARTIKUJT a ON a.IDN=h.IDN "+purchaseWhere+"), "+
             "Shitje AS ("+
             "SELECT SUM(ISNULL(d.SASIA,0) * CASE WHEN ISNULL(d.TVSH,0)=0 THEN ISNULL(d.[ÇMIMI],0) ELSE ISNULL(d.[ÇMIMI],0) * 100 / (100 + ISNULL(d.TVSH,0)) END) AS PaTvsh, "+
             "        SUM(ISNULL(d.SASIA,0) * ISNULL(d.[ÇMIMI],0)) - SUM(ISNULL(d.SASIA,0) * CASE WHEN ISNULL(d.TVSH,0)=0 THEN ISNULL(d.[ÇMIMI],0) ELSE ISNULL(d.[ÇMIMI],0) * 100 / (100 + ISNULL(d.TVSH,0)) END) AS Tvsh, "+
             "        SUM(ISNULL(d.SASIA,0) * ISNULL(d.[ÇMIMI],0)) AS MeTvsh "+
-            SalesJoins()+d+") "+
+            SalesJoins()+salesWhere+") "+
             "SELECT 0 AS Nr, NULL AS Data, NULL AS DataRegjistrimit, 'TVSH Blerje' AS Dokumenti, 'Hyrja e Mallit' AS Subjekti, 0 AS Shifra, '' AS Barkodi, '' AS Emertimi, '' AS Njesia, 0 AS Sasia, 0 AS Cmimi, 0 AS CmimiPaRabat, 0 AS Rabati, 0 AS ExtraRabati, 0 AS Tvsh, ISNULL(PaTvsh,0) AS VleraPaTvsh, ISNULL(Tvsh,0) AS TvshVlera, ISNULL(MeTvsh,0) AS VleraMeTvsh, '' AS Dyqani, '' AS Validimi, 'Blerje' AS Lloji FROM Blerje UNION ALL "+
             "SELECT 0, NULL, NULL, 'TVSH Shitje', 'Dalja e Mallit / KASA', 0, '', '', '', 0, 0, 0, 0, 0, 0, ISNULL(PaTvsh,0), ISNULL(Tvsh,0), ISNULL(MeTvsh,0), '', '', 'Shitje' FROM Shitje UNION ALL "+
             "SELECT 0, NULL, NULL, 'Diferenca', 'TVSH për pagesë', 0, '', '', '', 0, 0, 0, 0, 0, 0, ISNULL(s.PaTvsh,0)-ISNULL(b.PaTvsh,0), ISNULL(s.Tvsh,0)-ISNULL(b.Tvsh,0), ISNULL(s.MeTvsh,0)-ISNULL(b.MeTvsh,0), '', '', 'Diferenca' FROM Blerje b CROSS JOIN Shitje s";

@@ -168,7 +168,7 @@ public sealed class StockEntryRepository
                 "ISNULL(h.VALIDIMI,0) = 1"
             };
 
-            // Entr chunks usually look like "132/2026".  Keep that match
+            // Document references usually look like "132/2026" (number/year). Keep that match
             // exact so a search for 32 does not expand to every 32x document.
             var docParts = needle.Split('/', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
             if (docParts.Length == 2 && int.TryParse(docParts[0], out var exactNr) &&
@@ -286,8 +286,8 @@ public sealed class StockEntryRepository
         }
     }
 
-    /// <summary>Returns another VALIDATED document number with same supplier/year/supplier-invoice.
-    /// Drafts are intentionally allowed to keep a typed supplier number so work can continue.</summary>
+    /// <summary>Returns the number of another document of this type, draft or validated, with the
+    /// same supplier, year and supplier invoice number.</summary>
     public async Task<int?> FindDuplicateSupplierInvoiceAsync(
         string? nrFatures,
         int furnitori,
@@ -300,9 +300,7 @@ public sealed class StockEntryRepository
         try
         {
             documentType = NormalizeDocumentType(documentType);
-            // The summary says validated-only, but this query has no VALIDIMI filter, so drafts
-            // with the same supplier, year and invoice number are matched too. The document's own
-            // number is excluded.
+            // The document's own number is excluded.
             const string sql = @"SELECT TOP 1 NR_I_HYRJES FROM HYRJA_E_MALLIT
                          WHERE ISNULL(LlojiDokumentit, 1)=@lloji
                            AND NR_I_FATURES=@nrFatures AND NR_I_HYRJES<>@nrHyrjes

@@ -6,13 +6,13 @@ using Bribefen.Infrastructure.Database;
 namespace Bribefen.Infrastructure.Repositories;
 public sealed class TransferRepository
 {
+    private readonly DbContext _db;
     /// <summary>
     /// Every query filters on TransferType (4), because HYRJA_E_MALLIT holds other document kinds
     /// too.
     /// </summary>
-    private DbContext DbContext;
     private const int TransferType = 4;
-    public TransferRepository(DbContext db)=>DbContext=db;
+    public TransferRepository(DbContext db)=>_db=db;
     /// <summary>
     /// A document is the group of rows sharing NR_I_HYRJES, VITI, source and destination; VALIDIMI
     /// is shown as confirmed if any row is. A sourceStoreId of 0 lists every source. On error an
@@ -23,7 +23,7 @@ public sealed class TransferRepository
         try{
             string where="WHERE h.LlojiDokumentit=@lloji AND h.VITI=@viti ";
             if(sourceStoreId>0)where+="AND h.PrejDyqanit=@sourceStoreId ";
-            var rows=await DbContext.QueryAsync<TransferDocumentSummary>(@"SELECT TOP (@limit) h.NR_I_HYRJES, h.VITI, MIN(h.DATA) AS DATA,
+            var rows=await _db.QueryAsync<TransferDocumentSummary>(@"SELECT TOP (@limit) h.NR_I_HYRJES, h.VITI, MIN(h.DATA) AS DATA,
 ISNULL(h.PrejDyqanit,0) AS PrejDyqanit, ISNULL(h.Dyqani,0) AS Dyqani,
 ISNULL(src.DYQANI,'') AS PrejDyqanitEmri, ISNULL(dst.DYQANI,'') AS DyqaniEmri,
 COUNT(1) AS NrRreshtave, CAST(MAX(CAST(ISNULL(h.VALIDIMI,0) AS INT)) AS BIT) AS VALIDIMI
@@ -39,7 +39,7 @@ FROM HYRJA_E_MALLIT h LEFT JOIN DYQANET_TBL src ON src.ID=h.PrejDyqanit LEFT JOI
     /// </summary>
     public async Task<int> GetNextNrAsync(int viti,int sourceStoreId)
     {
-        try{return await DbContext.ExecuteScalarAsync<int>("SELECT ISNULL(MAX(NR_I_HYRJES),0)+1 FROM HYRJA_E_MALLIT WHERE VITI=@viti AND LlojiDokumentit=@lloji AND ISNULL(PrejDyqanit,0)=@sourceStoreId",new{viti,sourceStoreId,lloji=TransferType});}
+        try{return await _db.ExecuteScalarAsync<int>("SELECT ISNULL(MAX(NR_I_HYRJES),0)+1 FROM HYRJA_E_MALLIT WHERE VITI=@viti AND LlojiDokumentit=@lloji AND ISNULL(PrejDyqanit,0)=@sourceStoreId",new{viti,sourceStoreId,lloji=TransferType});}
         catch(Exception ex){Log.Error(ex,"TransferRepository.GetNextNrAsync");throw;}
     }
     /// <summary>
@@ -48,7 +48,7 @@ FROM HYRJA_E_MALLIT h LEFT JOIN DYQANET_TBL src ON src.ID=h.PrejDyqanit LEFT JOI
     /// </summary>
     public async Task<List<TransferRow>> GetRowsAsync(int nr,int viti,int sourceStoreId)
     {
-        try{var rows=await DbContext.QueryAsync<TransferRow>(@"SELECT h.ID, h.IDN, ISNULL(NULLIF(h.Bar,''), ISNULL(a.BARKODI_KRYESOR,'')) AS Bar,
+        try{var rows=await _db.QueryAsync<TransferRow>(@"SELECT h.ID, h.IDN, ISNULL(NULLIF(h.Bar,''), ISNULL(a.BARKODI_KRYESOR,'')) AS Bar,
 ISNULL(h.Emertimi, ISNULL(a.PERSHKRIMI_I_ARTIKULLIT,'')) AS Emertimi, ISNULL(h.Njesia, ISNULL(a.NJESIA,0)) AS Njesia, ISNULL(n.Njesia,'') AS NjesiaEmri,
 ISNULL(h.Dyqani,0) AS Dyqani, ISNULL(h.PrejDyqanit,0) AS PrejDyqanit, ISNULL(h.DATA, GETDATE()) AS DATA, ISNULL(src.stoku,0) AS Stoku,
 ISNULL(h.SASIA,0) AS SASIA, ISNULL(h.Kostoja, ISNULL(a.BAZA, ISNULL(a.[ÇMIMI_FURNIZUES],0))) AS Kostoja,
@@ -59,14 +59,14 @@ LEFT JOIN Stoku_tbl src ON src.IDN=h.IDN AND src.Dyqani=h.PrejDyqanit
 WHERE h.NR_I_HYRJES=@nr AND h.VITI=@viti AND h.LlojiDokumentit=@lloji AND (@sourceStoreId=0 OR ISNULL(h.PrejDyqanit,0)=@sourceStoreId) ORDER BY h.ID",new{nr,viti,sourceStoreId,lloji=TransferType});
             return rows.ToList();}catch(Exception ex){Log.Error(ex,"TransferRepository.GetRowsAsync");return new List<TransferRow>();}
     }
-    public async Task<decimal> GetStockAsync(int idn,int storeId){try{return await DbContext.ExecuteScalarAsync<decimal?>("SELECT ISNULL(stoku,0) FROM Stoku_tbl WHERE IDN=@idn AND Dyqani=@storeId",new{idn,storeId})??0;}catch(Exception ex){Log.Error(ex,"TransferRepository.GetStockAsync");return 0;}}
+    public async Task<decimal> GetStockAsync(int idn,int storeId){try{return await _db.ExecuteScalarAsync<decimal?>("SELECT ISNULL(stoku,0) FROM Stoku_tbl WHERE IDN=@idn AND Dyqani=@storeId",new{idn,storeId})??0;}catch(Exception ex){Log.Error(ex,"TransferRepository.GetStockAsync");return 0;}}
     /// <summary>
     /// Njesia 0 is stored as NULL so the item's own unit applies when reading. Only the date part
     /// is kept. Returns the new ID, or 0 on failure. Needs a current user session.
     /// </summary>
     public async Task<int> InsertRowAsync(TransferRow row,int nr,int viti,DateTime data,int sourceStoreId,int destinationStoreId)
     {
-        try{return await DbContext.ExecuteScalarAsync<int>(@"INSERT INTO HYRJA_E_MALLIT (IDN,Bar,Emertimi,Njesia,NR_I_HYRJES,VITI,DATA,Dyqani,PrejDyqanit,SASIA,Qmimi_Baze,Kostoja,TVSH,[ÇMIMI_I_SHITJES],VALIDIMI,LlojiDokumentit,PranuarNgaDyqani,LogedBy,EntryDate)
+        try{return await _db.ExecuteScalarAsync<int>(@"INSERT INTO HYRJA_E_MALLIT (IDN,Bar,Emertimi,Njesia,NR_I_HYRJES,VITI,DATA,Dyqani,PrejDyqanit,SASIA,Qmimi_Baze,Kostoja,TVSH,[ÇMIMI_I_SHITJES],VALIDIMI,LlojiDokumentit,PranuarNgaDyqani,LogedBy,EntryDate)
 VALUES (@IDN,@Bar,@Emertimi,@Njesia,@nr,@viti,@data,@destinationStoreId,@sourceStoreId,@SASIA,@Kostoja,@Kostoja,@TVSH,@CmimiShitjes,0,@lloji,0,@logedBy,GETDATE()); SELECT CAST(SCOPE_IDENTITY() AS INT);",new{row.IDN,row.Bar,row.Emertimi,Njesia=row.Njesia==0?(object?)null:row.Njesia,row.SASIA,row.Kostoja,row.TVSH,row.CmimiShitjes,nr,viti,data=data.Date,sourceStoreId,destinationStoreId,lloji=TransferType,logedBy=UserSession.Current!.Emri});}
         catch(Exception ex){Log.Error(ex,"TransferRepository.InsertRowAsync");return 0;}
     }
@@ -75,18 +75,18 @@ VALUES (@IDN,@Bar,@Emertimi,@Njesia,@nr,@viti,@data,@destinationStoreId,@sourceS
     /// matches. A database error reaches the caller.
     /// </summary>
     public async Task UpdateRowAsync(TransferRow row)
-    {try{await DbContext.ExecuteAsync("UPDATE HYRJA_E_MALLIT SET SASIA=@SASIA,Kostoja=@Kostoja,Qmimi_Baze=@Kostoja,TVSH=@TVSH,[ÇMIMI_I_SHITJES]=@CmimiShitjes,LogedBy=@logedBy WHERE ID=@ID AND LlojiDokumentit=@lloji AND ISNULL(VALIDIMI,0)=0",new{row.ID,row.SASIA,row.Kostoja,row.TVSH,row.CmimiShitjes,lloji=TransferType,logedBy=UserSession.Current!.Emri});}catch(Exception ex){Log.Error(ex,"TransferRepository.UpdateRowAsync");throw;}}
+    {try{await _db.ExecuteAsync("UPDATE HYRJA_E_MALLIT SET SASIA=@SASIA,Kostoja=@Kostoja,Qmimi_Baze=@Kostoja,TVSH=@TVSH,[ÇMIMI_I_SHITJES]=@CmimiShitjes,LogedBy=@logedBy WHERE ID=@ID AND LlojiDokumentit=@lloji AND ISNULL(VALIDIMI,0)=0",new{row.ID,row.SASIA,row.Kostoja,row.TVSH,row.CmimiShitjes,lloji=TransferType,logedBy=UserSession.Current!.Emri});}catch(Exception ex){Log.Error(ex,"TransferRepository.UpdateRowAsync");throw;}}
     /// <summary>
     /// Same rule as the update: a confirmed row is never deleted, and a database error reaches the
     /// caller.
     /// </summary>
-    public async Task DeleteRowAsync(int id){try{await DbContext.ExecuteAsync("DELETE FROM HYRJA_E_MALLIT WHERE ID=@id AND LlojiDokumentit=@lloji AND ISNULL(VALIDIMI,0)=0",new{id,lloji=TransferType});}catch(Exception ex){Log.Error(ex,"TransferRepository.DeleteRowAsync");throw;}}
-    // Transfer ka doc-level source/destination. Administrative validation locks both document rows and stock rows; no blind stock movement.
+    public async Task DeleteRowAsync(int id){try{await _db.ExecuteAsync("DELETE FROM HYRJA_E_MALLIT WHERE ID=@id AND LlojiDokumentit=@lloji AND ISNULL(VALIDIMI,0)=0",new{id,lloji=TransferType});}catch(Exception ex){Log.Error(ex,"TransferRepository.DeleteRowAsync");throw;}}
+    // A transfer has one source and one destination for the whole document.
     public async Task<(bool Ok,string Message)> ValidateAsync(int nr,int viti,int sourceStoreId)
     {
         // The outer catch covers opening the connection; the inner one rolls back, and a rollback
         // failure is ignored so the first error is the one reported.
-        try{using var conn=await DbContext.OpenAsync();using var tr=await conn.BeginTransactionAsync();
+        try{using var conn=await _db.OpenAsync();using var tr=await conn.BeginTransactionAsync();
         // The document rows are locked with UPDLOCK,HOLDLOCK before any check, so a second
         // confirmation of the same document waits here and then finds VALIDIMI already set,
         // instead of moving stock twice.
@@ -112,14 +112,14 @@ WHEN MATCHED THEN UPDATE SET stoku=ISNULL(tgt.stoku,0)+src.Sasia WHEN NOT MATCHE
     {
         // Needs a document that is fully or partly confirmed; the destination comes from the
         // stored rows, not from the caller.
-        try{using var conn=await DbContext.OpenAsync();using var tr=await conn.BeginTransactionAsync();
+        try{using var conn=await _db.OpenAsync();using var tr=await conn.BeginTransactionAsync();
         try{var doc=await conn.QueryFirstOrDefaultAsync<(int Destination,int Rows)>("SELECT ISNULL(MAX(Dyqani),0) AS Destination, COUNT(1) AS Rows FROM HYRJA_E_MALLIT WITH (UPDLOCK,HOLDLOCK) WHERE NR_I_HYRJES=@nr AND VITI=@viti AND LlojiDokumentit=@lloji AND ISNULL(PrejDyqanit,0)=@sourceStoreId AND ISNULL(VALIDIMI,0)=1",new{nr,viti,sourceStoreId,lloji=TransferType},tr);if(doc.Rows==0){await tr.RollbackAsync();return(false,"Dokumenti nuk u gjet ose nuk është i validuar.");}
         // Only confirmed lines are reversed, since unconfirmed ones never moved stock. Undoing needs
         // the destination to still hold their full per-item quantity; if 7 arrived and 2 were sold
         // since, stock 5 < 7 blocks the reversal rather than driving the destination negative.
-        var forward=await conn.QueryFirstOrDefaultAsync<TransferRow>(@"WITH x AS ( SELECT IDN, MAX(Emertimi) AS Emertimi, SUM(ISNULL(SASIA,0)) AS SASIA 
+        var shortage=await conn.QueryFirstOrDefaultAsync<TransferRow>(@"WITH x AS ( SELECT IDN, MAX(Emertimi) AS Emertimi, SUM(ISNULL(SASIA,0)) AS SASIA 
  FROM HYRJA_E_MALLIT WITH (UPDLOCK,HOLDLOCK)  WHERE NR_I_HYRJES=@nr AND VITI=@viti AND LlojiDokumentit=@lloji AND ISNULL(PrejDyqanit,0)=@sourceStoreId AND ISNULL(VALIDIMI,0)=1 GROUP BY IDN) SELECT TOP 1 x.IDN, x.Emertimi, ISNULL(s.stoku,0) AS Stoku, x.SASIA FROM x LEFT JOIN Stoku_tbl s WITH (UPDLOCK,HOLDLOCK) ON s.IDN=x.IDN AND s.Dyqani=@destinationStoreId WHERE ISNULL(s.stoku,0)<x.SASIA ORDER BY x.Emertimi",new{nr,viti,sourceStoreId,destinationStoreId=doc.Destination,lloji=TransferType},tr);
-        if(forward!=null){await tr.RollbackAsync();return(false,$"Nuk mund të çvalidohet. Në destinacion mungon stoku për {forward.Emertimi}.");}
+        if(shortage!=null){await tr.RollbackAsync();return(false,$"Nuk mund të çvalidohet. Në destinacion mungon stoku për {shortage.Emertimi}.");}
         // The source may have lost its stock row since confirmation, so a missing row is recreated
         // with the returned quantity.
         await conn.ExecuteAsync(@"MERGE Stoku_tbl WITH (SERIALIZABLE) AS tgt USING (SELECT IDN, SUM(ISNULL(SASIA,0)) AS Sasia FROM HYRJA_E_MALLIT

@@ -351,14 +351,13 @@ INSERT INTO DALJA_E_MALLIT_Komenti (LlojiDokumentit, NR_I_FATURES, VITI, Dyqani,
                     decimal total = await conn.ExecuteScalarAsync<decimal>(
                         "SELECT ISNULL(SUM(ISNULL(SASIA,0)*ISNULL([ÇMIMI],0)),0) FROM DALJA_E_MALLIT WHERE NR_I_FATURES=@nr AND VITI=@viti AND Dyqani=@dyqani AND LlojiDokumentit=@lloji",
                         new { lloji = llojiDokumentit, nr = nrFatures, viti = viti, dyqani = dyqani }, tx);
-                    decimal kredi = total;
                     // Payment posted as debit is capped at the total when the total is positive.
                     // For example, a total of 100 with 150 paid posts 100. With a total of 0, the
                     // full payment is posted.
                     decimal debi = paguar > total && total > 0 ? total : paguar;
                     await conn.ExecuteAsync(
                         "INSERT INTO KARTELA_E_BLERESIT (LlojiDokumentit, Eksporti, DYQANI, Komenti, IDBLERESI, DATA, NR_FATURES, KREDI, DEBI, VITI, Cash, AgjentiID) VALUES (@lloji,0,@dyqani,@komenti,@bleresi,@data,@nr,@kredi,@debi,@viti,@cash,@agjenti)",
-                        new { lloji = llojiDokumentit, bleresi = bleresiId.Value, data = data.Date, nr = nrFatures, viti = viti, kredi = kredi,
+                        new { lloji = llojiDokumentit, bleresi = bleresiId.Value, data = data.Date, nr = nrFatures, viti = viti, kredi = total,
                             debi = debi, dyqani = dyqani, cash = menyraPageses > 0 ? (object)menyraPageses : null, agjenti = agjentiId > 0 ? (object)agjentiId : null,
                             komenti = komenti }, tx);
                 }
