@@ -24,5 +24,5 @@ public enum BorderLines
 public enum PageRange
 {
     All,
-    PageNums
+    PageNumbers
 }

@@ -7,7 +7,7 @@ public abstract class ExportBase : IDisposable
 {
     public PageRange PageRange { get; set; }
 
-    /// <summary>1-based page numbers and ranges, e.g. "1" or "1,3-4"; used when PageRange is PageNums.</summary>
+    /// <summary>1-based page numbers and ranges, e.g. "1" or "1,3-4"; used when PageRange is PageNumbers.</summary>
     public string PageNumbers { get; set; } = "";
 
     internal abstract void Write(Report report, Stream stream);

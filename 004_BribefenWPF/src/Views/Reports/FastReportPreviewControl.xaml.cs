@@ -337,7 +337,7 @@ public partial class FastReportPreviewControl : UserControl
         var stream = new MemoryStream();
         using (var export = new HTMLExport())
         {
-            export.PageRange = PageRange.PageNums;
+            export.PageRange = PageRange.PageNumbers;
             export.PageNumbers = (pageIndex + 1).ToString(System.Globalization.CultureInfo.InvariantCulture);
             export.SinglePage = true;
             export.EmbedPictures = true;
@@ -386,7 +386,7 @@ public partial class FastReportPreviewControl : UserControl
         using (var export = new ImageExport())
         {
             export.ImageFormat = ImageExportFormat.Png;
-            export.PageRange = PageRange.PageNums;
+            export.PageRange = PageRange.PageNumbers;
             // PageNumbers is 1-based, while pageIndex is 0-based.
             export.PageNumbers = (pageIndex + 1).ToString(System.Globalization.CultureInfo.InvariantCulture);
             export.SeparateFiles = false;

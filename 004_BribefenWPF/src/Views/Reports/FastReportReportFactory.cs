@@ -3,15 +3,13 @@ using FastReport.Data;
 using FastReport.Utils;
 using System.Data;
 using System.Drawing;
-using FastReportForWpf = FastReport.Report;
-using FastReportHorzAlign = FastReport.HorzAlign;
 using Bribefen.Domain.Models;
 
 namespace Bribefen.WPF.Views.Reports;
 
 internal static class FastReportReportFactory
 {
-    public static FastReportForWpf Create(
+    public static Report Create(
         CompanyInfo company,
         string title,
         IReadOnlyList<ReportRow> rows,
@@ -26,7 +24,7 @@ internal static class FastReportReportFactory
         // C-column per ReportColumn, and AddRows later binds the cells by the same indexes.
         var data = BuildData(RowsFor(kind, rows), columns, kind);
 
-        var report = new FastReportForWpf();
+        var report = new Report();
         // The name "Rows" is also the data source name used in every text expression, such as
         // [Rows.C0] and [Rows.GroupKey]. Registering under another name would leave those
         // expressions unresolved.
@@ -115,11 +113,11 @@ internal static class FastReportReportFactory
             Height = Units.Millimeters * 28f
         };
 
-        AddText(page.ReportTitle, company.KOMPANIA, 0, 0, width, 24, 16, true, FastReportHorzAlign.Center);
-        AddText(page.ReportTitle, $"{company.Adresa}   Tel: {company.Tel}".Trim(), 0, 24, width, 16, 8, alignment: FastReportHorzAlign.Center);
-        AddText(page.ReportTitle, $"NRB: {company.NR_BIZNESIT}   NRTVSH: {company.NRTVSH}".Trim(), 0, 40, width, 16, 8, alignment: FastReportHorzAlign.Center);
-        AddText(page.ReportTitle, title, 0, 56, width, 24, 14, true, FastReportHorzAlign.Center);
-        AddText(page.ReportTitle, $"Prej: {from:dd/MM/yyyy}     Deri: {to:dd/MM/yyyy}     Filjala / Projekti: {branch}", 0, 80, width, 18, 9, alignment: FastReportHorzAlign.Center);
+        AddText(page.ReportTitle, company.KOMPANIA, 0, 0, width, 24, 16, true, HorzAlign.Center);
+        AddText(page.ReportTitle, $"{company.Adresa}   Tel: {company.Tel}".Trim(), 0, 24, width, 16, 8, alignment: HorzAlign.Center);
+        AddText(page.ReportTitle, $"NRB: {company.NR_BIZNESIT}   NRTVSH: {company.NRTVSH}".Trim(), 0, 40, width, 16, 8, alignment: HorzAlign.Center);
+        AddText(page.ReportTitle, title, 0, 56, width, 24, 14, true, HorzAlign.Center);
+        AddText(page.ReportTitle, $"Prej: {from:dd/MM/yyyy}     Deri: {to:dd/MM/yyyy}     Filjala / Projekti: {branch}", 0, 80, width, 18, 9, alignment: HorzAlign.Center);
     }
 
     private static void AddColumnHeader(ReportPage page, IReadOnlyList<ReportColumn> columns, float width)
@@ -179,7 +177,7 @@ internal static class FastReportReportFactory
             PrintOn = group.GroupFooter,
             ResetAfterPrint = true
         });
-        AddText(group.GroupFooter, "Totali: [PaymentGroupTotal]", 0, 2, width, 20, 9, true, FastReportHorzAlign.Right);
+        AddText(group.GroupFooter, "Totali: [PaymentGroupTotal]", 0, 2, width, 20, 9, true, HorzAlign.Right);
     }
 
     private static void AddSummary(ReportPage page, string summary, string operatorName, float width)
@@ -190,7 +188,7 @@ internal static class FastReportReportFactory
             Height = 46,
             KeepWithData = true
         };
-        AddText(page.ReportSummary, summary, 0, 4, width, 20, 9, true, FastReportHorzAlign.Right);
+        AddText(page.ReportSummary, summary, 0, 4, width, 20, 9, true, HorzAlign.Right);
         AddText(page.ReportSummary, "Përgatiti: " + operatorName, 0, 26, width, 18, 9);
     }
 
@@ -203,7 +201,7 @@ internal static class FastReportReportFactory
         };
         // TotalPages# needs the whole report laid out first; Prepare is what makes it available
         // for this footer.
-        AddText(page.PageFooter, "Faqja [Page#] / [TotalPages#]", 0, 2, width, 18, 8, alignment: FastReportHorzAlign.Right);
+        AddText(page.PageFooter, "Faqja [Page#] / [TotalPages#]", 0, 2, width, 18, 8, alignment: HorzAlign.Right);
     }
 
     private static void AddCells(BandBase band, IReadOnlyList<ReportColumn> columns, float width, Func<ReportColumn, string> text, bool header)
@@ -228,7 +226,7 @@ internal static class FastReportReportFactory
             var cellWidth = i == columns.Count - 1 ? width - left : width * column.Weight / weight;
             // Cells use the band's own height, so AddCells must be called after the band's Height
             // is set. Header cells are always centred; body cells use the column's alignment.
-            var cell = AddText(band, text(column, i), left, 0, cellWidth, band.Height, header ? 7.5f : 7f, header, header ? FastReportHorzAlign.Center : column.Alignment);
+            var cell = AddText(band, text(column, i), left, 0, cellWidth, band.Height, header ? 7.5f : 7f, header, header ? HorzAlign.Center : column.Alignment);
             cell.Border.Lines = BorderLines.All;
             cell.Border.Color = Color.Gray;
             cell.FillColor = header ? Color.Gainsboro : Color.White;
@@ -250,7 +248,7 @@ internal static class FastReportReportFactory
         float height,
         float size,
         bool bold = false,
-        FastReportHorzAlign alignment = FastReportHorzAlign.Left)
+        HorzAlign alignment = HorzAlign.Left)
     {
         var cell = new TextObject
         {
@@ -270,44 +268,44 @@ internal static class FastReportReportFactory
             return
             [
                 new ReportColumn("Lloji i pagesës", 190, row => row.Subjekti),
-                new ReportColumn("Data", 90, row => row.DataText, FastReportHorzAlign.Center),
-                new ReportColumn("Nr. Faturës", 100, row => row.Dokumenti, FastReportHorzAlign.Center),
-                new ReportColumn("Vlera", 100, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right)
+                new ReportColumn("Data", 90, row => row.DataText, HorzAlign.Center),
+                new ReportColumn("Nr. Faturës", 100, row => row.Dokumenti, HorzAlign.Center),
+                new ReportColumn("Vlera", 100, row => Money(row.VleraMeTvsh), HorzAlign.Right)
             ];
 
         if (kind == ReportKind.SalesJournal)
             return
             [
-                new ReportColumn("Data", 62, r => r.DataText, FastReportHorzAlign.Center),
-                new ReportColumn("Nr. faturës", 76, r => r.Dokumenti, FastReportHorzAlign.Center),
+                new ReportColumn("Data", 62, r => r.DataText, HorzAlign.Center),
+                new ReportColumn("Nr. faturës", 76, r => r.Dokumenti, HorzAlign.Center),
                 new ReportColumn("Blerësi", 235, r => r.Subjekti),
                 new ReportColumn("NRF", 92, r => r.Barkodi),
-                new ReportColumn("Total shitjet", 92, r => Money(r.VleraMeTvsh), FastReportHorzAlign.Right),
-                new ReportColumn("Shitjet e\npërjashtuara", 92, r => Money(r.VleraPaTvsh), FastReportHorzAlign.Right),
-                new ReportColumn("Eksportet", 82, r => Money(r.Rabati), FastReportHorzAlign.Right),
-                new ReportColumn("Baza 8%", 78, r => Money(r.Cmimi), FastReportHorzAlign.Right),
-                new ReportColumn("TVSH 8%", 72, r => Money(r.CmimiPaRabat), FastReportHorzAlign.Right),
-                new ReportColumn("Baza 18%", 82, r => Money(r.ExtraRabati), FastReportHorzAlign.Right),
-                new ReportColumn("TVSH 18%", 76, r => Money(r.Tvsh), FastReportHorzAlign.Right)
+                new ReportColumn("Total shitjet", 92, r => Money(r.VleraMeTvsh), HorzAlign.Right),
+                new ReportColumn("Shitjet e\npërjashtuara", 92, r => Money(r.VleraPaTvsh), HorzAlign.Right),
+                new ReportColumn("Eksportet", 82, r => Money(r.Rabati), HorzAlign.Right),
+                new ReportColumn("Baza 8%", 78, r => Money(r.Cmimi), HorzAlign.Right),
+                new ReportColumn("TVSH 8%", 72, r => Money(r.CmimiPaRabat), HorzAlign.Right),
+                new ReportColumn("Baza 18%", 82, r => Money(r.ExtraRabati), HorzAlign.Right),
+                new ReportColumn("TVSH 18%", 76, r => Money(r.Tvsh), HorzAlign.Right)
             ];
 
         if (kind == ReportKind.PurchaseJournal)
             return
             [
-                new ReportColumn("Nr", 28, row => row.Nr.ToString(), FastReportHorzAlign.Right),
-                new ReportColumn("Data", 54, row => row.DataText, FastReportHorzAlign.Center),
+                new ReportColumn("Nr", 28, row => row.Nr.ToString(), HorzAlign.Right),
+                new ReportColumn("Data", 54, row => row.DataText, HorzAlign.Center),
                 new ReportColumn("Nr. Faturës\nDUD", 100, PurchaseInvoiceAndDud),
                 new ReportColumn("Furnitori", 170, row => row.Subjekti),
                 new ReportColumn("NRF", 62, row => row.Validimi),
                 new ReportColumn("NRTVSH", 62, row => row.Njesia),
-                new ReportColumn("Blerjet/importet\npa TVSH", 74, row => Money(row.VleraPaTvsh), FastReportHorzAlign.Right),
-                new ReportColumn("Investive\npa TVSH", 74, _ => "0.00", FastReportHorzAlign.Right),
-                new ReportColumn("Jo e zbritshme\nme TVSH", 74, _ => "0.00", FastReportHorzAlign.Right),
-                new ReportColumn("Investive jo\ne zbritshme", 74, _ => "0.00", FastReportHorzAlign.Right),
-                new ReportColumn("Import\npa TVSH", 66, row => Money(row.Cmimi), FastReportHorzAlign.Right),
-                new ReportColumn("TVSH\nimport", 66, row => Money(row.CmimiPaRabat), FastReportHorzAlign.Right),
-                new ReportColumn("Vendor\npa TVSH", 66, row => Money(row.Rabati), FastReportHorzAlign.Right),
-                new ReportColumn("TVSH\nvendor", 66, row => Money(row.ExtraRabati), FastReportHorzAlign.Right)
+                new ReportColumn("Blerjet/importet\npa TVSH", 74, row => Money(row.VleraPaTvsh), HorzAlign.Right),
+                new ReportColumn("Investive\npa TVSH", 74, _ => "0.00", HorzAlign.Right),
+                new ReportColumn("Jo e zbritshme\nme TVSH", 74, _ => "0.00", HorzAlign.Right),
+                new ReportColumn("Investive jo\ne zbritshme", 74, _ => "0.00", HorzAlign.Right),
+                new ReportColumn("Import\npa TVSH", 66, row => Money(row.Cmimi), HorzAlign.Right),
+                new ReportColumn("TVSH\nimport", 66, row => Money(row.CmimiPaRabat), HorzAlign.Right),
+                new ReportColumn("Vendor\npa TVSH", 66, row => Money(row.Rabati), HorzAlign.Right),
+                new ReportColumn("TVSH\nvendor", 66, row => Money(row.ExtraRabati), HorzAlign.Right)
             ];
 
         if (kind is ReportKind.ExpenseJournal or ReportKind.InvestmentsJournal)
@@ -315,62 +313,62 @@ internal static class FastReportReportFactory
             var docHeader = kind == ReportKind.InvestmentsJournal ? "Nr. investimit" : "Nr. shpenzimit";
             return
             [
-                new ReportColumn("Nr", 28, row => row.Nr.ToString(), FastReportHorzAlign.Right),
-                new ReportColumn("Data", 58, row => row.DataText, FastReportHorzAlign.Center),
-                new ReportColumn(docHeader, 72, row => row.Dokumenti, FastReportHorzAlign.Center),
+                new ReportColumn("Nr", 28, row => row.Nr.ToString(), HorzAlign.Right),
+                new ReportColumn("Data", 58, row => row.DataText, HorzAlign.Center),
+                new ReportColumn(docHeader, 72, row => row.Dokumenti, HorzAlign.Center),
                 new ReportColumn("Partneri", 145, row => row.Subjekti),
                 new ReportColumn("Lloji", 120, row => row.Emertimi),
                 new ReportColumn("Përshkrimi", 205, row => row.Barkodi),
-                new ReportColumn("TVSH %", 52, row => Money(row.Tvsh), FastReportHorzAlign.Right),
-                new ReportColumn("Pa TVSH", 78, row => Money(row.VleraPaTvsh), FastReportHorzAlign.Right),
-                new ReportColumn("TVSH", 70, row => Money(row.TvshVlera), FastReportHorzAlign.Right),
-                new ReportColumn("Vlera", 78, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right)
+                new ReportColumn("TVSH %", 52, row => Money(row.Tvsh), HorzAlign.Right),
+                new ReportColumn("Pa TVSH", 78, row => Money(row.VleraPaTvsh), HorzAlign.Right),
+                new ReportColumn("TVSH", 70, row => Money(row.TvshVlera), HorzAlign.Right),
+                new ReportColumn("Vlera", 78, row => Money(row.VleraMeTvsh), HorzAlign.Right)
             ];
         }
 
         if (kind == ReportKind.ProfitSummary)
             return
             [
-                new ReportColumn("Qarkullimi", 170, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right),
-                new ReportColumn("Fitimi", 170, row => Money(row.TvshVlera), FastReportHorzAlign.Right),
-                new ReportColumn("Fitimi %", 120, row => Percentage(row), FastReportHorzAlign.Right)
+                new ReportColumn("Qarkullimi", 170, row => Money(row.VleraMeTvsh), HorzAlign.Right),
+                new ReportColumn("Fitimi", 170, row => Money(row.TvshVlera), HorzAlign.Right),
+                new ReportColumn("Fitimi %", 120, row => Percentage(row), HorzAlign.Right)
             ];
 
         if (kind == ReportKind.TopList)
             return
             [
-                new ReportColumn("Nr", 32, row => row.Nr.ToString(), FastReportHorzAlign.Right),
-                new ReportColumn("Shifra", 70, row => Number(row.Shifra), FastReportHorzAlign.Right),
+                new ReportColumn("Nr", 32, row => row.Nr.ToString(), HorzAlign.Right),
+                new ReportColumn("Shifra", 70, row => Number(row.Shifra), HorzAlign.Right),
                 new ReportColumn("Barkodi", 125, row => row.Barkodi),
                 new ReportColumn("Emërtimi", 390, row => row.Emertimi),
-                new ReportColumn("Sasia", 85, row => Quantity(row.Sasia), FastReportHorzAlign.Right),
-                new ReportColumn("Vlera", 100, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right)
+                new ReportColumn("Sasia", 85, row => Quantity(row.Sasia), HorzAlign.Right),
+                new ReportColumn("Vlera", 100, row => Money(row.VleraMeTvsh), HorzAlign.Right)
             ];
 
         if (kind == ReportKind.CustomerObligations)
             return
             [
-                new ReportColumn("Nr", 35, row => row.Nr.ToString(), FastReportHorzAlign.Right),
+                new ReportColumn("Nr", 35, row => row.Nr.ToString(), HorzAlign.Right),
                 new ReportColumn("Blerësi", 360, row => row.Subjekti),
-                new ReportColumn("Obligimi", 120, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right)
+                new ReportColumn("Obligimi", 120, row => Money(row.VleraMeTvsh), HorzAlign.Right)
             ];
 
         if (kind == ReportKind.SupplierObligations)
             return
             [
-                new ReportColumn("Nr", 35, row => row.Nr.ToString(), FastReportHorzAlign.Right),
+                new ReportColumn("Nr", 35, row => row.Nr.ToString(), HorzAlign.Right),
                 new ReportColumn("Furnitori", 360, row => row.Subjekti),
-                new ReportColumn("Obligimi", 120, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right)
+                new ReportColumn("Obligimi", 120, row => Money(row.VleraMeTvsh), HorzAlign.Right)
             ];
 
         if (kind == ReportKind.ReceiptSales)
             return
             [
-                new ReportColumn("Nr", 35, row => row.Nr.ToString(), FastReportHorzAlign.Right),
-                new ReportColumn("Nr. Paragonit", 150, row => row.Dokumenti, FastReportHorzAlign.Center),
-                new ReportColumn("Ora", 90, row => row.Subjekti, FastReportHorzAlign.Center),
-                new ReportColumn("Vlera pa TVSH", 120, row => Money(row.VleraPaTvsh), FastReportHorzAlign.Right),
-                new ReportColumn("Vlera", 120, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right)
+                new ReportColumn("Nr", 35, row => row.Nr.ToString(), HorzAlign.Right),
+                new ReportColumn("Nr. Paragonit", 150, row => row.Dokumenti, HorzAlign.Center),
+                new ReportColumn("Ora", 90, row => row.Subjekti, HorzAlign.Center),
+                new ReportColumn("Vlera pa TVSH", 120, row => Money(row.VleraPaTvsh), HorzAlign.Right),
+                new ReportColumn("Vlera", 120, row => Money(row.VleraMeTvsh), HorzAlign.Right)
             ];
 
         if (kind is ReportKind.CashSummary or ReportKind.Cash)
@@ -379,286 +377,286 @@ internal static class FastReportReportFactory
             // after Nr, so the index of every later column shifts by one between the two.
             var columns = new List<ReportColumn>
             {
-                new ReportColumn("Nr", 35, row => row.Nr.ToString(), FastReportHorzAlign.Right)
+                new ReportColumn("Nr", 35, row => row.Nr.ToString(), HorzAlign.Right)
             };
             if (kind == ReportKind.Cash)
-                columns.Add(new ReportColumn("Data", 85, row => row.DataText, FastReportHorzAlign.Center));
+                columns.Add(new ReportColumn("Data", 85, row => row.DataText, HorzAlign.Center));
             columns.Add(new ReportColumn("Subjekti", 330, row => row.Subjekti));
             columns.Add(new ReportColumn("Njësia", 140, row => row.Dyqani));
-            columns.Add(new ReportColumn("Hyrja e parasë", 110, row => Money(row.VleraPaTvsh), FastReportHorzAlign.Right));
-            columns.Add(new ReportColumn("Dalja e parasë", 110, row => Money(row.TvshVlera), FastReportHorzAlign.Right));
-            columns.Add(new ReportColumn("Gjendja", 110, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right));
+            columns.Add(new ReportColumn("Hyrja e parasë", 110, row => Money(row.VleraPaTvsh), HorzAlign.Right));
+            columns.Add(new ReportColumn("Dalja e parasë", 110, row => Money(row.TvshVlera), HorzAlign.Right));
+            columns.Add(new ReportColumn("Gjendja", 110, row => Money(row.VleraMeTvsh), HorzAlign.Right));
             return columns;
         }
 
         if (kind == ReportKind.TransfersBook)
             return
             [
-                new ReportColumn("Nr", 32, row => row.Nr.ToString(), FastReportHorzAlign.Right),
-                new ReportColumn("Data", 80, row => row.DataText, FastReportHorzAlign.Center),
-                new ReportColumn("Nr. transferit", 105, row => row.Dokumenti, FastReportHorzAlign.Center),
+                new ReportColumn("Nr", 32, row => row.Nr.ToString(), HorzAlign.Right),
+                new ReportColumn("Data", 80, row => row.DataText, HorzAlign.Center),
+                new ReportColumn("Nr. transferit", 105, row => row.Dokumenti, HorzAlign.Center),
                 new ReportColumn("Prej njësisë", 170, row => row.Barkodi),
                 new ReportColumn("Në njësinë", 170, row => row.Subjekti),
-                new ReportColumn("Sasia", 85, row => Quantity(row.Sasia), FastReportHorzAlign.Right),
-                new ReportColumn("Çmimi i shitjes", 100, row => Money(row.Cmimi), FastReportHorzAlign.Right),
-                new ReportColumn("Vlera", 105, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right)
+                new ReportColumn("Sasia", 85, row => Quantity(row.Sasia), HorzAlign.Right),
+                new ReportColumn("Çmimi i shitjes", 100, row => Money(row.Cmimi), HorzAlign.Right),
+                new ReportColumn("Vlera", 105, row => Money(row.VleraMeTvsh), HorzAlign.Right)
             ];
 
         if (kind == ReportKind.ExecutionsBook)
             return
             [
-                new ReportColumn("Nr", 35, row => row.Nr.ToString(), FastReportHorzAlign.Right),
-                new ReportColumn("Data", 85, row => row.DataText, FastReportHorzAlign.Center),
-                new ReportColumn("Nr. ekzekutimit", 115, row => row.Dokumenti, FastReportHorzAlign.Center),
+                new ReportColumn("Nr", 35, row => row.Nr.ToString(), HorzAlign.Right),
+                new ReportColumn("Data", 85, row => row.DataText, HorzAlign.Center),
+                new ReportColumn("Nr. ekzekutimit", 115, row => row.Dokumenti, HorzAlign.Center),
                 new ReportColumn("Projekti", 220, row => row.Subjekti),
                 new ReportColumn("Komenti", 330, row => row.Emertimi),
-                new ReportColumn("Vlera", 110, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right)
+                new ReportColumn("Vlera", 110, row => Money(row.VleraMeTvsh), HorzAlign.Right)
             ];
 
         if (kind is ReportKind.StockOrderList or ReportKind.ProductsSoldList)
             return
             [
-                new ReportColumn("Nr", 30, row => row.Nr.ToString(), FastReportHorzAlign.Right),
+                new ReportColumn("Nr", 30, row => row.Nr.ToString(), HorzAlign.Right),
                 new ReportColumn("Barkodi", 125, row => row.Barkodi),
-                new ReportColumn("Shifra", 65, row => Number(row.Shifra), FastReportHorzAlign.Right),
+                new ReportColumn("Shifra", 65, row => Number(row.Shifra), HorzAlign.Right),
                 new ReportColumn("Emërtimi", 300, row => row.Emertimi),
                 new ReportColumn("Njësia", 95, row => row.Dyqani),
-                new ReportColumn("Stoku", 70, row => Quantity(row.Sasia), FastReportHorzAlign.Right),
-                new ReportColumn("Shitja", 70, row => Quantity(row.Cmimi), FastReportHorzAlign.Right),
-                new ReportColumn("Baza", 75, row => Money(row.CmimiPaRabat), FastReportHorzAlign.Right),
-                new ReportColumn("Çmimi i shitjes", 95, row => Money(row.Rabati), FastReportHorzAlign.Right)
+                new ReportColumn("Stoku", 70, row => Quantity(row.Sasia), HorzAlign.Right),
+                new ReportColumn("Shitja", 70, row => Quantity(row.Cmimi), HorzAlign.Right),
+                new ReportColumn("Baza", 75, row => Money(row.CmimiPaRabat), HorzAlign.Right),
+                new ReportColumn("Çmimi i shitjes", 95, row => Money(row.Rabati), HorzAlign.Right)
             ];
 
         if (kind == ReportKind.DatedStockValue)
             return
             [
-                new ReportColumn("Nr", 28, row => row.Nr.ToString(), FastReportHorzAlign.Right),
-                new ReportColumn("Shifra", 58, row => Number(row.Shifra), FastReportHorzAlign.Right),
+                new ReportColumn("Nr", 28, row => row.Nr.ToString(), HorzAlign.Right),
+                new ReportColumn("Shifra", 58, row => Number(row.Shifra), HorzAlign.Right),
                 new ReportColumn("Emërtimi", 315, row => row.Emertimi),
-                new ReportColumn("Hyrje", 70, row => Quantity(row.Rabati), FastReportHorzAlign.Right),
-                new ReportColumn("Dalje", 70, row => Quantity(row.ExtraRabati), FastReportHorzAlign.Right),
-                new ReportColumn("Gjendja", 74, row => Quantity(row.Sasia), FastReportHorzAlign.Right),
-                new ReportColumn("Baza", 70, row => Money(row.CmimiPaRabat), FastReportHorzAlign.Right),
-                new ReportColumn("Vlera", 85, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right)
+                new ReportColumn("Hyrje", 70, row => Quantity(row.Rabati), HorzAlign.Right),
+                new ReportColumn("Dalje", 70, row => Quantity(row.ExtraRabati), HorzAlign.Right),
+                new ReportColumn("Gjendja", 74, row => Quantity(row.Sasia), HorzAlign.Right),
+                new ReportColumn("Baza", 70, row => Money(row.CmimiPaRabat), HorzAlign.Right),
+                new ReportColumn("Vlera", 85, row => Money(row.VleraMeTvsh), HorzAlign.Right)
             ];
 
         if (kind == ReportKind.StockValue)
             return
             [
-                new ReportColumn("Nr", 28, row => row.Nr.ToString(), FastReportHorzAlign.Right),
-                new ReportColumn("Shifra", 58, row => Number(row.Shifra), FastReportHorzAlign.Right),
+                new ReportColumn("Nr", 28, row => row.Nr.ToString(), HorzAlign.Right),
+                new ReportColumn("Shifra", 58, row => Number(row.Shifra), HorzAlign.Right),
                 new ReportColumn("Barkodi", 115, row => row.Barkodi),
                 new ReportColumn("Emërtimi", 330, row => row.Emertimi),
-                new ReportColumn("Gjendja", 78, row => Quantity(row.Sasia), FastReportHorzAlign.Right),
-                new ReportColumn("Baza", 72, row => Money(row.CmimiPaRabat), FastReportHorzAlign.Right),
-                new ReportColumn("Vlera", 88, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right)
+                new ReportColumn("Gjendja", 78, row => Quantity(row.Sasia), HorzAlign.Right),
+                new ReportColumn("Baza", 72, row => Money(row.CmimiPaRabat), HorzAlign.Right),
+                new ReportColumn("Vlera", 88, row => Money(row.VleraMeTvsh), HorzAlign.Right)
             ];
 
         if (kind is ReportKind.StockByGroup or ReportKind.StockByGeneric)
             return
             [
-                new ReportColumn("Nr", 36, row => row.Nr.ToString(), FastReportHorzAlign.Right),
+                new ReportColumn("Nr", 36, row => row.Nr.ToString(), HorzAlign.Right),
                 new ReportColumn(kind == ReportKind.StockByGeneric ? "Klasifikatori" : "Grupi", 390, row => row.Emertimi),
-                new ReportColumn("Stoku", 120, row => Quantity(row.Sasia), FastReportHorzAlign.Right)
+                new ReportColumn("Stoku", 120, row => Quantity(row.Sasia), HorzAlign.Right)
             ];
 
         if (kind is ReportKind.StockAll or ReportKind.StockPositive or ReportKind.StockNegative or ReportKind.StockMissing)
             return
             [
-                new ReportColumn("Nr", 28, row => row.Nr.ToString(), FastReportHorzAlign.Right),
-                new ReportColumn("Shifra", 58, row => Number(row.Shifra), FastReportHorzAlign.Right),
+                new ReportColumn("Nr", 28, row => row.Nr.ToString(), HorzAlign.Right),
+                new ReportColumn("Shifra", 58, row => Number(row.Shifra), HorzAlign.Right),
                 new ReportColumn("Emërtimi", 255, row => row.Emertimi),
                 new ReportColumn("Grupi", 120, row => row.Lloji),
                 new ReportColumn("Furnitori", 145, row => row.Subjekti),
-                new ReportColumn("Stoku", 65, row => Quantity(row.Sasia), FastReportHorzAlign.Right),
-                new ReportColumn("Baza", 65, row => Money(row.CmimiPaRabat), FastReportHorzAlign.Right),
-                new ReportColumn("Çmimi", 65, row => Money(row.Cmimi), FastReportHorzAlign.Right),
-                new ReportColumn("Min.", 55, row => Quantity(row.Rabati), FastReportHorzAlign.Right)
+                new ReportColumn("Stoku", 65, row => Quantity(row.Sasia), HorzAlign.Right),
+                new ReportColumn("Baza", 65, row => Money(row.CmimiPaRabat), HorzAlign.Right),
+                new ReportColumn("Çmimi", 65, row => Money(row.Cmimi), HorzAlign.Right),
+                new ReportColumn("Min.", 55, row => Quantity(row.Rabati), HorzAlign.Right)
             ];
 
         if (kind == ReportKind.PurchaseEntries)
             return
             [
-                new ReportColumn("Nr", 28, row => row.Nr.ToString(), FastReportHorzAlign.Right),
-                new ReportColumn("Data", 70, row => row.DataText, FastReportHorzAlign.Center),
+                new ReportColumn("Nr", 28, row => row.Nr.ToString(), HorzAlign.Right),
+                new ReportColumn("Data", 70, row => row.DataText, HorzAlign.Center),
                 new ReportColumn("Dokumenti", 85, row => row.Dokumenti),
-                new ReportColumn("Shifra", 58, row => Number(row.Shifra), FastReportHorzAlign.Right),
+                new ReportColumn("Shifra", 58, row => Number(row.Shifra), HorzAlign.Right),
                 new ReportColumn("Barkodi", 105, row => row.Barkodi),
                 new ReportColumn("Emërtimi", 265, row => row.Emertimi),
-                new ReportColumn("Sasia", 62, row => Quantity(row.Sasia), FastReportHorzAlign.Right),
-                new ReportColumn("Baza", 65, row => Money(row.CmimiPaRabat), FastReportHorzAlign.Right),
-                new ReportColumn("Çmimi", 65, row => Money(row.Cmimi), FastReportHorzAlign.Right),
-                new ReportColumn("Vlera", 75, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right)
+                new ReportColumn("Sasia", 62, row => Quantity(row.Sasia), HorzAlign.Right),
+                new ReportColumn("Baza", 65, row => Money(row.CmimiPaRabat), HorzAlign.Right),
+                new ReportColumn("Çmimi", 65, row => Money(row.Cmimi), HorzAlign.Right),
+                new ReportColumn("Vlera", 75, row => Money(row.VleraMeTvsh), HorzAlign.Right)
             ];
 
         if (kind == ReportKind.ExpiryDates)
             return
             [
-                new ReportColumn("Nr", 32, row => row.Nr.ToString(), FastReportHorzAlign.Right),
-                new ReportColumn("Skadenca", 90, row => row.DataText, FastReportHorzAlign.Center),
-                new ReportColumn("Shifra", 65, row => Number(row.Shifra), FastReportHorzAlign.Right),
+                new ReportColumn("Nr", 32, row => row.Nr.ToString(), HorzAlign.Right),
+                new ReportColumn("Skadenca", 90, row => row.DataText, HorzAlign.Center),
+                new ReportColumn("Shifra", 65, row => Number(row.Shifra), HorzAlign.Right),
                 new ReportColumn("Emërtimi", 350, row => row.Emertimi),
                 new ReportColumn("Grupi", 180, row => row.Lloji),
-                new ReportColumn("Sasia", 85, row => Quantity(row.Sasia), FastReportHorzAlign.Right)
+                new ReportColumn("Sasia", 85, row => Quantity(row.Sasia), HorzAlign.Right)
             ];
 
         if (kind is ReportKind.ProductionClosed or ReportKind.ProductionInProgress)
             return
             [
-                new ReportColumn("Nr", 32, row => row.Nr.ToString(), FastReportHorzAlign.Right),
-                new ReportColumn("Nr. Prodhimit", 100, row => row.Dokumenti, FastReportHorzAlign.Center),
-                new ReportColumn("Shifra", 65, row => Number(row.Shifra), FastReportHorzAlign.Right),
+                new ReportColumn("Nr", 32, row => row.Nr.ToString(), HorzAlign.Right),
+                new ReportColumn("Nr. Prodhimit", 100, row => row.Dokumenti, HorzAlign.Center),
+                new ReportColumn("Shifra", 65, row => Number(row.Shifra), HorzAlign.Right),
                 new ReportColumn("Emërtimi", 310, row => row.Emertimi),
                 new ReportColumn("Njësia", 70, row => row.Njesia),
-                new ReportColumn("Sasia", 75, row => Quantity(row.Sasia), FastReportHorzAlign.Right),
-                new ReportColumn("Kosto", 75, row => Money(row.CmimiPaRabat), FastReportHorzAlign.Right),
-                new ReportColumn("Çmimi", 75, row => Money(row.Cmimi), FastReportHorzAlign.Right),
-                new ReportColumn("Vlera", 90, row => Money(row.VleraPaTvsh), FastReportHorzAlign.Right)
+                new ReportColumn("Sasia", 75, row => Quantity(row.Sasia), HorzAlign.Right),
+                new ReportColumn("Kosto", 75, row => Money(row.CmimiPaRabat), HorzAlign.Right),
+                new ReportColumn("Çmimi", 75, row => Money(row.Cmimi), HorzAlign.Right),
+                new ReportColumn("Vlera", 90, row => Money(row.VleraPaTvsh), HorzAlign.Right)
             ];
 
         if (kind == ReportKind.StockDated)
             return
             [
-                new ReportColumn("Nr", 30, row => row.Nr.ToString(), FastReportHorzAlign.Right),
+                new ReportColumn("Nr", 30, row => row.Nr.ToString(), HorzAlign.Right),
                 new ReportColumn("Barkodi", 120, row => row.Barkodi),
-                new ReportColumn("Shifra", 65, row => Number(row.Shifra), FastReportHorzAlign.Right),
+                new ReportColumn("Shifra", 65, row => Number(row.Shifra), HorzAlign.Right),
                 new ReportColumn("Emërtimi", 315, row => row.Emertimi),
-                new ReportColumn("Hyrje", 75, row => Quantity(row.Rabati), FastReportHorzAlign.Right),
-                new ReportColumn("Dalje", 75, row => Quantity(row.ExtraRabati), FastReportHorzAlign.Right),
-                new ReportColumn("Gjendja", 80, row => Quantity(row.Sasia), FastReportHorzAlign.Right),
-                new ReportColumn("Baza", 75, row => Money(row.CmimiPaRabat), FastReportHorzAlign.Right)
+                new ReportColumn("Hyrje", 75, row => Quantity(row.Rabati), HorzAlign.Right),
+                new ReportColumn("Dalje", 75, row => Quantity(row.ExtraRabati), HorzAlign.Right),
+                new ReportColumn("Gjendja", 80, row => Quantity(row.Sasia), HorzAlign.Right),
+                new ReportColumn("Baza", 75, row => Money(row.CmimiPaRabat), HorzAlign.Right)
             ];
 
         if (kind == ReportKind.SalesByProduct)
             return
             [
-                new ReportColumn("Nr", 32, row => row.Nr.ToString(), FastReportHorzAlign.Right),
-                new ReportColumn("Data", 85, row => row.DataText, FastReportHorzAlign.Center),
+                new ReportColumn("Nr", 32, row => row.Nr.ToString(), HorzAlign.Right),
+                new ReportColumn("Data", 85, row => row.DataText, HorzAlign.Center),
                 new ReportColumn("Blerësi", 250, row => row.Subjekti),
                 new ReportColumn("Qyteti", 150, row => row.Lloji),
-                new ReportColumn("Sasia", 80, row => Quantity(row.Sasia), FastReportHorzAlign.Right),
-                new ReportColumn("Çmimi", 85, row => Money(row.Cmimi), FastReportHorzAlign.Right),
-                new ReportColumn("Vlera", 95, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right)
+                new ReportColumn("Sasia", 80, row => Quantity(row.Sasia), HorzAlign.Right),
+                new ReportColumn("Çmimi", 85, row => Money(row.Cmimi), HorzAlign.Right),
+                new ReportColumn("Vlera", 95, row => Money(row.VleraMeTvsh), HorzAlign.Right)
             ];
 
         if (kind == ReportKind.SalesByProductInvoices)
             return
             [
-                new ReportColumn("Nr", 32, row => row.Nr.ToString(), FastReportHorzAlign.Right),
-                new ReportColumn("Data", 80, row => row.DataText, FastReportHorzAlign.Center),
+                new ReportColumn("Nr", 32, row => row.Nr.ToString(), HorzAlign.Right),
+                new ReportColumn("Data", 80, row => row.DataText, HorzAlign.Center),
                 new ReportColumn("Nr. Faturës", 105, row => row.Dokumenti),
                 new ReportColumn("Blerësi", 300, row => row.Subjekti),
                 new ReportColumn("NRF", 100, row => row.Barkodi),
-                new ReportColumn("Sasia", 75, row => Quantity(row.Sasia), FastReportHorzAlign.Right),
-                new ReportColumn("Vlera", 100, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right)
+                new ReportColumn("Sasia", 75, row => Quantity(row.Sasia), HorzAlign.Right),
+                new ReportColumn("Vlera", 100, row => Money(row.VleraMeTvsh), HorzAlign.Right)
             ];
 
         if (kind == ReportKind.SalesByProductPlaces)
             return
             [
-                new ReportColumn("Nr", 36, row => row.Nr.ToString(), FastReportHorzAlign.Right),
+                new ReportColumn("Nr", 36, row => row.Nr.ToString(), HorzAlign.Right),
                 new ReportColumn("Vendi", 360, row => row.Subjekti),
-                new ReportColumn("Sasia", 120, row => Quantity(row.Sasia), FastReportHorzAlign.Right)
+                new ReportColumn("Sasia", 120, row => Quantity(row.Sasia), HorzAlign.Right)
             ];
 
         if (kind == ReportKind.DeletedItems)
             return
             [
-                new ReportColumn("Nr", 32, row => row.Nr.ToString(), FastReportHorzAlign.Right),
-                new ReportColumn("Data", 100, row => row.DataRegjistrimitText, FastReportHorzAlign.Center),
-                new ReportColumn("Shifra", 65, row => Number(row.Shifra), FastReportHorzAlign.Right),
+                new ReportColumn("Nr", 32, row => row.Nr.ToString(), HorzAlign.Right),
+                new ReportColumn("Data", 100, row => row.DataRegjistrimitText, HorzAlign.Center),
+                new ReportColumn("Shifra", 65, row => Number(row.Shifra), HorzAlign.Right),
                 new ReportColumn("Emërtimi", 340, row => row.Emertimi),
                 new ReportColumn("Operatori", 180, row => row.Subjekti),
-                new ReportColumn("Sasia", 75, row => Quantity(row.Sasia), FastReportHorzAlign.Right),
-                new ReportColumn("Çmimi", 75, row => Money(row.Cmimi), FastReportHorzAlign.Right),
-                new ReportColumn("Vlera", 85, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right)
+                new ReportColumn("Sasia", 75, row => Quantity(row.Sasia), HorzAlign.Right),
+                new ReportColumn("Çmimi", 75, row => Money(row.Cmimi), HorzAlign.Right),
+                new ReportColumn("Vlera", 85, row => Money(row.VleraMeTvsh), HorzAlign.Right)
             ];
 
         if (kind == ReportKind.ShpenzimetPo)
             return
             [
-                new ReportColumn("Nr", 28, row => row.Nr.ToString(), FastReportHorzAlign.Right),
-                new ReportColumn("Data", 75, row => row.DataText, FastReportHorzAlign.Center),
+                new ReportColumn("Nr", 28, row => row.Nr.ToString(), HorzAlign.Right),
+                new ReportColumn("Data", 75, row => row.DataText, HorzAlign.Center),
                 new ReportColumn("Nr. Faturës", 90, row => row.Dokumenti),
-                new ReportColumn("Shifra", 58, row => Number(row.Shifra), FastReportHorzAlign.Right),
+                new ReportColumn("Shifra", 58, row => Number(row.Shifra), HorzAlign.Right),
                 new ReportColumn("Barkodi", 100, row => row.Barkodi),
                 new ReportColumn("Emërtimi", 260, row => row.Emertimi),
-                new ReportColumn("Sasia", 65, row => Quantity(row.Sasia), FastReportHorzAlign.Right),
-                new ReportColumn("Baza", 65, row => Money(row.CmimiPaRabat), FastReportHorzAlign.Right),
-                new ReportColumn("Çmimi", 65, row => Money(row.Cmimi), FastReportHorzAlign.Right),
-                new ReportColumn("Vlera", 75, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right)
+                new ReportColumn("Sasia", 65, row => Quantity(row.Sasia), HorzAlign.Right),
+                new ReportColumn("Baza", 65, row => Money(row.CmimiPaRabat), HorzAlign.Right),
+                new ReportColumn("Çmimi", 65, row => Money(row.Cmimi), HorzAlign.Right),
+                new ReportColumn("Vlera", 75, row => Money(row.VleraMeTvsh), HorzAlign.Right)
             ];
 
         if (kind is ReportKind.SalesBySupplier or ReportKind.SalesByProducer)
             return
             [
-                new ReportColumn("Nr", 35, row => row.Nr.ToString(), FastReportHorzAlign.Right),
+                new ReportColumn("Nr", 35, row => row.Nr.ToString(), HorzAlign.Right),
                 new ReportColumn(kind == ReportKind.SalesBySupplier ? "Llogaria" : "Shifra", 130, row => kind == ReportKind.SalesBySupplier ? row.Subjekti : Number(row.Shifra)),
                 new ReportColumn(kind == ReportKind.SalesBySupplier ? "Furnitori" : "Prodhuesi", 360, row => row.Emertimi),
-                new ReportColumn("Sasia", 90, row => Quantity(row.Sasia), FastReportHorzAlign.Right),
-                new ReportColumn("Vlera", 110, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right)
+                new ReportColumn("Sasia", 90, row => Quantity(row.Sasia), HorzAlign.Right),
+                new ReportColumn("Vlera", 110, row => Money(row.VleraMeTvsh), HorzAlign.Right)
             ];
 
         if (kind == ReportKind.SalesByCustomer)
             return
             [
-                new ReportColumn("Nr", 32, row => row.Nr.ToString(), FastReportHorzAlign.Right),
-                new ReportColumn("Data", 85, row => row.DataText, FastReportHorzAlign.Center),
+                new ReportColumn("Nr", 32, row => row.Nr.ToString(), HorzAlign.Right),
+                new ReportColumn("Data", 85, row => row.DataText, HorzAlign.Center),
                 new ReportColumn("Nr. Faturës", 110, row => row.Dokumenti),
                 new ReportColumn("Blerësi", 330, row => row.Subjekti),
-                new ReportColumn("Vlera", 110, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right)
+                new ReportColumn("Vlera", 110, row => Money(row.VleraMeTvsh), HorzAlign.Right)
             ];
 
         if (kind == ReportKind.ProductProfit)
             return
             [
-                new ReportColumn("Nr", 30, row => row.Nr.ToString(), FastReportHorzAlign.Right),
-                new ReportColumn("Shifra", 65, row => Number(row.Shifra), FastReportHorzAlign.Right),
+                new ReportColumn("Nr", 30, row => row.Nr.ToString(), HorzAlign.Right),
+                new ReportColumn("Shifra", 65, row => Number(row.Shifra), HorzAlign.Right),
                 new ReportColumn("Barkodi", 115, row => row.Barkodi),
                 new ReportColumn("Emërtimi", 285, row => row.Emertimi),
-                new ReportColumn("Sasia", 75, row => Quantity(row.Sasia), FastReportHorzAlign.Right),
-                new ReportColumn("Kosto", 90, row => Money(row.VleraPaTvsh), FastReportHorzAlign.Right),
-                new ReportColumn("Shitja", 90, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right),
-                new ReportColumn("Fitimi", 90, row => Money(row.TvshVlera), FastReportHorzAlign.Right)
+                new ReportColumn("Sasia", 75, row => Quantity(row.Sasia), HorzAlign.Right),
+                new ReportColumn("Kosto", 90, row => Money(row.VleraPaTvsh), HorzAlign.Right),
+                new ReportColumn("Shitja", 90, row => Money(row.VleraMeTvsh), HorzAlign.Right),
+                new ReportColumn("Fitimi", 90, row => Money(row.TvshVlera), HorzAlign.Right)
             ];
 
         if (kind == ReportKind.PaymentDue)
             return
             [
-                new ReportColumn("Nr", 32, row => row.Nr.ToString(), FastReportHorzAlign.Right),
-                new ReportColumn("Afati", 85, row => row.DataText, FastReportHorzAlign.Center),
+                new ReportColumn("Nr", 32, row => row.Nr.ToString(), HorzAlign.Right),
+                new ReportColumn("Afati", 85, row => row.DataText, HorzAlign.Center),
                 new ReportColumn("Furnitori", 270, row => row.Subjekti),
                 new ReportColumn("Nr. Hyrjes", 100, row => row.Dokumenti),
                 new ReportColumn("Nr. Faturës", 110, row => row.Barkodi),
-                new ReportColumn("Pa TVSH", 100, row => Money(row.VleraPaTvsh), FastReportHorzAlign.Right),
-                new ReportColumn("TVSH", 90, row => Money(row.TvshVlera), FastReportHorzAlign.Right),
-                new ReportColumn("Vlera", 100, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right)
+                new ReportColumn("Pa TVSH", 100, row => Money(row.VleraPaTvsh), HorzAlign.Right),
+                new ReportColumn("TVSH", 90, row => Money(row.TvshVlera), HorzAlign.Right),
+                new ReportColumn("Vlera", 100, row => Money(row.VleraMeTvsh), HorzAlign.Right)
             ];
 
         if (kind == ReportKind.RawMaterials)
             return
             [
-                new ReportColumn("Nr", 28, row => row.Nr.ToString(), FastReportHorzAlign.Right),
-                new ReportColumn("Shifra", 58, row => Number(row.Shifra), FastReportHorzAlign.Right),
+                new ReportColumn("Nr", 28, row => row.Nr.ToString(), HorzAlign.Right),
+                new ReportColumn("Shifra", 58, row => Number(row.Shifra), HorzAlign.Right),
                 new ReportColumn("Barkodi", 115, row => row.Barkodi),
                 new ReportColumn("Emërtimi", 320, row => row.Emertimi),
-                new ReportColumn("Sasia", 75, row => Quantity(row.Sasia), FastReportHorzAlign.Right),
-                new ReportColumn("Çmimi", 80, row => Money(row.Cmimi), FastReportHorzAlign.Right),
-                new ReportColumn("Vlera", 90, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right)
+                new ReportColumn("Sasia", 75, row => Quantity(row.Sasia), HorzAlign.Right),
+                new ReportColumn("Çmimi", 80, row => Money(row.Cmimi), HorzAlign.Right),
+                new ReportColumn("Vlera", 90, row => Money(row.VleraMeTvsh), HorzAlign.Right)
             ];
 
         if (kind is ReportKind.StockSelected or ReportKind.StockNonZero)
             return
             [
-                new ReportColumn("Nr", 28, row => row.Nr.ToString(), FastReportHorzAlign.Right),
-                new ReportColumn("Shifra", 54, row => Number(row.Shifra), FastReportHorzAlign.Right),
+                new ReportColumn("Nr", 28, row => row.Nr.ToString(), HorzAlign.Right),
+                new ReportColumn("Shifra", 54, row => Number(row.Shifra), HorzAlign.Right),
                 new ReportColumn("Barkodi", 92, row => row.Barkodi),
                 new ReportColumn("Emërtimi", 285, row => row.Emertimi),
-                new ReportColumn("Nj.", 48, row => row.Njesia, FastReportHorzAlign.Center),
-                new ReportColumn("Stoku", 64, row => Quantity(row.Sasia), FastReportHorzAlign.Right),
-                new ReportColumn("Baza", 64, row => Money(row.CmimiPaRabat), FastReportHorzAlign.Right),
-                new ReportColumn("Çmimi", 64, row => Money(row.Cmimi), FastReportHorzAlign.Right),
-                new ReportColumn("Vlera", 76, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right)
+                new ReportColumn("Nj.", 48, row => row.Njesia, HorzAlign.Center),
+                new ReportColumn("Stoku", 64, row => Quantity(row.Sasia), HorzAlign.Right),
+                new ReportColumn("Baza", 64, row => Money(row.CmimiPaRabat), HorzAlign.Right),
+                new ReportColumn("Çmimi", 64, row => Money(row.Cmimi), HorzAlign.Right),
+                new ReportColumn("Vlera", 76, row => Money(row.VleraMeTvsh), HorzAlign.Right)
             ];
 
         // Any kind not matched above falls through to this generic 14-column layout, and the
@@ -666,20 +664,20 @@ internal static class FastReportReportFactory
         // branch in both methods.
         return
         [
-            new ReportColumn("Nr", 28, row => row.Nr.ToString(), FastReportHorzAlign.Right),
-            new ReportColumn("Data", 60, row => row.DataText, FastReportHorzAlign.Center),
+            new ReportColumn("Nr", 28, row => row.Nr.ToString(), HorzAlign.Right),
+            new ReportColumn("Data", 60, row => row.DataText, HorzAlign.Center),
             new ReportColumn("Dok.", 70, row => row.Dokumenti),
             new ReportColumn("Subjekti", 118, row => row.Subjekti),
-            new ReportColumn("Shifra", 54, row => Number(row.Shifra), FastReportHorzAlign.Right),
+            new ReportColumn("Shifra", 54, row => Number(row.Shifra), HorzAlign.Right),
             new ReportColumn("Barkodi", 86, row => row.Barkodi),
             new ReportColumn("Emërtimi", 150, row => row.Emertimi),
-            new ReportColumn("Sasia", 48, row => Quantity(row.Sasia), FastReportHorzAlign.Right),
-            new ReportColumn("Çmimi", 54, row => Money(row.Cmimi), FastReportHorzAlign.Right),
-            new ReportColumn("Rab.", 58, row => Money(row.Rabati), FastReportHorzAlign.Right),
-            new ReportColumn("Ex.", 58, row => Money(row.ExtraRabati), FastReportHorzAlign.Right),
-            new ReportColumn("TVSH", 58, row => Money(row.TvshVlera), FastReportHorzAlign.Right),
-            new ReportColumn("Pa TVSH", 70, row => Money(row.VleraPaTvsh), FastReportHorzAlign.Right),
-            new ReportColumn("Me TVSH", 70, row => Money(row.VleraMeTvsh), FastReportHorzAlign.Right)
+            new ReportColumn("Sasia", 48, row => Quantity(row.Sasia), HorzAlign.Right),
+            new ReportColumn("Çmimi", 54, row => Money(row.Cmimi), HorzAlign.Right),
+            new ReportColumn("Rab.", 58, row => Money(row.Rabati), HorzAlign.Right),
+            new ReportColumn("Ex.", 58, row => Money(row.ExtraRabati), HorzAlign.Right),
+            new ReportColumn("TVSH", 58, row => Money(row.TvshVlera), HorzAlign.Right),
+            new ReportColumn("Pa TVSH", 70, row => Money(row.VleraPaTvsh), HorzAlign.Right),
+            new ReportColumn("Me TVSH", 70, row => Money(row.VleraMeTvsh), HorzAlign.Right)
         ];
     }
 
@@ -809,5 +807,5 @@ internal static class FastReportReportFactory
         string Header,
         float Weight,
         Func<ReportRow, string> Value,
-        FastReportHorzAlign Alignment = FastReportHorzAlign.Left);
+        HorzAlign Alignment = HorzAlign.Left);
 }
