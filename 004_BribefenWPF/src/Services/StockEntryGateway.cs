@@ -19,7 +19,7 @@ public sealed class StockEntryGateway
     public Task<List<HyrjaDraftHeader>> GetDocumentsAsync(bool drafts, string? search, int? year, int limit, int type) =>
         Online ? _remote.GetDocumentsAsync(drafts, search, year, limit, type) : _local.GetDocumentsAsync(drafts, search, year, limit, type);
 
-    public Task<List<HyrjaDraftHeader>> FindValidatedDocumentsAsync(string? query, int viti = 0, int furnitorId = 0, int documentType = 1) =>
+    public Task<List<HyrjaDraftHeader>> FindValidatedDocumentsAsync(string? query, int viti = 0, int furnitorId = 0, int documentType = StockEntryRepository.DomesticPurchaseType) =>
         Online ? _remote.FindValidatedDocumentsAsync(query, viti, furnitorId, documentType) : _local.FindValidatedDocumentsAsync(query, viti, furnitorId, documentType);
 
     public Task<List<HyrjaRow>> GetRowsAsync(int entry, int year, int type) =>

@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using Microsoft.Extensions.DependencyInjection;
 using Bribefen.Application.Session;
 using Bribefen.Domain.Models;
+using Bribefen.Infrastructure.Repositories;
 using Bribefen.Infrastructure.Services;
 using Bribefen.WPF.Services;
 using Bribefen.WPF.Views.Artikujt;
@@ -49,8 +50,8 @@ public partial class ShellWindow : Window
         "Dyqanet" => new DyqanetView(),
         "ImportimiArtikujve" => new ImportimiArtikujveView(),
         "DaljaMallit" => new DaljaMallitView(),
-        "BlerjeVendore" => new HyrjaEMallitView(1),
-        "BlerjeImport" => new HyrjaEMallitView(2),
+        "BlerjeVendore" => new HyrjaEMallitView(StockEntryRepository.DomesticPurchaseType),
+        "BlerjeImport" => new HyrjaEMallitView(StockEntryRepository.ImportPurchaseType),
         "Porosite" => new PorositeView(),
         "Transferet" => new TransferetView(),
         "DaljetInterne" => new DaljetInterneView(),

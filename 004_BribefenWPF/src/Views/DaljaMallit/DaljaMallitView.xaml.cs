@@ -81,7 +81,7 @@ public partial class DaljaMallitView : UserControl
             {
                 var nr = _pendingNr;
                 var viti = _pendingViti > 0 ? _pendingViti : DateTime.Today.Year;
-                CmbLlojiShitjes.SelectedIndex = _pendingLloji == 8 ? 1 : 2;
+                CmbLlojiShitjes.SelectedIndex = _pendingLloji == WholesaleRepository.RetailDocumentType ? 1 : 2;
                 _pendingNr = 0;
                 TxtViti.Text = viti.ToString();
                 TxtNrDaljes.Text = nr.ToString();
@@ -97,8 +97,8 @@ public partial class DaljaMallitView : UserControl
     private int SelectedDyqani => CmbDyqani.SelectedValue is int v && v > 0 ? v : UserSession.Current.DyqaniID;
     private int SelectedMenyra => CmbMenyra.SelectedValue is int v && v > 0 ? v : 0;
     private int SelectedDocumentType => CmbLlojiShitjes.SelectedIndex == 1
-        ? 8
-        : 7;
+        ? WholesaleRepository.RetailDocumentType
+        : WholesaleRepository.WholesaleDocumentType;
 
     private Task<List<DyqaniModel>> LoadStoresAsync() => _storeApi.Enabled
         ? _storeApi.GetAllAsync()

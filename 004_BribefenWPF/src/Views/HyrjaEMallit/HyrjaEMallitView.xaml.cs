@@ -52,8 +52,8 @@ public partial class HyrjaEMallitView : UserControl
     public HyrjaEMallitView(int documentType)
     {
         InitializeComponent();
-        _documentType = documentType == 2 ? 2 : 1;
-        _title = _documentType == 2 ? "Blerje Import" : "Blerje Vendore";
+        _documentType = documentType == StockEntryRepository.ImportPurchaseType ? StockEntryRepository.ImportPurchaseType : StockEntryRepository.DomesticPurchaseType;
+        _title = _documentType == StockEntryRepository.ImportPurchaseType ? "Blerje Import" : "Blerje Vendore";
         _gateway = App.Services.GetRequiredService<StockEntryGateway>();
         _products = App.Services.GetRequiredService<ProductRepository>();
         _suppliers = App.Services.GetRequiredService<SupplierRepository>();
@@ -65,8 +65,8 @@ public partial class HyrjaEMallitView : UserControl
         _instructions = App.Services.GetRequiredService<InvoiceSupplierInstructionRepository>();
         TxtTitulli.Text = _title;
         // Import documents keep the margin, so the sale price follows it and is not typed.
-        PanelImport.Visibility = _documentType == 2 ? Visibility.Visible : Visibility.Collapsed;
-        ColCmimiShitjes.IsReadOnly = _documentType == 2;
+        PanelImport.Visibility = _documentType == StockEntryRepository.ImportPurchaseType ? Visibility.Visible : Visibility.Collapsed;
+        ColCmimiShitjes.IsReadOnly = _documentType == StockEntryRepository.ImportPurchaseType;
         GridHyrja.ItemsSource = _rows;
         CmbFurnitori.ItemsSource = _supplierList;
         Loaded += async (_, _) => await InitializeAsync();
@@ -109,8 +109,9 @@ public partial class HyrjaEMallitView : UserControl
         * (ChkPerjashtuar.IsChecked == true ? 1m : 1 + r.TVSH / 100m)), 2);
 
     private void RecalcRow(HyrjaRow r) => HyrjaRow.Recalc(r, inclTVSH: true, tvshPerjashtuar: ChkPerjashtuar.IsChecked == true,
-        makzim: _documentType == 2, doganaPct: _documentType == 2 ? D(TxtDoganaPct.Text) : 0m,
-        transportPct: _documentType == 2 ? D(TxtTransportPct.Text) : 0m);
+        makzim: _documentType == StockEntryRepository.ImportPurchaseType,
+        doganaPct: _documentType == StockEntryRepository.ImportPurchaseType ? D(TxtDoganaPct.Text) : 0m,
+        transportPct: _documentType == StockEntryRepository.ImportPurchaseType ? D(TxtTransportPct.Text) : 0m);
 
     private void ResetToNew()
     {

@@ -40,10 +40,10 @@ public partial class ImportimiArtikujveView : UserControl
     {
         CmbPurchaseType.ItemsSource = new[]
         {
-            new LookupItem { ID = 1, Emri = "Blerje Vendore" },
-            new LookupItem { ID = 2, Emri = "Blerje Import" }
+            new LookupItem { ID = StockEntryRepository.DomesticPurchaseType, Emri = "Blerje Vendore" },
+            new LookupItem { ID = StockEntryRepository.ImportPurchaseType, Emri = "Blerje Import" }
         };
-        CmbPurchaseType.SelectedValue = 1;
+        CmbPurchaseType.SelectedValue = StockEntryRepository.DomesticPurchaseType;
         CmbSupplier.ItemsSource = await _suppliers.GetLookupAsync();
         var stores = await _metadata.GetDyqanetAsync();
         CmbStore.ItemsSource = stores;

@@ -211,12 +211,12 @@ public partial class KartelaView : UserControl
             if (_kind == LedgerKind.Furnitori)
             {
                 // Import -> dritarja e Importit; vendore -> e Blerjes.
-                var kindId = entry.LlojiDokumentit == 2 ? 2 : 1;
+                var kindId = entry.LlojiDokumentit == StockEntryRepository.ImportPurchaseType ? StockEntryRepository.ImportPurchaseType : StockEntryRepository.DomesticPurchaseType;
                 var view = new HyrjaEMallitView(kindId);
                 view.RequestDocument(entry.NrFatures, year);
                 var win = new Window
                 {
-                    Title = kindId == 2 ? $"Blerje Import {entry.NrFatures}/{year}" : $"Blerje Vendore {entry.NrFatures}/{year}",
+                    Title = kindId == StockEntryRepository.ImportPurchaseType ? $"Blerje Import {entry.NrFatures}/{year}" : $"Blerje Vendore {entry.NrFatures}/{year}",
                     Content = view, Width = 1180, Height = 780,
                     Owner = Window.GetWindow(this),
                     WindowStartupLocation = WindowStartupLocation.CenterOwner
@@ -225,9 +225,9 @@ public partial class KartelaView : UserControl
                 return;
             }
 
-            // Sales rows with document type 8 or 7 open the sales window and pass the type on. All
+            // Retail and wholesale sales rows open the sales window and pass the type on. All
             // other sales documents fall through to InvoiceDialog.
-            if (entry.LlojiDokumentit is 8 or 7)
+            if (entry.LlojiDokumentit is WholesaleRepository.RetailDocumentType or WholesaleRepository.WholesaleDocumentType)
             {
                 var dalja = new DaljaMallitView();
                 dalja.RequestDocument(entry.NrFatures, year, entry.LlojiDokumentit);
