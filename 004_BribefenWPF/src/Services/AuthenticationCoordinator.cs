@@ -10,16 +10,16 @@ namespace Bribefen.WPF.Services;
 public sealed class AuthenticationCoordinator
 {
     public AuthenticationCoordinator(
-        ApiAuthClient apiAuth, AuthService localAuth, ApiSessionStore apiSession)
+        ApiAuthClient apiAuth, AuthService localAuth, ApiSessionStore sessionStore)
     {
         _apiAuth = apiAuth;
         _localAuth = localAuth;
-        _apiSession = apiSession;
+        _sessionStore = sessionStore;
     }
 
     private readonly ApiAuthClient _apiAuth;
     private readonly AuthService _localAuth;
-    private readonly ApiSessionStore _apiSession;
+    private readonly ApiSessionStore _sessionStore;
 
     public bool UsesApi => _apiAuth.Enabled;
 
@@ -65,7 +65,7 @@ public sealed class AuthenticationCoordinator
             response.Dyqani, response.Roli, "");
         // remember decides whether the session survives a restart; false also deletes any saved
         // file.
-        _apiSession.Set(response, _apiAuth.TenantCode, remember);
+        _sessionStore.Set(response, _apiAuth.TenantCode, remember);
         return new(true, "");
     }
 }

@@ -184,13 +184,13 @@ public sealed class PriceListImportService
                 }
                 else
                 {
-                    var m = candidates[0];
+                    var match = candidates[0];
 
                     // A base price from the file overrides the stored one and is also what the
                     // matched line shows.
-                    var oldBase =
+                    var basePrice =
                         row.BasePrice ??
-                        m.BasePrice;
+                        match.BasePrice;
 
                     // A sale price from the file wins outright; otherwise the price is base times
                     // margin times VAT, rounded to 2 places. Example: base 10, margin 20, VAT 18
@@ -198,14 +198,14 @@ public sealed class PriceListImportService
                     var newPrice =
                         row.SalePrice ??
                         Math.Round(
-                            oldBase *
+                            basePrice *
                             (1 +
-                             m.Margin / 100m) *
-                            (1 + m.Vat / 100m),
+                             match.Margin / 100m) *
+                            (1 + match.Vat / 100m),
                             2);
 
                     preview.MatchedProduct =
-                        ToLine(m, oldBase);
+                        ToLine(match, basePrice);
 
                     preview.NewPrice =
                         newPrice;
@@ -235,17 +235,17 @@ public sealed class PriceListImportService
         if (row.Barcode.Length > 0 &&
             byBarcode.TryGetValue(
                 row.Barcode,
-                out var codes))
+                out var barcodeMatches))
         {
-            return codes;
+            return barcodeMatches;
         }
 
         if (row.Shifra.HasValue &&
             byId.TryGetValue(
                 row.Shifra.Value,
-                out var ids))
+                out var shifraMatches))
         {
-            return ids;
+            return shifraMatches;
         }
 
         return [];

@@ -58,25 +58,25 @@ namespace Bribefen.WPF.Views.Artikujt
             // ClearForm depend on that position.
             var blank = new LookupItem { ID = 0, Emri = "" };
 
-            var t1 = GetGrupetAsync();
-            var t2 = GetNjesiteAsync();
-            var t3 = GetTVSHAsync();
-            var t4 = GetSupplierLookupAsync();
-            var t5 = GetKlasifikatoriAsync();
-            var t6 = GetGjenerikAsync();
-            var t7 = GetLlojeteArtikujveAsync();
+            var grupetTask = GetGrupetAsync();
+            var njesiteTask = GetNjesiteAsync();
+            var tvshTask = GetTVSHAsync();
+            var furnitoretTask = GetSupplierLookupAsync();
+            var klasifikatoretTask = GetKlasifikatoriAsync();
+            var gjeneriketTask = GetGjenerikAsync();
+            var llojetTask = GetLlojeteArtikujveAsync();
 
             // All seven lookups load in parallel. The awaits after this point only read results
             // that are already complete.
-            await Task.WhenAll(t1, t2, t3, t4, t5, t6, t7);
+            await Task.WhenAll(grupetTask, njesiteTask, tvshTask, furnitoretTask, klasifikatoretTask, gjeneriketTask, llojetTask);
 
-            CmbGrupi.ItemsSource        = Prepend(blank, await t1);
-            CmbNjesia.ItemsSource       = Prepend(blank, await t2);
-            CmbTVSH.ItemsSource         = await t3;
-            CmbFurnizuesi.ItemsSource   = Prepend(blank, await t4);
-            CmbKlasifikatori.ItemsSource = Prepend(blank, await t6);
-            CmbEmriGjenerik.ItemsSource  = Prepend(blank, await t5);
-            CmbLloji.ItemsSource         = Prepend(blank, await t7);
+            CmbGrupi.ItemsSource        = Prepend(blank, await grupetTask);
+            CmbNjesia.ItemsSource       = Prepend(blank, await njesiteTask);
+            CmbTVSH.ItemsSource         = await tvshTask;
+            CmbFurnizuesi.ItemsSource   = Prepend(blank, await furnitoretTask);
+            CmbKlasifikator1.ItemsSource = Prepend(blank, await gjeneriketTask);
+            CmbKlasifikator2.ItemsSource  = Prepend(blank, await klasifikatoretTask);
+            CmbLloji.ItemsSource         = Prepend(blank, await llojetTask);
 
             ClearForm();
         }
@@ -513,8 +513,8 @@ namespace Bribefen.WPF.Views.Artikujt
                 CmbFurnizuesi.SelectedValue   = (object?)a.FURNIZUESI     ?? 0;
                 CmbLloji.SelectedValue        = (object?)a.LlojiArtikullit ?? 0;
 
-                CmbKlasifikatori.SelectedValue = (object?)a.EmriGj       ?? 0;
-                CmbEmriGjenerik.SelectedValue  = (object?)a.Klasifikatori ?? 0;
+                CmbKlasifikator1.SelectedValue = (object?)a.EmriGj       ?? 0;
+                CmbKlasifikator2.SelectedValue  = (object?)a.Klasifikatori ?? 0;
             }
             finally { _calculating = false; }
         }
@@ -529,8 +529,8 @@ namespace Bribefen.WPF.Views.Artikujt
             a.FURNIZUESI         = CmbFurnizuesi.SelectedValue is int f ? f : 0;
             a.LlojiArtikullit    = CmbLloji.SelectedValue is int l ? l : 0;
             a.TVSH               = GetTVSH();
-            a.EmriGj             = CmbKlasifikatori.SelectedValue is int k ? k : 0;
-            a.Klasifikatori      = CmbEmriGjenerik.SelectedValue is int eg ? eg : 0;
+            a.EmriGj             = CmbKlasifikator1.SelectedValue is int k1 ? k1 : 0;
+            a.Klasifikatori      = CmbKlasifikator2.SelectedValue is int k2 ? k2 : 0;
             a.PAKETIMI           = Dec(TxtPaketimi.Text);
             a.Pesha              = Dec(TxtPesha.Text);
             a.STOKU_MINIMAL      = int.TryParse(TxtStokuMin.Text, out int sm) ? sm : 0;
@@ -581,8 +581,8 @@ namespace Bribefen.WPF.Views.Artikujt
                 CmbFurnizuesi.SelectedIndex  = 0;
                 // -1 is used because the TVSH list has no blank row to fall back to.
                 CmbTVSH.SelectedIndex        = -1;
-                CmbKlasifikatori.SelectedIndex = 0;
-                CmbEmriGjenerik.SelectedIndex  = 0;
+                CmbKlasifikator1.SelectedIndex = 0;
+                CmbKlasifikator2.SelectedIndex  = 0;
                 CmbLloji.SelectedIndex       = 0;
                 GridBarkoda.ItemsSource = null;
             }
@@ -642,14 +642,14 @@ namespace Bribefen.WPF.Views.Artikujt
             await AddLookupItem("Klasifikator 1 (Emri Gjenerik)",
                 name => _metaApi.Enabled ? _metaApi.AddKlasifikatori1Async(name)       : _meta.AddKlasifikatori1Async(name),
                 async () => { var blank = new LookupItem { ID = 0, Emri = "" }; return Prepend(blank, await GetGjenerikAsync()); },
-                CmbKlasifikatori);
+                CmbKlasifikator1);
         }
         private async void BtnShtoKlasifikator2_Click(object s, RoutedEventArgs e)
         {
             await AddLookupItem("Klasifikator 2",
                 name => _metaApi.Enabled ? _metaApi.AddKlasifikatori2Async(name)       : _meta.AddKlasifikatori2Async(name),
                 async () => { var blank = new LookupItem { ID = 0, Emri = "" }; return Prepend(blank, await GetKlasifikatoriAsync()); },
-                CmbEmriGjenerik);
+                CmbKlasifikator2);
         }
         private async void BtnShtoGrupi_Click(object s, RoutedEventArgs e)
         {

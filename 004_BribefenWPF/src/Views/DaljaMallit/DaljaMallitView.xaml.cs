@@ -268,11 +268,11 @@ public partial class DaljaMallitView : UserControl
         _selectedProduct = art;
         var stock = await _repo.GetStockAsync(art.IDN, SelectedDyqani);
         var tvsh = art.TVSH;
-        var basePrice = GetProductSalePrice(art);
+        var listPrice = GetProductSalePrice(art);
         var price = ChkCmimiFundit.IsChecked == true && _selectedBleresi is not null
             ? await _repo.GetLastPriceAsync(art.IDN, _selectedBleresi.ID, SelectedDocumentType)
             : 0;
-        if (price <= 0) price = basePrice;
+        if (price <= 0) price = listPrice;
         var rabatiFundit = ChkRabatiFundit.IsChecked == true && _selectedBleresi is not null
             ? await _repo.GetLastDiscountAsync(art.IDN, _selectedBleresi.ID, SelectedDocumentType)
             : 0;
@@ -317,9 +317,9 @@ public partial class DaljaMallitView : UserControl
     private void Entry_Changed(object s, TextChangedEventArgs e)
     {
         if (_suppressEntry) return;
-        var qmimi  = D(TxtQmimi.Text);
-        var rabati = D(TxtRabati.Text);
-        var extra  = D(TxtExtraRabati.Text);
+        var qmimi  = Dec(TxtQmimi.Text);
+        var rabati = Dec(TxtRabati.Text);
+        var extra  = Dec(TxtExtraRabati.Text);
         var neto = qmimi * (1 - rabati / 100m);
         neto     = neto  * (1 - extra  / 100m);
         TxtQmimiPasRab.Text = neto.ToString("N2");
@@ -347,17 +347,17 @@ public partial class DaljaMallitView : UserControl
     {
         if (_isValidated) return;
         if (_selectedProduct is null) { TxtKerko.Focus(); return; }
-        var qty = D(TxtSasia.Text);
-        var qmimi = D(TxtQmimi.Text);
+        var qty = Dec(TxtSasia.Text);
+        var qmimi = Dec(TxtQmimi.Text);
         if (qty <= 0 || qmimi <= 0)
         {
             MessageBox.Show("Sasia dhe çmimi duhet të jenë më të mëdha se 0.", "Vërejtje",
                 MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
-        var tvsh = D(TxtTVSH.Text);
-        var rabati = D(TxtRabati.Text);
-        var extraRabati = D(TxtExtraRabati.Text);
+        var tvsh = Dec(TxtTVSH.Text);
+        var rabati = Dec(TxtRabati.Text);
+        var extraRabati = Dec(TxtExtraRabati.Text);
         var existing = _rows.FirstOrDefault(r => r.IDN == _selectedProduct.IDN
             && r.Cmimi == qmimi && r.Rabati == rabati && r.ExtraRabati == extraRabati && r.TVSH == tvsh);
         if (existing is not null) existing.Sasia += qty;
@@ -379,7 +379,7 @@ public partial class DaljaMallitView : UserControl
             ExtraRabati = extraRabati,
             TVSH = tvsh,
             BAZA = _selectedProduct.BAZA,
-            StokuPara = D(TxtStoku.Text)
+            StokuPara = Dec(TxtStoku.Text)
         });
         RefreshGrid();
         ClearEntryPanel();
@@ -467,7 +467,7 @@ public partial class DaljaMallitView : UserControl
         var vleraMeTvsh = _rows.Sum(r => r.VleraMeTvsh);
         var rabati = _rows.Sum(r => r.Sasia * r.Cmimi * r.Rabati / 100m);
         var mazha = _rows.Sum(r => r.MazhaVlera);
-        var paguar = D(TxtPaguar.Text);
+        var paguar = Dec(TxtPaguar.Text);
         TxtVleraPaTvsh.Text = vleraPaTvsh.ToString("N2");
         TxtTvshja.Text = tvsh.ToString("N2");
         TxtTotalMeTvsh.Text = vleraMeTvsh.ToString("N2");
@@ -685,10 +685,10 @@ public partial class DaljaMallitView : UserControl
             if (savedNr <= 0) return;
             var result = await _repo.ValidateAsync(_currentNr, _currentViti, SelectedDyqani, SelectedDocumentType,
                 _selectedBleresi?.ID, DpData.SelectedDate ?? DateTime.Today, SelectedMenyra,
-                D(TxtPaguar.Text), CmbAgjenti.SelectedValue is int ag ? ag : 0, TxtKomenti.Text.Trim());
-            if (!result.Item1)
+                Dec(TxtPaguar.Text), CmbAgjenti.SelectedValue is int ag ? ag : 0, TxtKomenti.Text.Trim());
+            if (!result.Ok)
             {
-                MessageBox.Show(result.Item2, "Gabim", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show(result.Error, "Gabim", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
             _isValidated = true;
@@ -716,9 +716,9 @@ public partial class DaljaMallitView : UserControl
             return;
         }
         var result = await _repo.UnvalidateAsync(_currentNr, _currentViti, SelectedDyqani, SelectedDocumentType);
-        if (!result.Item1)
+        if (!result.Ok)
         {
-            MessageBox.Show(result.Item2, "Gabim", MessageBoxButton.OK, MessageBoxImage.Error);
+            MessageBox.Show(result.Error, "Gabim", MessageBoxButton.OK, MessageBoxImage.Error);
             return;
         }
         _isValidated = false;
@@ -755,7 +755,7 @@ public partial class DaljaMallitView : UserControl
             SelectedDocumentType,
             _selectedBleresi?.ID,
             SelectedMenyra,
-            D(TxtPaguar.Text),
+            Dec(TxtPaguar.Text),
             CmbAgjenti.SelectedValue is int ag ? ag : 0,
             TxtKomenti.Text.Trim(),
             _rows.ToList(),
@@ -1087,7 +1087,7 @@ public partial class DaljaMallitView : UserControl
             AddCells(table, false, Cell("TVSH-ja", false, TextAlignment.Right), Cell(TxtTvshja.Text, false, TextAlignment.Right));
         }
         AddCells(table, false, Cell("Rabati", false, TextAlignment.Right), Cell(TxtTotalRabati.Text, false, TextAlignment.Right));
-        AddCells(table, false, Cell("Paguar", false, TextAlignment.Right), Cell(D(TxtPaguar.Text).ToString("N2"), false, TextAlignment.Right));
+        AddCells(table, false, Cell("Paguar", false, TextAlignment.Right), Cell(Dec(TxtPaguar.Text).ToString("N2"), false, TextAlignment.Right));
         AddCells(table, true, Cell("Vlera për pagesë", true, TextAlignment.Right), Cell(TxtTotalMeTvsh.Text, true, TextAlignment.Right));
         return new TableCell(table) { BorderBrush = Brushes.Transparent, BorderThickness = new Thickness(0), Padding = new Thickness(0) };
     }
@@ -1175,5 +1175,5 @@ public partial class DaljaMallitView : UserControl
 
     private void SetStatus(string text) => TxtStatus.Text = text;
 
-    internal static decimal D(string text) => Cmimorja.CmimorjaView.TryDecimal(text, out var v) ? v : 0;
+    internal static decimal Dec(string text) => Cmimorja.CmimorjaView.TryDecimal(text, out var v) ? v : 0;
 }

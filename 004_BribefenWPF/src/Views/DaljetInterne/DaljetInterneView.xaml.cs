@@ -193,7 +193,7 @@ public partial class DaljetInterneView : UserControl
     {
         if (_validated) return;
         if (_selected is not { } art) { Kerkimi.FocusSearch(); return; }
-        var qty = D(TxtSasia.Text);
+        var qty = Dec(TxtSasia.Text);
         if (qty <= 0)
         {
             MessageBox.Show("Sasia duhet të jetë më e madhe se zero.", ScreenTitle, MessageBoxButton.OK, MessageBoxImage.Warning);

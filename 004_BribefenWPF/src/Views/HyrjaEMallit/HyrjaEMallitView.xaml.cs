@@ -110,8 +110,8 @@ public partial class HyrjaEMallitView : UserControl
 
     private void RecalcRow(HyrjaRow r) => HyrjaRow.Recalc(r, inclTVSH: true, tvshPerjashtuar: ChkPerjashtuar.IsChecked == true,
         makzim: _documentType == StockEntryRepository.ImportPurchaseType,
-        doganaPct: _documentType == StockEntryRepository.ImportPurchaseType ? D(TxtDoganaPct.Text) : 0m,
-        transportPct: _documentType == StockEntryRepository.ImportPurchaseType ? D(TxtTransportPct.Text) : 0m);
+        doganaPct: _documentType == StockEntryRepository.ImportPurchaseType ? Dec(TxtDoganaPct.Text) : 0m,
+        transportPct: _documentType == StockEntryRepository.ImportPurchaseType ? Dec(TxtTransportPct.Text) : 0m);
 
     private void ResetToNew()
     {
@@ -560,7 +560,7 @@ public partial class HyrjaEMallitView : UserControl
         {
             if (!await SaveDocumentAsync(false)) return;
             var result = await _gateway.ValidateAsync(_currentNr, _currentViti, SelectedDyqani, SelectedFurnitori,
-                DpData.SelectedDate ?? DateTime.Today, InvoiceValue, CmbMenyra.SelectedValue as int?, D(TxtPaguar.Text),
+                DpData.SelectedDate ?? DateTime.Today, InvoiceValue, CmbMenyra.SelectedValue as int?, Dec(TxtPaguar.Text),
                 ChkNdryshoCmimet.IsChecked == true, _documentType);
             if (!result.Ok)
             {

@@ -10,8 +10,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.VisualBasic.FileIO;
-using UserSession = Bribefen.Application.Session.UserSession;
-using ArticleImportModel = Bribefen.Domain.Models.ArticleImportRow;
+using Bribefen.Application.Session;
 
 namespace Bribefen.WPF.Views.ImportimiArtikujve;
 
@@ -20,7 +19,7 @@ public partial class ImportimiArtikujveView : UserControl
     private readonly ArticleImportRepository _repository;
     private readonly SupplierRepository _suppliers;
     private readonly MetadataRepository _metadata;
-    private readonly ObservableCollection<ArticleImportModel> _rows = new();
+    private readonly ObservableCollection<ArticleImportRow> _rows = new();
     private Dictionary<string, int> _unitIds = new(StringComparer.OrdinalIgnoreCase);
     private int _defaultUnitId;
 
@@ -80,7 +79,7 @@ public partial class ImportimiArtikujveView : UserControl
         }
     }
 
-    private List<ArticleImportModel> ReadDelimitedFile(string path)
+    private List<ArticleImportRow> ReadDelimitedFile(string path)
     {
         // An empty file throws here. The caller shows the message and clears the grid.
         var firstLine = File.ReadLines(path).FirstOrDefault() ?? throw new InvalidOperationException("Fajlli është bosh.");
@@ -96,7 +95,7 @@ public partial class ImportimiArtikujveView : UserControl
         // columns are optional and read as empty.
         if (FindIndex(idx, "barkodi", "barcode", "ean") < 0 || FindIndex(idx, "emertimi", "pershkrimi", "pershkrimiiartikullit", "produkti", "artikulli", "name") < 0 || FindIndex(idx, "sasia", "qty", "quantity") < 0)
             throw new InvalidOperationException("Shablloni duhet të përmbajë kolonat Barkodi, Emertimi dhe Sasia.");
-        var rows = new List<ArticleImportModel>();
+        var rows = new List<ArticleImportRow>();
         // Starts at 1 for the header, so SourceRow counts records with the header as row 1.
         // Skipped blank records still consume a number.
         int source = 1;
@@ -112,7 +111,7 @@ public partial class ImportimiArtikujveView : UserControl
             int unitId = ParseInt(unitName);
             if (unitId <= 0 && !string.IsNullOrWhiteSpace(unitName)) _unitIds.TryGetValue(Normalize(unitName), out unitId);
             if (unitId <= 0) unitId = _defaultUnitId;
-            rows.Add(new ArticleImportModel
+            rows.Add(new ArticleImportRow
             {
                 SourceRow = source,
                 Barcode = Field(f, idx, "barkodi", "barcode", "ean"),

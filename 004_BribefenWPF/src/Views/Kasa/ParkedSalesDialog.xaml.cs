@@ -40,10 +40,10 @@ public partial class ParkedSalesDialog : Window
     bool MatchesSearch(object item)
     {
         if (item is not ParkedSaleSummary sale) return false;
-        string s = TxtSearch.Text.Trim();
-        return s.Length == 0
-            || sale.BleresiEmri.Contains(s, StringComparison.OrdinalIgnoreCase)
-            || sale.Operatori.Contains(s, StringComparison.OrdinalIgnoreCase);
+        string search = TxtSearch.Text.Trim();
+        return search.Length == 0
+            || sale.BleresiEmri.Contains(search, StringComparison.OrdinalIgnoreCase)
+            || sale.Operatori.Contains(search, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>

@@ -380,7 +380,7 @@ public partial class FastReportPreviewControl : UserControl
         return new MemoryStream(Encoding.UTF8.GetBytes(html));
     }
 
-    private static System.Windows.Media.Imaging.BitmapSource RenderPage(Report report, int pageIndex, int resolution)
+    private static System.Windows.Media.Imaging.BitmapSource RenderPageBitmap(Report report, int pageIndex, int resolution)
     {
         using var stream = new MemoryStream();
         using (var export = new ImageExport())
@@ -431,7 +431,7 @@ public partial class FastReportPreviewControl : UserControl
                 return DocumentPage.Missing;
             }
 
-            var bitmap = RenderPage(_report, pageNumber, 150);
+            var bitmap = RenderPageBitmap(_report, pageNumber, 150);
             var visual = new DrawingVisual();
             using (var context = visual.RenderOpen())
             {

@@ -190,7 +190,7 @@ public partial class ShpenzimetView : UserControl
             return;
         }
 
-        var invoice = new ExpenseRow
+        var expense = new ExpenseRow
         {
             NrShpen = _currentDocumentNumber,
             Data = (EntryDate.SelectedDate ?? DateTime.Today).Date,
@@ -212,9 +212,9 @@ public partial class ShpenzimetView : UserControl
             OperatoriID = UserSession.Current.OperatoriID,
         };
 
-        _rows.Add(invoice);
-        ExpenseGrid.SelectedItem = invoice;
-        ExpenseGrid.ScrollIntoView(invoice);
+        _rows.Add(expense);
+        ExpenseGrid.SelectedItem = expense;
+        ExpenseGrid.ScrollIntoView(expense);
         UpdateTotals();
         ResetEntryFields();
     }
