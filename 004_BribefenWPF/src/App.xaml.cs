@@ -128,7 +128,7 @@ public partial class App : System.Windows.Application
             new ShellWindow().Show();
             // Returning here skips the local schema migration, which only applies when the API is
             // disabled.
-            return; // skip DB migration + LoginWindow
+            return;
         }
 
         if (!apiSettings.Enabled)

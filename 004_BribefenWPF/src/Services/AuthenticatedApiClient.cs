@@ -63,9 +63,8 @@ public sealed class AuthenticatedApiClient : IDisposable
         using var response = await _httpClient.SendAsync(request, cancellationToken);
         if (!response.IsSuccessStatusCode)
         {
-            var status = response.StatusCode;
             var message = await ReadErrorAsync(response, cancellationToken);
-            throw new ApiRequestException(status, message);
+            throw new ApiRequestException(response.StatusCode, message);
         }
         // A 204 returns default instead of parsing, since an empty body would fail JSON
         // deserialization.

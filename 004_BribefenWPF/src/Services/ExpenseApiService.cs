@@ -29,8 +29,7 @@ public sealed class ExpenseApiService(AuthenticatedApiClient api)
     {
         // Dates are sent as yyyy-MM-dd, so any time of day in from or to is dropped.
         var query = $"api/v1/expenses?from={from:yyyy-MM-dd}&to={to:yyyy-MM-dd}&storeId={shopId}";
-        var result = await api.GetAsync<List<ExpenseRow>>(query);
-        return result ?? [];
+        return await api.GetAsync<List<ExpenseRow>>(query) ?? [];
     }
 
     public async Task<int> AddExpenseTypeAsync(string name, int shopId)
@@ -68,8 +67,7 @@ public sealed class ExpenseApiService(AuthenticatedApiClient api)
 
     private async Task<List<LookupItem>> GetLookupAsync(string path)
     {
-        var rows = await api.GetAsync<List<LookupItem>>(path);
-        return rows ?? [];
+        return await api.GetAsync<List<LookupItem>>(path) ?? [];
     }
 
     private sealed record NextNumberDto(int DocumentNumber);

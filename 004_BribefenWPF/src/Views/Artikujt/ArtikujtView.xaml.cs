@@ -156,7 +156,6 @@ namespace Bribefen.WPF.Views.Artikujt
             }
         }
 
-        private void GridSearch_SelectionChanged(object s, SelectionChangedEventArgs e) { }
         private void GridSearch_MouseDoubleClick(object s, MouseButtonEventArgs e)
         { if (GridSearch.SelectedItem is Artikulli row) SelectArticle(row); }
 
@@ -508,13 +507,13 @@ namespace Bribefen.WPF.Views.Artikujt
                 TxtMazhaShumice.Text     = (a.BAZA > 0 && a.CmimiShumice > 0)
                     ? ((a.CmimiShumice / (1 + a.TVSH / 100) / a.BAZA - 1) * 100).ToString("N4")
                     : "0";
-                CmbGrupi.SelectedValue        = (object?)a.GrupiMallit    ?? 0;
-                CmbNjesia.SelectedValue       = (object?)a.NJESIA         ?? 0;
-                CmbFurnizuesi.SelectedValue   = (object?)a.FURNIZUESI     ?? 0;
-                CmbLloji.SelectedValue        = (object?)a.LlojiArtikullit ?? 0;
+                CmbGrupi.SelectedValue        = a.GrupiMallit;
+                CmbNjesia.SelectedValue       = a.NJESIA;
+                CmbFurnizuesi.SelectedValue   = a.FURNIZUESI;
+                CmbLloji.SelectedValue        = a.LlojiArtikullit;
 
-                CmbKlasifikator1.SelectedValue = (object?)a.EmriGj       ?? 0;
-                CmbKlasifikator2.SelectedValue  = (object?)a.Klasifikatori ?? 0;
+                CmbKlasifikator1.SelectedValue = a.EmriGj;
+                CmbKlasifikator2.SelectedValue  = a.Klasifikatori;
             }
             finally { _calculating = false; }
         }
@@ -633,8 +632,7 @@ namespace Bribefen.WPF.Views.Artikujt
             // If nothing matches, the result is 0.
             return items?.FirstOrDefault(i =>
                 i.ID > 0 && (i.Emri.Contains("cop", StringComparison.OrdinalIgnoreCase)
-                          || i.Emri.Contains("pcs", StringComparison.OrdinalIgnoreCase)
-                          || i.Emri.Contains("cope",StringComparison.OrdinalIgnoreCase)))?.ID ?? 0;
+                          || i.Emri.Contains("pcs", StringComparison.OrdinalIgnoreCase)))?.ID ?? 0;
         }
         // Quick-add lookup helpers
         private async void BtnShtoKlasifikator1_Click(object s, RoutedEventArgs e)
@@ -691,8 +689,7 @@ namespace Bribefen.WPF.Views.Artikujt
                 var newId = await insertFn(name.Trim());
                 // The list is reloaded before selecting, so the new ID is present in ItemsSource
                 // when SelectedValue is set.
-                var refreshed = await refreshFn();
-                combo.ItemsSource  = refreshed;
+                combo.ItemsSource  = await refreshFn();
                 combo.SelectedValue = newId;
             }
             catch (Exception ex)

@@ -134,7 +134,7 @@ namespace Bribefen.WPF.Views.Furnitoret
         // Enter moves to the next field of the form.
         private void Field_KeyDown(object s, KeyEventArgs e)
         {
-            if (e.Key != Key.Enter && e.Key != Key.Return) return;
+            if (e.Key != Key.Enter) return;
             // Marking the key handled keeps Enter from reaching the TextBox. ChkJashtTVSH ends the
             // chain, so Enter there does nothing.
             e.Handled = true;

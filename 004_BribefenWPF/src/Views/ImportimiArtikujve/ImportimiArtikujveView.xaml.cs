@@ -44,8 +44,7 @@ public partial class ImportimiArtikujveView : UserControl
         };
         CmbPurchaseType.SelectedValue = StockEntryRepository.DomesticPurchaseType;
         CmbSupplier.ItemsSource = await _suppliers.GetLookupAsync();
-        var stores = await _metadata.GetDyqanetAsync();
-        CmbStore.ItemsSource = stores;
+        CmbStore.ItemsSource = await _metadata.GetDyqanetAsync();
         CmbStore.SelectedValue = UserSession.Current.DyqaniID;
         DpDate.SelectedDate = DateTime.Today;
         var units = await _metadata.GetNjesiteAsync();

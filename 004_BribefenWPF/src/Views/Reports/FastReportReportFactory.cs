@@ -686,7 +686,7 @@ internal static class FastReportReportFactory
         if (kind != ReportKind.ProfitSummary)
             return rows;
 
-        IReadOnlyList<ReportRow> adjusted =
+        return
         [
             new ReportRow
             {
@@ -698,7 +698,6 @@ internal static class FastReportReportFactory
                 VleraPaTvsh = rows.Sum(row => row.VleraPaTvsh)
             }
         ];
-        return adjusted;
     }
 
     private static string SummaryFor(ReportKind kind, IReadOnlyList<ReportRow> rows)
