@@ -9,6 +9,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Bribefen.Domain.Models;
 using Bribefen.Infrastructure.Repositories;
 using Bribefen.WPF.Services;
+using static Bribefen.WPF.Views.DaljaMallit.DaljaMallitView;
 
 namespace Bribefen.WPF.Views.Artikujt
 {
@@ -587,9 +588,6 @@ namespace Bribefen.WPF.Views.Artikujt
             }
             finally { _calculating = false; }
         }
-
-        private static decimal Dec(string s)
-            => Cmimorja.CmimorjaView.TryDecimal(s, out var v) ? v : 0;
 
         private static List<LookupItem> Prepend(LookupItem blank, List<LookupItem> list)
         { var r = new List<LookupItem> { blank }; r.AddRange(list); return r; }
